@@ -99,11 +99,11 @@ namespace ElbeVan {
 			looseUsed = msg.LooseUsed;
 			// Client-owned views of the remote inventories. OnInventoryClick sends the
 			// slot-click straight to the owner's own inventory controller, which writes back.
-			gear  = new InventoryLHLoot("lhlootgear",  TargetId, capi, msg.GearCount, invokeGameTicks: true)
+			gear  = new InventoryLHLoot("lhlootgear",  TargetId, capi, msg.GearCount, gear: true)
 					{ Send = p => SendGear(p) };
-			bags  = new InventoryLHLoot("lhlootbags",  TargetId, capi, 260, invokeGameTicks: false)
+			bags  = new InventoryLHLoot("lhlootbags",  TargetId, capi, 260, gear: false)
 					{ Send = p => SendBags(p) };
-			loose = new InventoryLHLoot("lhlootloose", TargetId, capi, 64, invokeGameTicks: false)
+			loose = new InventoryLHLoot("lhlootloose", TargetId, capi, 64, gear: false)
 					{ Send = p => SendLoose(p) };
 			ApplyIcons();
 		}

@@ -15,13 +15,6 @@ using Vintagestory.API.Server;
 
 namespace ElbeVan;
 
-[ProtoContract]
-public class HoodStruggleMsg
-{
-    [ProtoMember(1)]
-    public bool Right;
-}
-
 /// <summary>
 /// Колпак. ПКМ по оглушённому игроку рядом — надеть на него колпак (на сервере, через LHHoodSystem).
 /// </summary>

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Text;
-using LHCore.Shared;
 using LHCore.Ui;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

@@ -5,7 +5,6 @@
 using Gui.Rendering;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Basic;
-using Gui.Widgets.Inputs;
 using Gui.Widgets.Layout;
 using OpenTK.Mathematics;
 using Vintagestory.API.Common;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using LHCore.Ui;
-using LHCore.World;
 using ProtoBuf;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

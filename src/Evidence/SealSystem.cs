@@ -4,12 +4,10 @@
  * every public field is serialized, so both sides must share these exact classes.
  */
 using LHCore;
-using LHCore.Hud;
 using LHCore.Ui;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Layout;
 using Gui.Widgets.Painting;
-using Gui.Widgets.Decoration;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;

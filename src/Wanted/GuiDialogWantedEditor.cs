@@ -14,7 +14,6 @@ using Gui.Core;
 using Gui.Core.Layout;
 using Gui.Rendering;
 using Gui.Widgets.Basic;
-using Gui.Widgets.Events;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Gestures;
 using Gui.Widgets.Input;

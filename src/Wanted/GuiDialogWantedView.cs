@@ -14,6 +14,7 @@ using LHCore.Ui;
 using SkiaSharp;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 
 namespace ElbeVan.Wanted;

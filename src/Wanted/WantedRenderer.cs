@@ -7,7 +7,6 @@
  */
 using System.Collections.Generic;
 using System.Globalization;
-using LHCore.Faces;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;

@@ -1,0 +1,25 @@
+// The stand-ins' own imports: the engine's namespaces refer to each other's types.
+global using System.Text;
+global using Cairo;
+global using SkiaSharp;
+global using Vintagestory.API.Client;
+global using Vintagestory.API.Common;
+global using Vintagestory.API.Common.Entities;
+global using Vintagestory.API.Config;
+global using Vintagestory.API.Datastructures;
+global using Vintagestory.API.MathTools;
+global using Vintagestory.API.Server;
+global using Vintagestory.API.Util;
+global using Vintagestory.GameContent;
+global using Gui.Widgets.Framework;
+global using Gui.Rendering.Text;
+global using Gui.Widgets.Animations;
+global using Gui.Core.Layout;
+global using Gui.Widgets.Gestures;
+global using Gui.Widgets.Painting;
+global using OpenTK.Mathematics;
+global using Gui.Widgets.Layout;
+global using Gui.Widgets.Basic;
+global using Gui.Widgets.Input;
+global using Gui.Widgets.Inventory;
+global using Gui.Rendering;
