@@ -41,13 +41,6 @@ namespace LHCore.Ui
 		public static SKBitmap Tex(string name) => throw new NotImplementedException();
 	}
 
-	public static partial class LHNotice
-	{
-		public static void Send(IServerPlayer player, string code, string langKey, params object[] args) => throw new NotImplementedException();
-		public static void SendText(IServerPlayer player, string code, string text) => throw new NotImplementedException();
-		public static void Show(ICoreClientAPI capi, string code, string text, object extra = default) => throw new NotImplementedException();
-	}
-
 	public partial class LeatherTab : Widget
 	{
 		public LeatherTab(string label, bool active, Action onTap) { }

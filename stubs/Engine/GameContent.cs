@@ -72,12 +72,6 @@ namespace Vintagestory.GameContent
 		Shape, Texture, Voxel
 	}
 
-	public interface IMultiBlockColSelBoxes
-	{
-		Cuboidf[] MBGetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos, Vec3i offset);
-		Cuboidf[] MBGetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos, Vec3i offset);
-	}
-
 	public partial class ItemShield : Item
 	{
 	}
