@@ -53,6 +53,7 @@ namespace Vintagestory.API.Client
 		IRenderAPI Render { get; }
 		ITesselatorAPI Tesselator { get; }
 		IClientWorldAccessor World { get; }
+		void TriggerIngameError(object sender, string errorCode, string text);
 	}
 
 	public interface IGuiAPI
