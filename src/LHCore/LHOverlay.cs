@@ -108,9 +108,9 @@ namespace LHCore
 			public OverlayState(ICoreClientAPI capi)
 			{
 				this.capi = capi;
-				white = new LoadedTexture(capi);
+				white = new LoadedTexture(capi) { Width = 1, Height = 1 };
 				capi.Render.LoadOrUpdateTextureFromRgba(new[] { -1 }, false, 0, ref white);
-				sack = new LoadedTexture(capi);
+				sack = new LoadedTexture(capi) { Width = 64, Height = 64 };
 				capi.Render.LoadOrUpdateTextureFromRgba(Weave(64), true, 0, ref sack);
 				capi.Event.RegisterRenderer(this, EnumRenderStage.Ortho, "lhoverlay");
 			}
