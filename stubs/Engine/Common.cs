@@ -974,12 +974,15 @@ namespace Vintagestory.API.Common
 		public int ProtectionTier { get; set; }
 	}
 
+	/// <summary>An entity or block model. The stand-in loads none (TryGet finds no shape file), so no instance exists and the model operations are not supported.</summary>
 	public partial class Shape
 	{
-		public void RemoveElements(string[] elementNames) => throw new NotImplementedException();
-		public void ResolveReferences(ILogger errorLogger, string shapeNameForLogging) => throw new NotImplementedException();
-		public void StepParentShape(Shape childShape, string childLocationForLogging, string parentLocationForLogging, ILogger logger, Action<string, AssetLocation> onTexture) => throw new NotImplementedException();
-		public void SubclassForStepParenting(string texturePrefixCode, float damageEffect) => throw new NotImplementedException();
+		Shape() { }
+		const string NoShapes = "the stand-in loads no shape files";
+		public void RemoveElements(string[] elementNames) => throw new NotSupportedException(NoShapes);
+		public void ResolveReferences(ILogger errorLogger, string shapeNameForLogging) => throw new NotSupportedException(NoShapes);
+		public void StepParentShape(Shape childShape, string childLocationForLogging, string parentLocationForLogging, ILogger logger, Action<string, AssetLocation> onTexture) => throw new NotSupportedException(NoShapes);
+		public void SubclassForStepParenting(string texturePrefixCode, float damageEffect) => throw new NotSupportedException(NoShapes);
 		public Dictionary<string, int[]> TextureSizes { get; set; }
 		/// <summary>The stand-in loads no shape files (the mod ships no shapes and the game's are not here), so no shape is found.</summary>
 		public static Shape TryGet(ICoreAPI api, AssetLocation shapePath) => null;
