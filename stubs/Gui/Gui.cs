@@ -424,7 +424,7 @@ namespace Gui.Widgets.Inventory
 					if (ReferenceEquals(inv[i], slot) && inv is InventoryBase ib)
 					{
 						var player = capi.World.Player;
-						var op = new ItemStackMoveOperation { ActingPlayer = player };
+						var op = new ItemStackMoveOperation(capi.World, 1) { ActingPlayer = player };
 						ib.ActivateSlot(i, player?.InventoryManager?.MouseItemSlot, ref op);
 						return true;
 					}
