@@ -66,16 +66,34 @@ namespace Vintagestory.API.Client
 
 	public partial class GuiDialog
 	{
-		public bool IsOpened() => throw new NotImplementedException();
+		bool opened;
+		public bool IsOpened() => opened;
 		public event Action OnClosed;
 		public virtual void OnGuiClosed() { }
 		public virtual void OnGuiOpened() { }
 		public virtual void OnRenderGUI(float deltaTime) { }
 		public virtual bool PrefersUngrabbedMouse { get; set; }
 		public virtual string ToggleKeyCombinationCode { get; set; }
-		public bool TryClose() => throw new NotImplementedException();
-		public bool TryOpen() => throw new NotImplementedException();
-		public virtual bool TryOpen(bool withFocus) { return default; }
+		/// <summary>Closes the dialog: off the client's opened list, then OnGuiClosed and OnClosed.</summary>
+		public bool TryClose()
+		{
+			if (!opened) return false;
+			opened = false;
+			(capi as GameHost.ClientApi)?.OpenedDialogs.Remove(this);
+			OnGuiClosed();
+			OnClosed?.Invoke();
+			return true;
+		}
+		public bool TryOpen() => TryOpen(true);
+		/// <summary>Opens the dialog on its client: onto the opened list (told to the player), then OnGuiOpened.</summary>
+		public virtual bool TryOpen(bool withFocus)
+		{
+			if (opened) return false;
+			opened = true; focused = withFocus;
+			if (capi is GameHost.ClientApi host) { host.OpenedDialogs.Add(this); host.Player.Tell("[dialog opened] " + GetType().Name); }
+			OnGuiOpened();
+			return true;
+		}
 		public virtual float ZSize { get; set; }
 		public ICoreClientAPI capi { get; set; }
 		public bool focused { get; set; }

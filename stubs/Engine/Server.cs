@@ -25,8 +25,8 @@ namespace Vintagestory.API.Server
 
 	public static partial class Privilege
 	{
-		public static string chat { get; set; }
-		public static string controlserver { get; set; }
+		public static string chat { get; set; } = "chat";
+		public static string controlserver { get; set; } = "controlserver";
 	}
 
 }

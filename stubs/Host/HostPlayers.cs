@@ -1,0 +1,143 @@
+// Stand-in for the game engine's host: players (the server's IServerPlayer and each client's IClientPlayer copy), their inventories, and what each player was told.
+namespace GameHost
+{
+	/// <summary>A player inventory: a fixed number of slots under the game's class name.</summary>
+	public class HostInventory : InventoryBase
+	{
+		readonly ItemSlot[] slots;
+		public HostInventory(string className, string playerUid, ICoreAPI api, int count) : base(className, className + "-" + playerUid, api)
+		{
+			ClassName = className;
+			slots = new ItemSlot[count];
+			for (int i = 0; i < count; i++) slots[i] = new ItemSlotSurvival(this) { Inventory = this };
+		}
+		public override int Count => slots.Length;
+		public override ItemSlot this[int slotId] { get => slotId >= 0 && slotId < slots.Length ? slots[slotId] : null; set => slots[slotId] = value; }
+		public override void FromTreeAttributes(ITreeAttribute tree) { }
+		public override void ToTreeAttributes(ITreeAttribute tree) { }
+	}
+
+	/// <summary>A player's inventories by class name (hotbar, backpack, character, mouse, crafting grid) and the ones opened.</summary>
+	public class HostInventoryManager : IPlayerInventoryManager
+	{
+		public Dictionary<string, IInventory> Inventories { get; } = new();
+		public List<IInventory> Opened { get; } = new();
+		public int ActiveHotbarSlotNumber { get; set; }
+
+		internal HostInventoryManager(string uid, ICoreAPI api)
+		{
+			void Add(string className, int count) => Inventories[className] = new HostInventory(className, uid, api, count);
+			Add(GlobalConstants.hotBarInvClassName ?? "hotbar", 11);
+			Add(GlobalConstants.backpackInvClassName ?? "backpack", 4);
+			Add(GlobalConstants.characterInvClassName ?? "character", 15);
+			Add(GlobalConstants.mouseCursorInvClassName ?? "mouse", 1);
+			Add(GlobalConstants.craftingInvClassName ?? "craftinggrid", 10);
+		}
+
+		public IInventory GetOwnInventory(string inventoryClassName) => Inventories.TryGetValue(inventoryClassName, out var inv) ? inv : null;
+		public IInventory GetHotbarInventory() => GetOwnInventory(GlobalConstants.hotBarInvClassName ?? "hotbar");
+		public ItemSlot ActiveHotbarSlot => GetHotbarInventory()[ActiveHotbarSlotNumber];
+		public ItemSlot MouseItemSlot => GetOwnInventory(GlobalConstants.mouseCursorInvClassName ?? "mouse")[0];
+		public object OpenInventory(IInventory inventory) { if (!Opened.Contains(inventory)) Opened.Add(inventory); return null; }
+		public object CloseInventory(IInventory inventory) { Opened.Remove(inventory); return null; }
+
+		/// <summary>Puts the stack into the first empty hotbar slot, then backpack slot; false when none is free.</summary>
+		public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect)
+		{
+			if (itemstack == null) return false;
+			foreach (string name in new[] { GlobalConstants.hotBarInvClassName ?? "hotbar", GlobalConstants.backpackInvClassName ?? "backpack" })
+				foreach (var slot in GetOwnInventory(name))
+					if (slot.Itemstack == null) { slot.Itemstack = itemstack; return true; }
+			return false;
+		}
+
+		/// <summary>The engine's inventory sync: every slot of the other manager copied into this one.</summary>
+		internal void CopyFrom(HostInventoryManager server)
+		{
+			ActiveHotbarSlotNumber = server.ActiveHotbarSlotNumber;
+			foreach (var kv in server.Inventories)
+			{
+				if (!Inventories.TryGetValue(kv.Key, out var mine)) continue;
+				for (int i = 0; i < kv.Value.Count; i++) mine[i].Itemstack = kv.Value[i].Itemstack?.Clone();
+			}
+		}
+	}
+
+	/// <summary>A joined player on the server; <see cref="Told"/> keeps every line the player was told or shown.</summary>
+	public class HostPlayer : IServerPlayer
+	{
+		readonly GameHost host;
+		public string PlayerName { get; }
+		public string PlayerUID { get; }
+		public string LanguageCode { get; set; } = "en";
+		public string Role { get; }
+		public HashSet<string> Privileges { get; }
+		public EnumClientState ConnectionState { get; internal set; } = EnumClientState.Queued;
+		public EntityPlayer Entity { get; internal set; }
+		public HostInventoryManager InventoryManager { get; }
+		IPlayerInventoryManager IPlayer.InventoryManager => InventoryManager;
+		public HostWorldPlayerData WorldData { get; } = new();
+		IWorldPlayerData IPlayer.WorldData => WorldData;
+		public BlockSelection CurrentBlockSelection { get; set; }
+		public EntitySelection CurrentEntitySelection { get; set; }
+		/// <summary>This player's client.</summary>
+		public ClientApi Client { get; internal set; }
+		/// <summary>This player as each client sees it.</summary>
+		public Dictionary<ClientApi, HostClientPlayer> ClientCopies { get; } = new();
+		/// <summary>This player as its own client sees it.</summary>
+		public HostClientPlayer ClientPlayer => Client != null ? ClientCopies.GetValueOrDefault(Client) : null;
+		/// <summary>Everything the player was told: chat, command replies, notices, dialogs opened.</summary>
+		public List<string> Told { get; } = new();
+
+		internal HostPlayer(GameHost host, string name, bool admin)
+		{
+			this.host = host;
+			PlayerName = name;
+			PlayerUID = "uid-" + name.ToLowerInvariant();
+			Role = admin ? "admin" : "suplayer";
+			Privileges = admin ? new HashSet<string> { Privilege.chat, Privilege.controlserver } : new HashSet<string> { Privilege.chat };
+			InventoryManager = new HostInventoryManager(PlayerUID, host.Server);
+		}
+
+		public bool HasPrivilege(string privilege) => privilege == null || Privileges.Contains(privilege);
+
+		public void SendMessage(int groupId, string message, EnumChatType chatType, string data = default) => Tell(message);
+
+		internal void Tell(string line) { lock (Told) Told.Add(line); host.OnTold?.Invoke(this, line); }
+
+		/// <summary>Creates this player's copy on a client once that client has the entity.</summary>
+		internal void AttachClientCopy(ClientApi capi, EntityPlayer copy)
+		{
+			var cp = new HostClientPlayer(this, copy, capi);
+			copy.Player = cp;
+			ClientCopies[capi] = cp;
+		}
+	}
+
+	public class HostWorldPlayerData : IWorldPlayerData
+	{
+		public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+	}
+
+	/// <summary>A player as one client sees it: the client's entity copy and inventory copies.</summary>
+	public class HostClientPlayer : IClientPlayer
+	{
+		readonly HostPlayer server;
+		public HostClientPlayer(HostPlayer server, EntityPlayer entity, ClientApi capi)
+		{
+			this.server = server; Entity = entity;
+			InventoryManager = new HostInventoryManager(server.PlayerUID, capi);
+			InventoryManager.CopyFrom(server.InventoryManager);
+		}
+		public string PlayerName => server.PlayerName;
+		public string PlayerUID => server.PlayerUID;
+		public EntityPlayer Entity { get; }
+		public HostInventoryManager InventoryManager { get; }
+		IPlayerInventoryManager IPlayer.InventoryManager => InventoryManager;
+		public IWorldPlayerData WorldData => server.WorldData;
+		public BlockSelection CurrentBlockSelection => server.CurrentBlockSelection;
+		public EntitySelection CurrentEntitySelection => server.CurrentEntitySelection;
+		public EnumCameraMode CameraMode { get; set; } = EnumCameraMode.FirstPerson;
+		public float CameraYaw { get; set; }
+	}
+}
