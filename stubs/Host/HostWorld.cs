@@ -222,11 +222,10 @@ namespace GameHost
 					if (se is EntityItem si) ((EntityItem)ce).Itemstack = si.Itemstack?.Clone();
 					if (se is EntityPlayer sp) { ((EntityPlayer)ce).PlayerUID = sp.PlayerUID; }
 					ce.Pos = new EntityPos();
-					ce.WatchedAttributes = (TreeAttribute)se.WatchedAttributes?.Clone();
 					AddEntity(ce, se.Properties);
 					if (ce is EntityPlayer cp) Api.Host.PlayerOfEntity(se)?.AttachClientCopy(capi, cp);
 				}
-				else if (se.WatchedAttributes != null) ce.WatchedAttributes = (TreeAttribute)se.WatchedAttributes.Clone();
+				if (se.WatchedAttributes != null) Api.Guard("WatchedAttributes sync", () => ce.WatchedAttributes = (TreeAttribute)se.WatchedAttributes.Clone());
 				ce.Alive = se.Alive;
 				CopyPos(se.Pos, ce.Pos);
 			}
