@@ -57,7 +57,6 @@ namespace Vintagestory.API.Client
 		/// <summary>Shows an in-game error notice on this client (the host records it as told to the player).</summary>
 		void TriggerIngameError(object sender, string errorCode, string text);
 		IClientWorldAccessor World { get; }
-		void TriggerIngameError(object sender, string errorCode, string text);
 	}
 
 	public interface IGuiAPI
