@@ -5,7 +5,5 @@ namespace Vintagestory.API.Common
 	{
 		/// <summary>The JSON "entityClass": the block entity class the host creates where this block is placed.</summary>
 		internal string HostEntityClass { get; set; }
-		/// <summary>The JSON "behaviors" of a block, as block behaviours.</summary>
-		internal List<BlockBehavior> HostBehaviors { get; } = new();
 	}
 }

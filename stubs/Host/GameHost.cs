@@ -102,12 +102,13 @@ namespace GameHost
 					block.BlockId = world.Blocks.Count; block.Id = block.BlockId;
 					block.HostEntityClass = (string)v.Json["entityClass"];
 					Fill(api, block, v);
-					foreach (JObject b in (v.Json["behaviors"] as JArray ?? new JArray()).OfType<JObject>())
-						if (api.BlockBehaviorClasses.TryGetValue((string)b["name"] ?? "", out Type bbt)) block.HostBehaviors.Add((BlockBehavior)Activator.CreateInstance(bbt, block));
+					block.BlockBehaviors = (v.Json["behaviors"] as JArray ?? new JArray()).OfType<JObject>()
+						.Where(b => api.BlockBehaviorClasses.ContainsKey((string)b["name"] ?? ""))
+						.Select(b => (BlockBehavior)Activator.CreateInstance(api.BlockBehaviorClasses[(string)b["name"]], block)).ToArray();
 					world.Blocks.Add(block);
 				});
 			}
-			foreach (var c in world.Collectibles.Skip(0).Where(c => c.Code?.Path != "air" || c is not Block { BlockId: 0 }))
+			foreach (var c in world.Collectibles.Where(c => c.Code?.Path != "air" || c is not Block { BlockId: 0 }))
 				api.Guard("OnLoaded " + c.Code?.Path, () => c.OnLoaded(api));
 		}
 
