@@ -443,21 +443,28 @@ namespace Gui.Widgets.Layout
 		public override IEnumerable<Widget> Children => One(Child);
 	}
 
-	/// <summary>Children top to bottom, Spacing apart (the AxGap/items form is the same).</summary>
-	public partial class Column : Widget
+	/// <summary>Children in a line, Spacing apart (the AxGap/items form is the same); Row and Column share it.</summary>
+	public abstract class Flex : Widget
 	{
 		readonly IReadOnlyList<Widget> children;
 
-		public Column(float spacing, MainAxisAlignment mainAlign = default, CrossAxisAlignment crossAlign = default, MainAxisSize mainSize = default, IReadOnlyList<Widget> children = default)
+		protected Flex(float spacing, MainAxisAlignment mainAlign, CrossAxisAlignment crossAlign, MainAxisSize mainSize, IReadOnlyList<Widget> children)
 		{
 			Spacing = spacing; MainAlign = mainAlign; CrossAlign = crossAlign; MainSize = mainSize; this.children = children;
 		}
-		public Column(float AxGap, IReadOnlyList<Widget> items) { Spacing = AxGap; children = items; }
 		public float Spacing { get; }
 		public MainAxisAlignment MainAlign { get; }
 		public CrossAxisAlignment CrossAlign { get; }
 		public MainAxisSize MainSize { get; }
 		public override IEnumerable<Widget> Children => Many(children);
+	}
+
+	/// <summary>Children top to bottom.</summary>
+	public partial class Column : Flex
+	{
+		public Column(float spacing, MainAxisAlignment mainAlign = default, CrossAxisAlignment crossAlign = default, MainAxisSize mainSize = default, IReadOnlyList<Widget> children = default)
+			: base(spacing, mainAlign, crossAlign, mainSize, children) { }
+		public Column(float AxGap, IReadOnlyList<Widget> items) : base(AxGap, default, default, default, items) { }
 	}
 
 	/// <summary>Space around a box, per side.</summary>
@@ -502,21 +509,12 @@ namespace Gui.Widgets.Layout
 		public override IEnumerable<Widget> Children => One(Child);
 	}
 
-	/// <summary>Children left to right, Spacing apart (the AxGap/items form is the same).</summary>
-	public partial class Row : Widget
+	/// <summary>Children left to right.</summary>
+	public partial class Row : Flex
 	{
-		readonly IReadOnlyList<Widget> children;
-
 		public Row(float spacing, MainAxisAlignment mainAlign = default, CrossAxisAlignment crossAlign = default, MainAxisSize mainSize = default, IReadOnlyList<Widget> children = default)
-		{
-			Spacing = spacing; MainAlign = mainAlign; CrossAlign = crossAlign; MainSize = mainSize; this.children = children;
-		}
-		public Row(float AxGap, IReadOnlyList<Widget> items) { Spacing = AxGap; children = items; }
-		public float Spacing { get; }
-		public MainAxisAlignment MainAlign { get; }
-		public CrossAxisAlignment CrossAlign { get; }
-		public MainAxisSize MainSize { get; }
-		public override IEnumerable<Widget> Children => Many(children);
+			: base(spacing, mainAlign, crossAlign, mainSize, children) { }
+		public Row(float AxGap, IReadOnlyList<Widget> items) : base(AxGap, default, default, default, items) { }
 	}
 
 	/// <summary>A box of a fixed width and/or height.</summary>
