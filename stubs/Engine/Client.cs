@@ -13,7 +13,25 @@ namespace Vintagestory.API.Client
 
 	public static partial class CubeMeshUtil
 	{
-		public static MeshData GetCube() => throw new NotImplementedException();
+		/// <summary>A cube from -1 to 1 on each axis: 4 vertices per face (uv 0..1, white), 6 indices per face.</summary>
+		public static MeshData GetCube()
+		{
+			var m = new MeshData(24, 36, false, true, true, true);
+			// Each face: its normal axis and sign; the two other axes span it.
+			for (int axis = 0; axis < 3; axis++)
+				for (int sign = -1; sign <= 1; sign += 2)
+				{
+					int u = (axis + 1) % 3, v = (axis + 2) % 3, first = m.VerticesCount;
+					foreach (var (cu, cv) in new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) })
+					{
+						var p = new float[3];
+						p[axis] = sign; p[u] = cu * sign; p[v] = cv;
+						m.AddVertex(p[0], p[1], p[2], (cu + 1) / 2, (cv + 1) / 2, -1);
+					}
+					m.AddIndices(first, first + 1, first + 2, first, first + 2, first + 3);
+				}
+			return m;
+		}
 	}
 
 	public partial class ElementBounds
@@ -26,7 +44,12 @@ namespace Vintagestory.API.Client
 
 	public partial class EntityShapeRenderer
 	{
-		public Vec3d getAboveHeadPosition(EntityPlayer entityPlayer) => throw new NotImplementedException();
+		/// <summary>The entity this renderer draws.</summary>
+		public Entity Entity { get; }
+		public EntityShapeRenderer(Entity entity) { Entity = entity; }
+		/// <summary>The world position just above the drawn entity's head (its selection box top, or a standing player's height, plus 0.2), as the viewing player sees it.</summary>
+		public Vec3d getAboveHeadPosition(EntityPlayer entityPlayer)
+			=> new Vec3d(Entity.Pos.X, Entity.Pos.Y + (Entity.SelectionBox?.Y2 ?? 1.85f) + 0.2, Entity.Pos.Z);
 	}
 
 	public enum EnumBlendMode
@@ -56,7 +79,23 @@ namespace Vintagestory.API.Client
 
 	public partial class FrustumCulling
 	{
-		public bool SphereInFrustum(double x, double y, double z, double radius) => throw new NotImplementedException();
+		readonly GameHost.HostRender render;
+		internal FrustumCulling(GameHost.HostRender render) { this.render = render; }
+		/// <summary>Whether any part of the sphere lies inside the view of the client's camera (the six planes of projection x view).</summary>
+		public bool SphereInFrustum(double x, double y, double z, double radius)
+		{
+			double[] p = render.PerspectiveProjectionMat, v = render.PerspectiveViewMat, m = new double[16];
+			for (int c = 0; c < 4; c++)
+				for (int r = 0; r < 4; r++)
+					for (int k = 0; k < 4; k++) m[c * 4 + r] += p[k * 4 + r] * v[c * 4 + k];
+			for (int row = 0; row < 3; row++)
+				for (int sign = -1; sign <= 1; sign += 2)
+				{
+					double a = m[3] + sign * m[row], b = m[7] + sign * m[4 + row], c = m[11] + sign * m[8 + row], d = m[15] + sign * m[12 + row];
+					if ((a * x + b * y + c * z + d) / Math.Sqrt(a * a + b * b + c * c) < -radius) return false;
+				}
+			return true;
+		}
 	}
 
 	public enum GlKeys
@@ -102,7 +141,8 @@ namespace Vintagestory.API.Client
 	public static partial class GuiElement
 	{
 		public static ImageSurface getImageSurfaceFromAsset(ICoreClientAPI capi, AssetLocation textureLoc, int mulAlpha) => throw new NotImplementedException();
-		public static double scaled(double value) => throw new NotImplementedException();
+		/// <summary>The value in screen pixels at the current GUI scale.</summary>
+		public static double scaled(double value) => value * RuntimeEnv.GUIScale;
 	}
 
 	public static partial class GuiStyle
@@ -124,8 +164,14 @@ namespace Vintagestory.API.Client
 
 	public partial class LoadedTexture
 	{
-		public LoadedTexture(ICoreClientAPI capi) { }
-		public void Dispose() => throw new NotImplementedException();
+		readonly ICoreClientAPI capi;
+		public LoadedTexture(ICoreClientAPI capi) { this.capi = capi; }
+		/// <summary>Deletes the uploaded texture on its client; the id goes back to 0.</summary>
+		public void Dispose()
+		{
+			if (TextureId != 0 && capi?.Render is GameHost.HostRender r) r.DeleteTexture(TextureId);
+			TextureId = 0;
+		}
 		public int Height { get; set; }
 		public int TextureId { get; set; }
 		public int Width { get; set; }
@@ -133,10 +179,47 @@ namespace Vintagestory.API.Client
 
 	public partial class MeshData
 	{
-		public MeshData(int capacityVertices, int capacityIndices, bool withNormals, bool withUv, bool withRgba, bool withFlags) { }
-		public void AddIndices(params int[] indices) => throw new NotImplementedException();
-		public void AddVertex(float x, float y, float z, float u, float v, int color) => throw new NotImplementedException();
-		public MeshData Clone() => throw new NotImplementedException();
+		/// <summary>An empty mesh with room for the vertices and indices; uv, colour and flag arrays only where asked for.</summary>
+		public MeshData(int capacityVertices, int capacityIndices, bool withNormals, bool withUv, bool withRgba, bool withFlags)
+		{
+			xyz = new float[capacityVertices * 3];
+			Uv = withUv ? new float[capacityVertices * 2] : null;
+			Rgba = withRgba ? new byte[capacityVertices * 4] : null;
+			Flags = withFlags || withNormals ? new int[capacityVertices] : null;
+			Indices = new int[capacityIndices];
+		}
+		public int[] Indices { get; set; }
+		public int IndicesCount { get; set; }
+		public void AddIndices(params int[] indices)
+		{
+			if (IndicesCount + indices.Length > Indices.Length) Indices = Grow(Indices, IndicesCount + indices.Length);
+			indices.CopyTo(Indices, IndicesCount);
+			IndicesCount += indices.Length;
+		}
+		/// <summary>Appends a vertex; the colour is packed with red in the lowest byte (-1 is opaque white).</summary>
+		public void AddVertex(float x, float y, float z, float u, float v, int color)
+		{
+			int n = VerticesCount;
+			if ((n + 1) * 3 > xyz.Length)
+			{
+				int cap = Math.Max(4, n * 2);
+				xyz = Grow(xyz, cap * 3);
+				if (Uv != null) Uv = Grow(Uv, cap * 2);
+				if (Rgba != null) Rgba = Grow(Rgba, cap * 4);
+				if (Flags != null) Flags = Grow(Flags, cap);
+			}
+			xyz[n * 3] = x; xyz[n * 3 + 1] = y; xyz[n * 3 + 2] = z;
+			if (Uv != null) { Uv[n * 2] = u; Uv[n * 2 + 1] = v; }
+			if (Rgba != null) for (int i = 0; i < 4; i++) Rgba[n * 4 + i] = (byte)(color >> (8 * i));
+			VerticesCount = n + 1;
+		}
+		static T[] Grow<T>(T[] a, int size) { var b = new T[Math.Max(size, a.Length)]; a.CopyTo(b, 0); return b; }
+		public MeshData Clone()
+		{
+			var m = (MeshData)MemberwiseClone();
+			m.xyz = (float[])xyz?.Clone(); m.Uv = (float[])Uv?.Clone(); m.Rgba = (byte[])Rgba?.Clone(); m.Flags = (int[])Flags?.Clone(); m.Indices = (int[])Indices?.Clone();
+			return m;
+		}
 		public int[] Flags { get; set; }
 		public byte[] Rgba { get; set; }
 		public float[] Uv { get; set; }
@@ -144,9 +227,15 @@ namespace Vintagestory.API.Client
 		public float[] xyz { get; set; }
 	}
 
+	/// <summary>An uploaded mesh: its id and a copy of the data; Dispose frees it on its client.</summary>
 	public partial class MeshRef
 	{
-		public void Dispose() => throw new NotImplementedException();
+		readonly GameHost.HostRender render;
+		public int Id { get; }
+		public MeshData Data { get; }
+		internal MeshRef(GameHost.HostRender render, int id, MeshData data) { this.render = render; Id = id; Data = data; }
+		public bool Disposed => !render.Meshes.Contains(this);
+		public void Dispose() => render.Meshes.Remove(this);
 	}
 
 	public partial class MouseButtonState
@@ -161,9 +250,15 @@ namespace Vintagestory.API.Client
 		public bool Handled { get; set; }
 	}
 
+	/// <summary>An uploaded multi-texture mesh: its id and a copy of the data; Dispose frees it on its client.</summary>
 	public partial class MultiTextureMeshRef
 	{
-		public void Dispose() => throw new NotImplementedException();
+		readonly GameHost.HostRender render;
+		public int Id { get; }
+		public MeshData Data { get; }
+		internal MultiTextureMeshRef(GameHost.HostRender render, int id, MeshData data) { this.render = render; Id = id; Data = data; }
+		public bool Disposed => !render.Meshes.Contains(this);
+		public void Dispose() => render.Meshes.Remove(this);
 	}
 
 	public delegate void OnEntityAction(EnumEntityAction a1, bool a2, ref EnumHandling a3);

@@ -130,13 +130,14 @@ namespace GameHost
 	}
 
 	/// <summary>One player's client: its own mod systems, world copy, dialogs, renderers and input.</summary>
-	public class ClientApi : HostApi, ICoreClientAPI, IGuiAPI
+	public partial class ClientApi : HostApi, ICoreClientAPI, IGuiAPI, IAssetManager
 	{
 		public HostPlayer Player { get; }
 		public ClientEvents Event { get; }
 		public ClientInput Input { get; }
 		public ClientNetwork Network { get; }
 		public ClientWorld World { get; }
+		public HostRender Render { get; }
 		/// <summary>Dialogs open now, in the order they were opened.</summary>
 		public List<GuiDialog> OpenedDialogs { get; } = new();
 		public override HostWorld HostWorld => World;
@@ -148,6 +149,9 @@ namespace GameHost
 			Input = new ClientInput(this);
 			Network = new ClientNetwork(this);
 			World = new ClientWorld(this);
+			Render = new HostRender(this);
+			// The engine's own client systems run first in each step: entity copies get their client parts before the mod's ticks.
+			Timers.Add(_ => PrepareEntities(), 0, 0, 0, false);
 		}
 
 		internal override IEventAPI EventApi => Event;
@@ -156,10 +160,10 @@ namespace GameHost
 		IClientNetworkAPI ICoreClientAPI.Network => Network;
 		IClientWorldAccessor ICoreClientAPI.World => World;
 		IInputAPI ICoreClientAPI.Input => Input;
-		IRenderAPI ICoreClientAPI.Render => null;
+		IRenderAPI ICoreClientAPI.Render => Render;
 		IGuiAPI ICoreClientAPI.Gui => this;
 		public long ElapsedMilliseconds => Host.ElapsedMilliseconds;
-		public IAssetManager Assets => null;
+		public IAssetManager Assets => this;
 		public ITextureAtlasAPI EntityTextureAtlas => null;
 		public ITextureAtlasAPI ItemTextureAtlas => null;
 		public ITesselatorAPI Tesselator => null;
@@ -170,13 +174,26 @@ namespace GameHost
 		/// <summary>An in-game error notice shown on this client; kept in the player's Told list.</summary>
 		public void TriggerIngameError(object sender, string errorCode, string text) => Player.Tell($"[error {errorCode}] {text}");
 
-		int lastTextureId;
 		public TextTextureUtil TextTexture { get; } = new();
+
+		/// <summary>Uploads the surface's pixels (Cairo's premultiplied BGRA, one int a pixel) at the surface's size.</summary>
 		public void LoadOrUpdateCairoTexture(ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
 		{
 			intoTexture ??= new LoadedTexture(this);
+			surface.Flush();
+			var pixels = new int[surface.Width * surface.Height];
+			for (int y = 0; y < surface.Height; y++)
+				System.Runtime.InteropServices.Marshal.Copy(surface.DataPtr + y * surface.Stride, pixels, y * surface.Width, surface.Width);
 			intoTexture.Width = surface.Width; intoTexture.Height = surface.Height;
-			if (intoTexture.TextureId == 0) intoTexture.TextureId = ++lastTextureId;
+			intoTexture.TextureId = Render.NewTexture(surface.Width, surface.Height, pixels, "cairo", intoTexture.TextureId);
+		}
+
+		/// <summary>The file of an asset ("domain:path") under the mod's assets folder; null when there is none.</summary>
+		public string AssetFile(AssetLocation location)
+		{
+			if (location == null) return null;
+			string file = System.IO.Path.Combine(Host.ModFolder, "assets", location.Domain ?? "game", location.Path);
+			return File.Exists(file) ? file : null;
 		}
 	}
 }

@@ -170,21 +170,42 @@ namespace GameHost
 			foreach (var t in now) api.Guard("Main thread task", t);
 		}
 
-		/// <summary>One frame: each stage's renderers in render order.</summary>
+		/// <summary>The stages in the order the game renders a frame.</summary>
+		public static readonly EnumRenderStage[] StageOrder = { EnumRenderStage.Before, EnumRenderStage.Opaque, EnumRenderStage.ShadowFar, EnumRenderStage.ShadowNear, EnumRenderStage.Ortho };
+
+		/// <summary>
+		/// One frame: each stage's renderers in render order (one unregistered during the frame is not called after),
+		/// then OnRenderGUI of each opened dialog; the draw calls are recorded in <see cref="HostRender.Frame"/>.
+		/// </summary>
 		internal void RenderFrame(float dt)
 		{
-			foreach (var kv in Renderers.ToArray())
-				foreach (var r in kv.Value.OrderBy(r => r.RenderOrder).ToArray())
-					api.Guard("Renderer " + r.GetType().Name, () => r.OnRenderFrame(dt, kv.Key));
+			var capi = (ClientApi)api;
+			capi.Render.Frame.Clear();
+			foreach (var stage in StageOrder)
+			{
+				if (!Renderers.TryGetValue(stage, out var list)) continue;
+				capi.Render.BeginStage(stage == EnumRenderStage.Ortho);
+				foreach (var r in list.OrderBy(r => r.RenderOrder).ToArray())
+					if (list.Contains(r)) api.Guard("Renderer " + r.GetType().Name, () => r.OnRenderFrame(dt, stage));
+			}
+			capi.Render.BeginStage(true);
+			foreach (var d in capi.OpenedDialogs.ToArray())
+				if (d.IsOpened()) api.Guard("OnRenderGUI " + d.GetType().Name, () => d.OnRenderGUI(dt));
 		}
 
-		/// <summary>A key press on this client; returns whether a handler took it.</summary>
+		/// <summary>A key press on this client: KeyDown handlers until one takes it, then the hotkeys on that key; returns whether the mod took it.</summary>
 		public bool PressKey(int keyCode)
 		{
 			var e = new KeyEvent { KeyCode = keyCode };
 			if (KeyDown != null) foreach (Action<KeyEvent> d in KeyDown.GetInvocationList()) { api.Guard("KeyDown handler", () => d(e)); if (e.Handled) break; }
+			if (!e.Handled)
+				foreach (var code in ((ClientApi)api).Input.HotKeys.Where(h => h.Value.Key is GlKeys k && (int)k == keyCode).Select(h => h.Key).ToArray())
+					if (((ClientApi)api).Input.PressHotKey(code)) return true;
 			return e.Handled;
 		}
+
+		/// <summary>A key press on this client; returns whether the mod took it.</summary>
+		public bool PressKey(GlKeys key) => PressKey((int)key);
 
 		/// <summary>A mouse press on this client; returns whether a handler took it.</summary>
 		public bool PressMouse(EnumMouseButton button)
@@ -202,18 +223,20 @@ namespace GameHost
 	{
 		readonly ClientApi api;
 		/// <summary>Hotkeys by code: their key and handler.</summary>
-		public Dictionary<string, (GlKeys Key, Func<object, bool> Handler)> HotKeys { get; } = new();
+		public Dictionary<string, (GlKeys? Key, Func<object, bool> Handler)> HotKeys { get; } = new();
 		internal ClientInput(ClientApi api) { this.api = api; }
 
 		public event OnEntityAction InWorldAction;
 		public MouseButtonState InWorldMouseButton { get; } = new();
-		public bool MouseGrabbed { get; set; } = true;
+		bool grabbed = true;
+		/// <summary>Whether the mouse steers the camera: false while an opened dialog prefers a free mouse, or when set so.</summary>
+		public bool MouseGrabbed { get => grabbed && !api.OpenedDialogs.Any(d => d.PrefersUngrabbedMouse); set => grabbed = value; }
 
 		public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type, bool altPressed = default, bool ctrlPressed = default, bool shiftPressed = default)
 			=> HotKeys[hotkeyCode] = (key, HotKeys.TryGetValue(hotkeyCode, out var h) ? h.Handler : null);
 
 		public void SetHotKeyHandler(string hotkeyCode, Func<object, bool> handler)
-			=> HotKeys[hotkeyCode] = (HotKeys.TryGetValue(hotkeyCode, out var h) ? h.Key : default, handler);
+			=> HotKeys[hotkeyCode] = (HotKeys.TryGetValue(hotkeyCode, out var h) ? h.Key : null, handler);
 
 		/// <summary>Presses the hotkey; returns the handler's answer (false when it has none).</summary>
 		public bool PressHotKey(string hotkeyCode)
