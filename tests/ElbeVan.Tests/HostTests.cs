@@ -5,6 +5,9 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Xunit;
 
+// The mod keeps static state (channels, screen effects), so hosts run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ElbeVan.Tests
 {
 	public class HostTests
@@ -49,6 +52,18 @@ namespace ElbeVan.Tests
 			Assert.Contains(typeof(LHPunishSystem.SentenceMsg), alice.Client.Network.Channels[LHPunishSystem.Channel].MessageTypes);
 			Assert.Equal(typeof(BlockPunish), host.Server.BlockClasses["LHInsignia.Punish"]);
 			Assert.Contains("lhpunish", host.Server.ChatCommands.Commands.Keys);
+		}
+
+		[Fact]
+		public void EveryClientStartsWithoutErrors()
+		{
+			using var host = StartHost();
+			host.Join("Alice", admin: true);
+			host.Join("Bob");
+			host.Run(500);
+
+			// Each client's systems start and render their frames: overlays, HUD, leash, board facing, knock-out lock.
+			Assert.DoesNotContain(host.LogLines, l => l.StartsWith("[Client") && l.Contains(" Error] "));
 		}
 
 		[Fact]
