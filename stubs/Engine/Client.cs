@@ -3,12 +3,23 @@ namespace Vintagestory.API.Client
 {
 	public partial class CairoFont
 	{
-		public CairoFont(double unscaledFontSize, string fontName, double[] color) { }
-		public void SetupContext(Context ctx) => throw new NotImplementedException();
+		double[] color;
+		readonly string fontName;
+		FontWeight weight = FontWeight.Normal;
+		public CairoFont(double unscaledFontSize, string fontName, double[] color) { UnscaledFontsize = unscaledFontSize; this.fontName = fontName; this.color = color; }
+		/// <summary>Selects the face, the size at the GUI scale and the colour on the context.</summary>
+		public void SetupContext(Context ctx)
+		{
+			ctx.SelectFontFace(fontName ?? "Sans", FontSlant.Normal, weight);
+			ctx.SetFontSize(UnscaledFontsize * RuntimeEnv.GUIScale);
+			double[] c = color ?? new double[] { 1, 1, 1, 1 };
+			ctx.SetSourceRGBA(c[0], c[1], c[2], c.Length > 3 ? c[3] : 1);
+		}
 		public double UnscaledFontsize { get; set; }
-		public static CairoFont WhiteMediumText() => throw new NotImplementedException();
-		public CairoFont WithColor(double[] color) => throw new NotImplementedException();
-		public CairoFont WithWeight(FontWeight weight) => throw new NotImplementedException();
+		/// <summary>White text of the medium size (14).</summary>
+		public static CairoFont WhiteMediumText() => new CairoFont(14, "Sans", new double[] { 1, 1, 1, 1 });
+		public CairoFont WithColor(double[] color) { this.color = color; return this; }
+		public CairoFont WithWeight(FontWeight weight) { this.weight = weight; return this; }
 	}
 
 	public static partial class CubeMeshUtil
@@ -280,7 +291,33 @@ namespace Vintagestory.API.Client
 
 	public partial class TextTextureUtil
 	{
-		public LoadedTexture GenUnscaledTextTexture(string text, CairoFont font, TextBackground background) => throw new NotImplementedException();
+		readonly ICoreClientAPI capi;
+		internal TextTextureUtil(ICoreClientAPI capi) { this.capi = capi; }
+		/// <summary>Paints the line of text with Cairo on its background (fill, border, padding) and uploads it; the texture is the text's size plus padding and border.</summary>
+		public LoadedTexture GenUnscaledTextTexture(string text, CairoFont font, TextBackground background)
+		{
+			double pad = (background?.Padding ?? 0) + (background?.BorderWidth ?? 0);
+			TextExtents te; FontExtents fe;
+			using (var probe = new ImageSurface(Format.Argb32, 1, 1))
+			using (var pc = new Context(probe)) { font.SetupContext(pc); te = pc.TextExtents(text ?? ""); fe = pc.FontExtents; }
+			int w = Math.Max(1, (int)Math.Ceiling(te.XAdvance + 2 * pad)), h = Math.Max(1, (int)Math.Ceiling(fe.Height + 2 * pad));
+			using var surface = new ImageSurface(Format.Argb32, w, h);
+			using (var ctx = new Context(surface))
+			{
+				if (background?.FillColor is double[] f) { ctx.SetSourceRGBA(f[0], f[1], f[2], f[3]); ctx.Rectangle(0, 0, w, h); ctx.Fill(); }
+				if (background?.BorderColor is double[] b && background.BorderWidth > 0)
+				{
+					ctx.SetSourceRGBA(b[0], b[1], b[2], b[3]); ctx.LineWidth = background.BorderWidth;
+					ctx.Rectangle(background.BorderWidth / 2, background.BorderWidth / 2, w - background.BorderWidth, h - background.BorderWidth); ctx.Stroke();
+				}
+				font.SetupContext(ctx);
+				ctx.MoveTo(pad, pad + fe.Ascent);
+				ctx.ShowText(text ?? "");
+			}
+			var tex = new LoadedTexture(capi);
+			capi.Gui.LoadOrUpdateCairoTexture(surface, true, ref tex);
+			return tex;
+		}
 	}
 
 	public partial class TextureAtlasPosition

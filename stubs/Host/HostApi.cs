@@ -174,7 +174,8 @@ namespace GameHost
 		/// <summary>An in-game error notice shown on this client; kept in the player's Told list.</summary>
 		public void TriggerIngameError(object sender, string errorCode, string text) => Player.Tell($"[error {errorCode}] {text}");
 
-		public TextTextureUtil TextTexture { get; } = new();
+		public TextTextureUtil TextTexture => textTexture ??= new TextTextureUtil(this);
+		TextTextureUtil textTexture;
 
 		/// <summary>Uploads the surface's pixels (Cairo's premultiplied BGRA, one int a pixel) at the surface's size.</summary>
 		public void LoadOrUpdateCairoTexture(ImageSurface surface, bool linearMag, ref LoadedTexture intoTexture)
