@@ -9,7 +9,7 @@ namespace Vintagestory.API.Common.Entities
 		public ITreeAttribute Attributes { get; set; } = new TreeAttribute();
 		public AssetLocation Code { get; set; }
 		public bool CollidedHorizontally { get; set; }
-		/// <summary>Ends the entity's life; the server host removes it (a player stays until respawn).</summary>
+		/// <summary>Ends the entity's life; on the server the host raises the player's death or removes the entity (a player stays until respawn).</summary>
 		public void Die(EnumDespawnReason reason, DamageSource damageSourceForDeath = default)
 		{
 			if (!Alive) return;
@@ -17,6 +17,22 @@ namespace Vintagestory.API.Common.Entities
 			if (World is GameHost.ServerWorld sw) sw.Api.Host.OnEntityDied(this, damageSourceForDeath);
 		}
 		public long EntityId { get; set; }
+		/// <summary>
+		/// The damage pipeline, on the server: each behaviour's OnEntityReceiveDamage in turn may change the damage,
+		/// the health behaviour last (its onDamaged handlers, then the health); at 0 health the entity dies with the source.
+		/// True when damage was taken. A dead entity and the client take none.
+		/// </summary>
+		public virtual bool ReceiveDamage(DamageSource damageSource, float damage)
+		{
+			if (!Alive || World?.Side != EnumAppSide.Server) return false;
+			var health = GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
+			foreach (var b in HostBehaviors.ToArray())
+				if (b != health) b.OnEntityReceiveDamage(damageSource, ref damage);
+			if (health == null) return damage > 0;
+			health.OnEntityReceiveDamage(damageSource, ref damage);
+			if (health.Health <= 0 && damageSource?.Type != EnumDamageType.Heal) Die(EnumDespawnReason.Death, damageSource);
+			return damage > 0;
+		}
 		/// <summary>This side's behaviours, from the entity type's JSON.</summary>
 		internal List<EntityBehavior> HostBehaviors { get; } = new();
 		public T GetBehavior<T>() => HostBehaviors.OfType<T>().FirstOrDefault();

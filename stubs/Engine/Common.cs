@@ -249,6 +249,8 @@ namespace Vintagestory.API.Common
 	public partial class BlockSelection
 	{
 		public BlockFacing Face { get; set; }
+		/// <summary>Where on the block the ray hit, within 0..1 on each axis.</summary>
+		public Vec3d HitPosition { get; set; }
 		public BlockPos Position { get; set; }
 	}
 
@@ -396,9 +398,11 @@ namespace Vintagestory.API.Common
 	/// <summary>Where a hit comes from and what kind of damage it is.</summary>
 	public partial class DamageSource
 	{
+		/// <summary>The entity behind the hit when another one delivers it (the shooter of a projectile); null when the source entity acted itself.</summary>
+		public Entity CauseEntity { get; set; }
 		public int DamageTier { get; set; }
-		/// <summary>The entity responsible for the hit: the source entity itself.</summary>
-		public Entity GetCauseEntity() => SourceEntity;
+		/// <summary>The entity responsible for the hit: the cause entity, else the source entity itself.</summary>
+		public Entity GetCauseEntity() => CauseEntity ?? SourceEntity;
 		public Entity SourceEntity { get; set; }
 		public EnumDamageType Type { get; set; }
 	}
@@ -489,9 +493,10 @@ namespace Vintagestory.API.Common
 		Stone, Ore, Gravel, Sand, Soil, Ice, Mantle, Glass, Ceramic, Brick, Metal
 	}
 
+	/// <summary>The character inventory's slots, in slot order (the host's character inventory has one slot per value).</summary>
 	public enum EnumCharacterDressType
 	{
-		UpperBodyOver, UpperBody, Shoulder, Waist, Hand, ArmorBody
+		Head, Shoulder, UpperBody, Necklace, UpperBodyOver, LowerBody, Foot, Hand, Neck, Emblem, Waist, Arm, ArmorHead, ArmorBody, ArmorLegs
 	}
 
 	public enum EnumChatType
@@ -511,7 +516,7 @@ namespace Vintagestory.API.Common
 
 	public enum EnumDespawnReason
 	{
-		Removed
+		Removed, Death
 	}
 
 	public enum EnumEntityAction
@@ -521,7 +526,7 @@ namespace Vintagestory.API.Common
 
 	public enum EnumFoodCategory
 	{
-		
+		Fruit, Vegetable, Protein, Grain, Dairy
 	}
 
 	public enum EnumGameMode
@@ -539,9 +544,10 @@ namespace Vintagestory.API.Common
 		PassThrough, PreventDefault, PreventSubsequent
 	}
 
+	/// <summary>How a player acts on an entity: a left-click attack (0) or a right-click interaction (1).</summary>
 	public enum EnumInteractMode
 	{
-		Interact
+		Attack, Interact
 	}
 
 	public enum EnumItemUseCancelReason
@@ -602,7 +608,7 @@ namespace Vintagestory.API.Common
 	}
 
 	/// <summary>An inventory of slots with the engine's plain slot clicks, moves and swaps; TryMoveItemStack and TryFlipItemStack are declared here so Harmony can patch them.</summary>
-	public abstract partial class InventoryBase : IInventory
+	public abstract partial class InventoryBase : IInventory, IReadOnlyCollection<ItemSlot>
 	{
 		public InventoryBase(string className, string instanceID, ICoreAPI api)
 		{

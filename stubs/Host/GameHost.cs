@@ -15,11 +15,13 @@ namespace GameHost
 		readonly Assembly[] modAssemblies;
 		readonly List<Action> pending = new();
 		public string ModFolder { get; }
+		/// <summary>The folder whose assets/game holds the engine's own item and entity types (by default the stubs folder beside the mod's).</summary>
+		public string VanillaFolder { get; set; }
 		public HostAssets Assets { get; private set; }
 		public ServerApi Server { get; }
 		public List<HostPlayer> Players { get; } = new();
 		public IEnumerable<ClientApi> Clients => Players.Select(p => p.Client).Where(c => c != null);
-		/// <summary>Mod ids IsModEnabled answers true for: the game's own, plus the mod's modinfo id.</summary>
+		/// <summary>Mod ids IsModEnabled answers true for: the game's own, plus the mod's modinfo id; add "downed" or "dead" before Start to load that mod's stand-in (stubs/Mods).</summary>
 		public HashSet<string> EnabledMods { get; } = new() { "game", "survival", "creative" };
 		public Dictionary<string, EntityProperties> EntityTypes { get; } = new();
 		/// <summary>The ModConfig folder (a fresh temporary folder per host).</summary>
@@ -36,6 +38,7 @@ namespace GameHost
 		public GameHost(string modFolder, params Assembly[] modAssemblies)
 		{
 			ModFolder = modFolder;
+			VanillaFolder = System.IO.Path.Combine(modFolder, "stubs");
 			this.modAssemblies = modAssemblies;
 			ConfigFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gamehost-" + Guid.NewGuid().ToString("N"), "ModConfig");
 			Calendar = new HostCalendar(this);
@@ -48,7 +51,9 @@ namespace GameHost
 		public GameHost Start()
 		{
 			Assets = HostAssets.Read(ModFolder, Server.Logger);
-			var player = new JObject { ["code"] = "player", ["server"] = new JObject { ["behaviors"] = new JArray() }, ["client"] = new JObject { ["behaviors"] = new JArray() } };
+			HostVanilla.AddAssets(this);
+			var player = HostVanilla.EntityJson(this, "entities/humanoid/player")
+				?? new JObject { ["code"] = "player", ["server"] = new JObject { ["behaviors"] = new JArray() }, ["client"] = new JObject { ["behaviors"] = new JArray() } };
 			Assets.ApplyPatches(PlayerEntityFile, player, Server.Logger);
 			EntityTypes["game:player"] = new EntityProperties { Code = new AssetLocation("game", "player"), HostJson = player, Attributes = new JsonObject(player["attributes"]) };
 			LoadSide(Server);
@@ -61,16 +66,17 @@ namespace GameHost
 		void LoadSide(HostApi api)
 		{
 			var systems = new List<(double Order, ModSystem System)>();
-			foreach (var asm in modAssemblies)
-				foreach (var t in asm.GetTypes().Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
-				{
-					var sys = (ModSystem)Activator.CreateInstance(t);
-					bool load = true; double order = 0.1;
-					// The base class's answers are the game's defaults: load on both sides, order 0.1.
-					if (t.GetMethod(nameof(ModSystem.ShouldLoad)).DeclaringType != typeof(ModSystem) && !api.Guard(t.Name + ".ShouldLoad", () => load = sys.ShouldLoad(api.Side))) load = false;
-					if (t.GetMethod(nameof(ModSystem.ExecuteOrder)).DeclaringType != typeof(ModSystem)) api.Guard(t.Name + ".ExecuteOrder", () => order = sys.ExecuteOrder());
-					if (load) systems.Add((order, sys));
-				}
+			HostVanilla.RegisterClasses(api);
+			foreach (var t in modAssemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
+				.Concat(HostVanilla.Systems(EnabledMods)))
+			{
+				var sys = (ModSystem)Activator.CreateInstance(t);
+				bool load = true; double order = 0.1;
+				// The base class's answers are the game's defaults: load on both sides, order 0.1.
+				if (t.GetMethod(nameof(ModSystem.ShouldLoad)).DeclaringType != typeof(ModSystem) && !api.Guard(t.Name + ".ShouldLoad", () => load = sys.ShouldLoad(api.Side))) load = false;
+				if (t.GetMethod(nameof(ModSystem.ExecuteOrder)).DeclaringType != typeof(ModSystem)) api.Guard(t.Name + ".ExecuteOrder", () => order = sys.ExecuteOrder());
+				if (load) systems.Add((order, sys));
+			}
 			foreach (var s in systems.OrderBy(s => s.Order)) api.ModLoader.Systems.Add(s.System);
 			foreach (var s in api.ModLoader.Systems) api.Guard(s.GetType().Name + ".Start", () => s.Start(api));
 			LoadCollectibles(api);
@@ -118,6 +124,7 @@ namespace GameHost
 			c.Attributes = v.Json["attributes"] != null ? new JsonObject(v.Json["attributes"]) : null;
 			c.Variant = new Dictionary<string, string>(v.Variant);
 			c.MaxStackSize = (int?)v.Json["maxstacksize"] ?? (c is Block ? 64 : 64);
+			HostVanilla.FillProperties(c, v.Json);
 			c.api = api;
 			var behaviours = new List<CollectibleBehavior>();
 			foreach (JObject b in (v.Json["behaviors"] as JArray ?? new JArray()).OfType<JObject>())
@@ -221,6 +228,7 @@ namespace GameHost
 		{
 			var spawn = Server.World.DefaultSpawnPosition;
 			p.Entity.Alive = true;
+			if (p.Entity.GetBehavior<EntityBehaviorHealth>() is EntityBehaviorHealth health) health.Health = health.MaxHealth;
 			p.Entity.TeleportTo(new Vec3d(spawn.X, spawn.Y, spawn.Z));
 			Server.Event.RaiseRespawn(p);
 		}

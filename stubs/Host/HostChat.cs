@@ -1,4 +1,4 @@
-// Stand-in for the game engine's host: chat commands (sub-commands, argument parsers, privileges, preconditions) run for a player, with the result's message sent back to the caller.
+// Stand-in for the game engine's host: chat commands (sub-commands, argument parsers, privileges, preconditions) run for a player, with the result's message sent back to the caller; the game's own /kill.
 namespace GameHost
 {
 	/// <summary>A one-word argument.</summary>
@@ -19,7 +19,18 @@ namespace GameHost
 		readonly ServerApi api;
 		public Dictionary<string, HostChatCommand> Commands { get; } = new();
 		public CommandArgumentParsers Parsers { get; } = new();
-		internal HostChatCommands(ServerApi api) { this.api = api; }
+		internal HostChatCommands(ServerApi api)
+		{
+			this.api = api;
+			// The game's own /kill: the caller dies.
+			Create("kill").WithDescription("Kills yourself").RequiresPlayer().HandleWith(args =>
+			{
+				var e = args.Caller.Entity;
+				if (e == null || !e.Alive) return TextCommandResult.Error("You are not alive");
+				e.Die(EnumDespawnReason.Death, new DamageSource { SourceEntity = e });
+				return TextCommandResult.Success();
+			});
+		}
 
 		public IChatCommand Create(string name) => Commands[name.ToLowerInvariant()] = new HostChatCommand(name, null);
 		public IChatCommand Get(string name) => Commands.TryGetValue(name.ToLowerInvariant(), out var c) ? c : null;

@@ -1,7 +1,7 @@
 // Stand-in for the game engine's host: players (the server's IServerPlayer and each client's IClientPlayer copy), their inventories, and what each player was told.
 namespace GameHost
 {
-	/// <summary>A player inventory: a fixed number of slots under the game's class name.</summary>
+	/// <summary>A player inventory: a fixed number of slots under the game's class name; the hotbar's last slot is the off hand, the character inventory's slots take one dress type each.</summary>
 	public class HostInventory : InventoryBase
 	{
 		readonly ItemSlot[] slots;
@@ -9,7 +9,10 @@ namespace GameHost
 		{
 			ClassName = className;
 			slots = new ItemSlot[count];
-			for (int i = 0; i < count; i++) slots[i] = new ItemSlotSurvival(this) { Inventory = this };
+			for (int i = 0; i < count; i++)
+				slots[i] = className == GlobalConstants.characterInvClassName ? new ItemSlotCharacter((EnumCharacterDressType)i, this)
+					: className == GlobalConstants.hotBarInvClassName && i == count - 1 ? new ItemSlotOffhand(this)
+					: new ItemSlotSurvival(this);
 		}
 		public override int Count => slots.Length;
 		public override ItemSlot this[int slotId] { get => slotId >= 0 && slotId < slots.Length ? slots[slotId] : null; set => slots[slotId] = value; }
@@ -23,6 +26,8 @@ namespace GameHost
 		public Dictionary<string, IInventory> Inventories { get; } = new();
 		public List<IInventory> Opened { get; } = new();
 		public int ActiveHotbarSlotNumber { get; set; }
+		/// <summary>The player this manager belongs to (a client's copy for a client's manager).</summary>
+		internal IPlayer Owner { get; set; }
 
 		internal HostInventoryManager(string uid, ICoreAPI api)
 		{
@@ -38,8 +43,30 @@ namespace GameHost
 		public IInventory GetHotbarInventory() => GetOwnInventory(GlobalConstants.hotBarInvClassName ?? "hotbar");
 		public ItemSlot ActiveHotbarSlot => GetHotbarInventory()[ActiveHotbarSlotNumber];
 		public ItemSlot MouseItemSlot => GetOwnInventory(GlobalConstants.mouseCursorInvClassName ?? "mouse")[0];
-		public object OpenInventory(IInventory inventory) { if (!Opened.Contains(inventory)) Opened.Add(inventory); return null; }
-		public object CloseInventory(IInventory inventory) { Opened.Remove(inventory); return null; }
+		/// <summary>Opens the inventory for the player: listed under its id among the player's inventories, its opened event raised.</summary>
+		public object OpenInventory(IInventory inventory)
+		{
+			if (Opened.Contains(inventory)) return null;
+			Opened.Add(inventory);
+			if (inventory is InventoryBase ib) { Inventories[ib.InventoryID] = ib; ib.Open(Owner); }
+			return null;
+		}
+
+		public object CloseInventory(IInventory inventory)
+		{
+			if (!Opened.Remove(inventory)) return null;
+			if (inventory is InventoryBase ib) { Inventories.Remove(ib.InventoryID); ib.Close(Owner); }
+			return null;
+		}
+
+		/// <summary>The entity's hands follow the active hotbar slot (right) and the hotbar's off-hand slot (left).</summary>
+		internal void UpdateHands()
+		{
+			if (Owner?.Entity is not EntityPlayer e) return;
+			var hotbar = GetHotbarInventory();
+			e.RightHandItemSlot = ActiveHotbarSlot;
+			e.LeftHandItemSlot = hotbar[hotbar.Count - 1];
+		}
 
 		/// <summary>Puts the stack into the first empty hotbar slot, then backpack slot; false when none is free.</summary>
 		public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect)
@@ -58,13 +85,20 @@ namespace GameHost
 			foreach (var kv in server.Inventories)
 			{
 				if (!Inventories.TryGetValue(kv.Key, out var mine)) continue;
-				for (int i = 0; i < kv.Value.Count; i++) mine[i].Itemstack = kv.Value[i].Itemstack?.Clone();
+				for (int i = 0; i < kv.Value.Count; i++)
+				{
+					var stack = kv.Value[i].Itemstack?.Clone();
+					// The copy refers to this side's own item or block.
+					if (stack != null && mine is InventoryBase { Api.World: { } world }) stack.ResolveBlockOrItem(world);
+					mine[i].Itemstack = stack;
+				}
 			}
+			UpdateHands();
 		}
 	}
 
 	/// <summary>A joined player on the server; <see cref="Told"/> keeps every line the player was told or shown.</summary>
-	public class HostPlayer : IServerPlayer
+	public partial class HostPlayer : IServerPlayer
 	{
 		readonly GameHost host;
 		public string PlayerName { get; }
@@ -96,7 +130,7 @@ namespace GameHost
 			PlayerUID = "uid-" + name.ToLowerInvariant();
 			Role = admin ? "admin" : "suplayer";
 			Privileges = admin ? new HashSet<string> { Privilege.chat, Privilege.controlserver } : new HashSet<string> { Privilege.chat };
-			InventoryManager = new HostInventoryManager(PlayerUID, host.Server);
+			InventoryManager = new HostInventoryManager(PlayerUID, host.Server) { Owner = this };
 		}
 
 		public bool HasPrivilege(string privilege) => privilege == null || Privileges.Contains(privilege);
@@ -126,9 +160,11 @@ namespace GameHost
 		public HostClientPlayer(HostPlayer server, EntityPlayer entity, ClientApi capi)
 		{
 			this.server = server; Entity = entity;
-			InventoryManager = new HostInventoryManager(server.PlayerUID, capi);
+			this.capi = capi;
+			InventoryManager = new HostInventoryManager(server.PlayerUID, capi) { Owner = this };
 			InventoryManager.CopyFrom(server.InventoryManager);
 		}
+		readonly ClientApi capi;
 		public string PlayerName => server.PlayerName;
 		public string PlayerUID => server.PlayerUID;
 		public EntityPlayer Entity { get; }
@@ -136,7 +172,9 @@ namespace GameHost
 		IPlayerInventoryManager IPlayer.InventoryManager => InventoryManager;
 		public IWorldPlayerData WorldData => server.WorldData;
 		public BlockSelection CurrentBlockSelection => server.CurrentBlockSelection;
-		public EntitySelection CurrentEntitySelection => server.CurrentEntitySelection;
+		/// <summary>The player's entity selection with this client's copy of the entity.</summary>
+		public EntitySelection CurrentEntitySelection
+			=> server.CurrentEntitySelection?.Entity is Entity e ? new EntitySelection { Entity = capi.World.GetEntityById(e.EntityId) } : null;
 		public EnumCameraMode CameraMode { get; set; } = EnumCameraMode.FirstPerson;
 		public float CameraYaw { get; set; }
 	}

@@ -60,13 +60,26 @@ namespace GameHost
 			world.MarkBlockEntityDirty(be);
 		}
 
-		/// <summary>Breaks the block as the game does: the block's OnBlockBroken (drops), or removal when it has none.</summary>
+		/// <summary>Breaks the block as the game does: the block's OnBlockBroken (drops), or removal when it has none; then the neighbours hear of it.</summary>
 		public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier)
 		{
 			Block block = GetBlock(pos);
 			if (block == null || block.BlockId == 0) return;
 			world.Api.Guard("OnBlockBroken", () => block.OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier));
 			if (GetBlock(pos)?.BlockId == block.BlockId) SetBlock(0, pos);
+			NotifyNeighbours(pos);
+		}
+
+		/// <summary>On the server, each of the six neighbours' blocks hears that the block at pos changed (OnNeighbourBlockChange).</summary>
+		internal void NotifyNeighbours(BlockPos pos)
+		{
+			if (world.Side != EnumAppSide.Server) return;
+			foreach (var (dx, dy, dz) in new[] { (1, 0, 0), (-1, 0, 0), (0, 1, 0), (0, -1, 0), (0, 0, 1), (0, 0, -1) })
+			{
+				var neib = new BlockPos(pos.X + dx, pos.Y + dy, pos.Z + dz, pos.dimension);
+				Block block = GetBlock(neib);
+				if (block.BlockId != 0) world.Api.Guard("OnNeighbourBlockChange " + block.Code, () => block.OnNeighbourBlockChange(world, neib, pos.Copy()));
+			}
 		}
 	}
 
@@ -156,12 +169,13 @@ namespace GameHost
 		public override IPlayer PlayerByUid(string playerUid) => Api.Host.Players.FirstOrDefault(p => p.PlayerUID == playerUid);
 		public EntityPos DefaultSpawnPosition { get; } = new EntityPos { X = 512.5, Y = 110, Z = 512.5 };
 
-		/// <summary>Adds a new entity to the server world and raises the spawn event; the clients get copies on the next sync.</summary>
-		public Entity Spawn(Entity e, EntityProperties type)
+		/// <summary>Adds a new entity to the server world and raises the spawn event; <paramref name="init"/> runs on the entity with its behaviours before the event. The clients get copies on the next sync.</summary>
+		public Entity Spawn(Entity e, EntityProperties type, Action<Entity> init = null)
 		{
 			e.EntityId = ++lastEntityId;
 			e.Alive = true;
 			AddEntity(e, type);
+			if (init != null) Api.Guard("Entity init", () => init(e));
 			sapi.Event.RaiseEntitySpawn(e);
 			return e;
 		}

@@ -1,9 +1,12 @@
-// Tests: the mod as the stand-in host loads it: its systems started on the server and on a client, and a chat command answered.
+// Tests: the mod as the stand-in host loads it: its systems started on the server and on a client, a chat command answered, a right-click through the host's input path.
 using ElbeVan;
 using GameHost;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Xunit;
+
+// The mod's and the companion code's statics (as in the game, one server per process) allow one host at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ElbeVan.Tests
 {
@@ -65,6 +68,26 @@ namespace ElbeVan.Tests
 			Assert.NotEqual("lhinsignia:punish-none", none);
 			Assert.Contains(none, alice.Told);
 			Assert.DoesNotContain(none, bob.Told);
+		}
+
+		[Fact]
+		public void RopeRightClickOnAPlayerStartsTheBindContest()
+		{
+			using var host = StartHost();
+			var alice = host.Join("Alice");
+			var bob = host.Join("Bob");
+			alice.TakeInHand("lhinsignia:bindrope");
+			host.Run(100);
+
+			// ItemLHRope claims the click on the client's copy and on the server, where LHBindSystem starts the contest.
+			Assert.True(alice.Interact(bob.Entity, holdMs: 100));
+			host.Run(200);
+
+			Assert.True(bob.Entity.WatchedAttributes.HasAttribute(LHBindSystem.ProgKey));
+			Assert.True(bob.ClientPlayer.Entity.WatchedAttributes.HasAttribute(LHBindSystem.ProgKey));
+			Assert.Contains(bob.Told, l => l.Contains(Lang.GetL("en", "lhinsignia:bind-victim-start")));
+			Assert.Contains(alice.Told, l => l.Contains(Lang.GetL("en", "lhinsignia:bind-binder-start")));
+			Assert.DoesNotContain(host.Server.Logger.Lines, l => l.Contains(" failed:"));
 		}
 	}
 }
