@@ -151,7 +151,6 @@ namespace Vintagestory.API.Client
 
 	public static partial class GuiElement
 	{
-		public static ImageSurface getImageSurfaceFromAsset(ICoreClientAPI capi, AssetLocation textureLoc, int mulAlpha) => throw new NotImplementedException();
 		/// <summary>The value in screen pixels at the current GUI scale.</summary>
 		public static double scaled(double value) => value * RuntimeEnv.GUIScale;
 	}
@@ -282,11 +281,6 @@ namespace Vintagestory.API.Client
 		public int Padding { get; set; }
 		public double Radius { get; set; }
 		public bool Shade { get; set; }
-	}
-
-	public partial class TextDrawUtil
-	{
-		public double AutobreakAndDrawMultilineTextAt(Context ctx, CairoFont font, string text, double posX, double posY, double boxWidth, EnumTextOrientation orientation) => throw new NotImplementedException();
 	}
 
 	public partial class TextTextureUtil

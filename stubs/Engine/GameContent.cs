@@ -56,7 +56,7 @@ namespace Vintagestory.GameContent
 	/// <summary>A player's skin: the parts and variants on offer and the ones applied.</summary>
 	public partial class EntityBehaviorExtraSkinnable : EntityBehavior
 	{
-		public EntityBehaviorExtraSkinnable(Entity entity) : base(entity) { }
+		public EntityBehaviorExtraSkinnable(Entity entity) : base(entity) { HostLoadParts(); }
 		public IReadOnlyList<AppliedSkinnablePartVariant> AppliedSkinParts { get; set; } = Array.Empty<AppliedSkinnablePartVariant>();
 		public SkinnablePart[] AvailableSkinParts { get; set; } = Array.Empty<SkinnablePart>();
 		public Dictionary<string, SkinnablePart> AvailableSkinPartsByCode { get; set; } = new();

@@ -46,6 +46,7 @@ namespace GameHost
 			c.Durability = (int?)json["durability"] ?? 0;
 			c.Tool = Enum.TryParse((string)json["tool"], true, out EnumTool tool) ? tool : null;
 			c.HostAttackPower = (float?)json["attackpower"] ?? 0.5f;
+			if (c is Block block) HostBlockTypes.Fill(block, json);
 			if (json["nutritionProps"] is JObject n)
 				c.NutritionProps = new FoodNutritionProperties
 				{

@@ -107,7 +107,7 @@ namespace GameHost
 		{
 			Api = api;
 			BlockAccessor = new HostBlockAccessor(this);
-			Blocks.Add(new Block { Code = new AssetLocation("game", "air"), BlockId = 0 });
+			Blocks.Add(new Block { Code = new AssetLocation("game", "air"), BlockId = 0, Replaceable = 9999, SideSolid = new bool[6] });
 		}
 
 		ICoreAPI IWorldAccessor.Api => Api;
@@ -115,7 +115,7 @@ namespace GameHost
 		public EnumAppSide Side => Api.Side;
 		public ILogger Logger => Api.Logger;
 		public IGameCalendar Calendar => Api.Host.Calendar;
-		public ILandClaimAPI Claims => null;
+		public ILandClaimAPI Claims => new HostClaims(this);
 		public long ElapsedMilliseconds => Api.Host.ElapsedMilliseconds;
 		public Random Rand { get; } = new Random(1);
 		public IList<CollectibleObject> Collectibles => Items.Cast<CollectibleObject>().Concat(Blocks).ToList();
@@ -246,7 +246,11 @@ namespace GameHost
 			foreach (long id in Entities.Keys.Where(id => !server.Entities.ContainsKey(id)).ToArray()) Entities.Remove(id);
 
 			foreach (var kv in server.BlockAccessor.Ids) BlockAccessor.Ids[kv.Key] = kv.Value;
-			foreach (var key in BlockAccessor.Ids.Keys.Where(k => !server.BlockAccessor.Ids.ContainsKey(k)).ToArray()) { BlockAccessor.Ids.Remove(key); BlockAccessor.Entities.Remove(key); }
+			foreach (var key in BlockAccessor.Ids.Keys.Where(k => !server.BlockAccessor.Ids.ContainsKey(k)).ToArray())
+			{
+				BlockAccessor.Ids.Remove(key);
+				if (BlockAccessor.Entities.Remove(key, out var gone)) Api.Guard("OnBlockRemoved", gone.OnBlockRemoved);
+			}
 			foreach (var sbe in server.DirtyBlockEntities)
 			{
 				var key = (sbe.Pos.X, sbe.Pos.Y, sbe.Pos.Z, sbe.Pos.dimension);
