@@ -35,6 +35,10 @@ namespace ElbeVan.Tests
 			return stack;
 		}
 
+		/// <summary>No step of the mod's code failed or logged an error or warning on any side.</summary>
+		static void NoErrors(GameHost.GameHost host)
+			=> Assert.DoesNotContain(host.LogLines, l => l.Contains(" Error] ") || l.Contains(" Warning] ") || l.Contains(" failed:"));
+
 		static T Dialog<T>(HostPlayer p) => p.Client.OpenedDialogs.OfType<T>().SingleOrDefault();
 
 		static List<EntityItem> Drops(GameHost.GameHost host) => host.Server.World.Entities.Values.OfType<EntityItem>().ToList();
@@ -74,6 +78,7 @@ namespace ElbeVan.Tests
 			Assert.Equal(1, held.StackSize);
 			Assert.Equal("Wanted: Black Bart", held.Collectible.GetHeldItemName(held));
 			Assert.Null(Dialog<GuiDialogWantedEditor>(alice));
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -101,6 +106,7 @@ namespace ElbeVan.Tests
 			Assert.Contains(alice.Told, l => l.Contains(Lang.Get("lhcoins:wanted-error-noposter")));
 			Assert.Same(editor, Dialog<GuiDialogWantedEditor>(alice));
 			Assert.False(WantedData.IsFilled(alice.InventoryManager.GetHotbarInventory()[0].Itemstack));
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -138,6 +144,7 @@ namespace ElbeVan.Tests
 			channel.SendPacket(new WantedSetPacket { Name = "Someone else", Parts = "" });
 			host.Run(200);
 			Assert.Equal(data.Name, WantedData.From(alice.InventoryManager.ActiveHotbarSlot.Itemstack).Name);
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -165,6 +172,7 @@ namespace ElbeVan.Tests
 
 			view.TryClose();
 			Assert.False(PixelPaint.Holds(sheet));
+			NoErrors(host);
 		}
 
 		/// <summary>Dark ink pixels in the rows from y0 to y1.</summary>
@@ -218,6 +226,7 @@ namespace ElbeVan.Tests
 			var drop = Assert.Single(Drops(host));
 			Assert.Equal("Black Bart", WantedData.From(drop.Itemstack).Name);
 			Assert.Equal(0, ba.GetBlock(OnWall).BlockId);
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -251,6 +260,7 @@ namespace ElbeVan.Tests
 			alice.BreakBlock(Wall);
 			Assert.Equal(0, ba.GetBlock(OnWall).BlockId);
 			Assert.Contains(Drops(host), d => WantedData.From(d.Itemstack)?.Name == "Bart");
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -283,6 +293,7 @@ namespace ElbeVan.Tests
 			host.Run(100);
 			Assert.Empty(alice.Client.Event.Renderers[EnumRenderStage.Opaque].OfType<WantedRenderer>());
 			Assert.DoesNotContain(sheet.Id, render.Textures.Keys);
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -308,6 +319,7 @@ namespace ElbeVan.Tests
 			host.Run(6000);
 			Assert.Contains(Lang.GetL("en", "lhinsignia:horn-alarm-heard", "Horatio"), bob.Told);
 			Assert.Equal(7, host.Server.World.Sounds.Count(s => s.StartsWith("lhinsignia:sounds/item/horn-call@")));
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -334,6 +346,7 @@ namespace ElbeVan.Tests
 			hilda.Interact(new BlockPos(512, 109, 512, 0));
 			host.Run(100);
 			Assert.Equal(2, near.Told.Count(l => l == call));
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -345,13 +358,15 @@ namespace ElbeVan.Tests
 			alice.TakeInHand("lhinsignia:walllamp-north", 2);
 			host.Run(100);
 
-			// Against the wall's south face: the lamp hangs on its north side.
-			Assert.True(alice.PlaceBlock(OnWall, BlockFacing.SOUTH));
+			// Against the wall's east face: the lamp hangs on its west side.
+			var lamp = Wall.AddCopy(BlockFacing.EAST);
+			Assert.True(alice.PlaceBlock(lamp, BlockFacing.EAST));
 			var ba = host.Server.World.BlockAccessor;
-			Assert.Equal("walllamp-north", ba.GetBlock(OnWall).Code.Path);
+			Assert.Equal("walllamp-west", ba.GetBlock(lamp).Code.Path);
 
-			Assert.True(alice.BreakBlock(OnWall));
+			Assert.True(alice.BreakBlock(lamp));
 			Assert.Equal("walllamp-north", Assert.Single(Drops(host)).Itemstack.Collectible.Code.Path);
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -370,16 +385,17 @@ namespace ElbeVan.Tests
 			alice.PlaceBlock(a, BlockFacing.UP);
 			Assert.Equal("walllamp-east", ba.GetBlock(a).Code.Path);
 
-			// No wall ahead, one to the south: that one.
+			// Looking south with no wall there, one to the west: that one.
 			var b = new BlockPos(515, 110, 520, 0);
-			PutBlock(host, "game:rock-granite", b.AddCopy(BlockFacing.SOUTH));
+			PutBlock(host, "game:rock-granite", b.AddCopy(BlockFacing.WEST));
 			alice.PlaceBlock(b, BlockFacing.UP);
-			Assert.Equal("walllamp-south", ba.GetBlock(b).Code.Path);
+			Assert.Equal("walllamp-west", ba.GetBlock(b).Code.Path);
 
 			// No wall at all: free-standing, facing the look direction.
-			var c = new BlockPos(505, 110, 512, 0);
+			var c = new BlockPos(512, 110, 505, 0);
 			alice.PlaceBlock(c, BlockFacing.UP);
-			Assert.Equal("walllamp-west", ba.GetBlock(c).Code.Path);
+			Assert.Equal("walllamp-north", ba.GetBlock(c).Code.Path);
+			NoErrors(host);
 		}
 
 		static ItemSlot Wear(HostPlayer p, string code, EnumCharacterDressType slot)
@@ -411,6 +427,7 @@ namespace ElbeVan.Tests
 			// 1.5 damage less 0.5 flat, then 20% off.
 			Assert.Equal(before - 0.8f, Health(alice), 3);
 			Assert.True(amulet.Itemstack.Collectible.GetRemainingDurability(amulet.Itemstack) < 200);
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -436,6 +453,7 @@ namespace ElbeVan.Tests
 			bob.Attack(alice.Entity);
 			Assert.Equal(before - 1.5f, Health(alice), 3);
 			Assert.Equal(200, amulet.Itemstack.Collectible.GetRemainingDurability(amulet.Itemstack));
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -454,6 +472,7 @@ namespace ElbeVan.Tests
 			Assert.Equal("armor-body-chain-iron", alice.InventoryManager.GetHotbarInventory()[1].Itemstack?.Collectible.Code.Path);
 			Assert.NotNull(alice.InventoryManager.GetOwnInventory("character")[(int)EnumCharacterDressType.Neck].Itemstack);
 			Assert.Contains(alice.Told, l => l.Contains(Lang.Get("lhinsignia:acc-body-error")));
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -480,6 +499,7 @@ namespace ElbeVan.Tests
 			var drop = Assert.Single(Drops(host));
 			Assert.Equal("amulet-iron", drop.Itemstack.Collectible.Code.Path);
 			Assert.Equal(alice.PlayerUID, drop.WatchedAttributes.GetString("byPlayerUid"));
+			NoErrors(host);
 		}
 
 		[Fact]
@@ -496,6 +516,7 @@ namespace ElbeVan.Tests
 
 			Assert.Contains(Lang.Get("lhinsignia:acc-protection", 2, 0.5f, 20, 100), dsc.ToString());
 			Assert.Contains(Lang.Get("lhinsignia:acc-under"), dsc.ToString());
+			NoErrors(host);
 		}
 	}
 }
