@@ -240,6 +240,7 @@ namespace GameHost
 					if (ce is EntityPlayer cp) Api.Host.PlayerOfEntity(se)?.AttachClientCopy(capi, cp);
 				}
 				if (se.WatchedAttributes != null) Api.Guard("WatchedAttributes sync", () => ce.WatchedAttributes = (TreeAttribute)se.WatchedAttributes.Clone());
+				if (se.Stats != null) ce.Stats = se.Stats.HostCopy();
 				ce.Alive = se.Alive;
 				CopyPos(se.Pos, ce.Pos);
 			}
