@@ -43,6 +43,7 @@ namespace ElbeVan
         {
             if (!api.ModLoader.IsModEnabled("downed"))
             {
+                api.Logger.Warning("[elbevan] Downed: мод не загружен — пленник сдаётся за обычное время");
                 return;
             }
             capi = api;

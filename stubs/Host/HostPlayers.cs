@@ -68,13 +68,13 @@ namespace GameHost
 			e.LeftHandItemSlot = hotbar[hotbar.Count - 1];
 		}
 
-		/// <summary>Puts the stack into the first empty hotbar slot, then backpack slot; false when none is free.</summary>
+		/// <summary>Puts the stack into the first empty hotbar slot, then backpack slot (its collectible told of the modified slot); false when none is free.</summary>
 		public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect)
 		{
 			if (itemstack == null) return false;
 			foreach (string name in new[] { GlobalConstants.hotBarInvClassName ?? "hotbar", GlobalConstants.backpackInvClassName ?? "backpack" })
 				foreach (var slot in GetOwnInventory(name))
-					if (slot.Itemstack == null) { slot.Itemstack = itemstack; return true; }
+					if (slot.Itemstack == null) { slot.HostPutInto(itemstack); return true; }
 			return false;
 		}
 

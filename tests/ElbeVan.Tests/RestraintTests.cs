@@ -197,7 +197,8 @@ namespace ElbeVan.Tests
 
 			Assert.Equal(10f, bob.Entity.WatchedAttributes.GetFloat(LHKnockoutSystem.LeftKey));
 			Assert.True(bob.Entity.Stats["walkspeed"].ValuesByKey.ContainsKey(LHKnockoutSystem.StatCode));
-			Assert.Equal(20f, bob.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health);
+			var health = bob.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
+			Assert.Equal(health.MaxHealth, health.Health);
 			Assert.True(Told(alice, "sap-hit-msg", 10f));
 			Assert.True(Told(bob, "sap-victim-msg"));
 
@@ -340,7 +341,7 @@ namespace ElbeVan.Tests
 			Assert.True(Told(alice, "shackles-need-helpless"));
 			Assert.False(LHShackleSystem.IsShackled(bob.Entity));
 
-			LHBridge.KnockOut(bob.Entity, 5);
+			LHBridge.KnockOut(bob.Entity, 20);
 			host.Run(100);
 			alice.Interact(bob.Entity, holdMs: 2600);
 			host.Run(100);
@@ -374,13 +375,13 @@ namespace ElbeVan.Tests
 
 			var crafted = alice.Craft("lhinsignia:shackles-open");
 			Assert.Matches(@"^\p{Lu}-\d\d$", ItemLHShackles.LockOf(crafted));
+			foreach (var s in alice.InventoryManager.GetHotbarInventory().Where(s => s.Itemstack?.Collectible is ItemLHShackles)) s.Itemstack = null;
 
 			// Landing in a slot on the server marks blank shackles; the key made with them carries the same mark.
-			var slotted = Put(alice, "backpack", 0, "lhinsignia:shackles-open");
+			var slotted = new ItemStack(host.Server.World.GetItem(new AssetLocation("lhinsignia:shackles-open")));
+			Assert.True(alice.InventoryManager.TryGiveItemstack(slotted, true));
 			string mark = ItemLHShackles.LockOf(slotted);
 			Assert.Matches(@"^\p{Lu}-\d\d$", mark);
-			var hotbar = alice.InventoryManager.GetHotbarInventory();
-			foreach (var s in hotbar.Where(s => s.Itemstack?.Collectible is ItemLHShackles)) s.Itemstack = null;
 			var key = alice.Craft("lhinsignia:shacklekey");
 			Assert.Equal(mark, ItemLHShackles.LockOf(key));
 		}
@@ -392,12 +393,11 @@ namespace ElbeVan.Tests
 			var alice = host.Join("Alice");
 			var bob = host.Join("Bob");
 			alice.TakeInHand("lhinsignia:shackles-open");
-			LHBridge.KnockOut(bob.Entity, 1);
+			LHBridge.KnockOut(bob.Entity, 3);
 			host.Run(100);
 			alice.Interact(bob.Entity, holdMs: 2600);
-			host.Run(1000);
+			host.Run(3000);
 			Assert.False(LHKeys.IsKnockedOut(bob.Entity));
-			host.Run(2000);
 
 			// The client blocks the sprint key and plays the shackled pose.
 			Assert.False(bob.Sprint(true));
@@ -426,13 +426,11 @@ namespace ElbeVan.Tests
 			var at = new BlockPos(514, 110, 516, 0);
 			host.Server.World.BlockAccessor.SetBlock(lamp.BlockId, at);
 			alice.TakeInHand("lhinsignia:shackles-open");
-			LHBridge.KnockOut(bob.Entity, 1);
+			LHBridge.KnockOut(bob.Entity, 3);
 			host.Run(100);
 
 			// Knocked out: silently refused.
 			Assert.False(bob.BreakBlock(at));
-			host.Run(1000);
-
 			alice.Interact(bob.Entity, holdMs: 2600);
 			host.Run(2500);
 			Assert.True(LHShackleSystem.IsShackled(bob.Entity));
@@ -447,7 +445,8 @@ namespace ElbeVan.Tests
 			host.Run(100);
 			Assert.Equal(lamp.BlockId, host.Server.World.BlockAccessor.GetBlock(at).BlockId);
 			Assert.Equal(0, host.Server.World.BlockAccessor.GetBlock(new BlockPos(514, 111, 518, 0)).BlockId);
-			Assert.Equal(20f, alice.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>().Health);
+			var health = alice.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>();
+			Assert.Equal(health.MaxHealth, health.Health);
 			Assert.True(Told(bob, "shackles-no-action"));
 
 			host.Chat(bob, "/kill");
@@ -519,9 +518,10 @@ namespace ElbeVan.Tests
 		public void WithoutTheDownedModNothingIsPatched()
 		{
 			using var host = HostTests.StartHost();
-			host.Join("Bob");
+			var bob = host.Join("Bob");
 			host.Run(100);
 			Assert.Null(HarmonyLib.Harmony.GetPatchInfo(LHDownedGuardSystem.TickTarget()));
+			Assert.Contains(bob.Client.Logger.Lines, l => l.Contains("Warning") && l.Contains("Downed"));
 		}
 
 		[Fact]
