@@ -180,6 +180,8 @@ namespace GameHost
 			if (string.IsNullOrWhiteSpace(line)) return;
 			if (line.StartsWith("/"))
 			{
+				// The chat event sees a command line first; a handler that consumes it stops the command.
+				if (Server.Event.RaiseChat(p, GlobalConstants.GeneralChatGroup, line) == null) return;
 				var result = Server.ChatCommands.Execute(p, line);
 				if (result == null) p.Tell("Unknown command " + line.Split(' ')[0]);
 				else if (!string.IsNullOrEmpty(result.StatusMessage)) p.Tell(result.StatusMessage);

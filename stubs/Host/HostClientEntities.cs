@@ -65,6 +65,8 @@ namespace GameHost
 			{
 				if (e is not EntityAgent) continue;
 				e.AnimManager ??= new HostAnimationManager();
+				// The eyes sit at the player's eye height above the feet.
+				e.LocalEyePos ??= new Vec3d(0, 1.7, 0);
 				if (e.Properties != null && (e.Properties.Client?.Renderer as EntityShapeRenderer)?.Entity != e)
 				{
 					var props = e.Properties.HostCopy();

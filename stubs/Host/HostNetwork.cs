@@ -112,7 +112,8 @@ namespace GameHost
 		{
 			byte[] data = packetClient as byte[];
 			if (data == null) { using var ms = new MemoryStream(); ProtoBuf.Serializer.NonGeneric.Serialize(ms, packetClient); data = ms.ToArray(); }
-			SendEntityPacket(entityid, packetIdOffset, data);
+			// The packet's own id (move, click, swap) is added to the offset, as the game does.
+			SendEntityPacket(entityid, packetIdOffset + ((packetClient as Packet_Client)?.Id ?? 0), data);
 		}
 	}
 }
