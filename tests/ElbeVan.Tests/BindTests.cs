@@ -2,6 +2,7 @@
 using ElbeVan;
 using ElbeVan.Evidence;
 using GameHost;
+using Gui.Rendering.Text;
 using Gui.Widgets.Basic;
 using LHCore.Ui;
 using Vintagestory.API.Client;
@@ -283,6 +284,164 @@ namespace ElbeVan.Tests
 			Assert.False(bob.Entity.Alive);
 			Assert.False(LHBindSystem.IsBound(bob.Entity));
 			Assert.Contains(host.Server.World.Entities.Values, e => e is EntityItem ei && ItemLHRope.IsRope(ei.Itemstack));
+		}
+			/// <summary>Gives the player a stack of the server's item into the slot of the named own inventory.</summary>
+		static ItemStack Give(GameHost.GameHost host, HostPlayer p, string inv, int slot, string code, int qty = 1)
+		{
+			var stack = new ItemStack(host.Server.World.GetItem(new AssetLocation(code)), qty);
+			var s = p.InventoryManager.GetOwnInventory(inv)[slot];
+			s.Itemstack = stack;
+			s.MarkDirty();
+			return stack;
+		}
+
+		static GuiDialogLHLoot LootWindow(HostPlayer p) => p.Client.OpenedDialogs.OfType<GuiDialogLHLoot>().SingleOrDefault(d => d.IsOpened());
+
+		[Fact]
+		public void SearchingTheCaptiveOpensTheLootWindowAndASlotClickTakesTheStack()
+		{
+			var (host, alice, bob) = Bound();
+			using var _ = host;
+			var bread = Give(host, bob, "hotbar", 3, "game:bread-spelt", 4);
+			host.Run(100);
+
+			alice.Interact(bob.Entity, holdMs: 100);
+			host.Run(300);
+
+			var dlg = LootWindow(alice);
+			Assert.NotNull(dlg);
+			Assert.Equal(bob.Entity.EntityId, dlg.TargetId);
+			// Its three views (gear, bags, loose) are open on both sides.
+			Assert.Equal(3, alice.ClientPlayer.InventoryManager.Opened.Count(i => i is InventoryLHLoot));
+			Assert.Equal(3, alice.InventoryManager.Opened.Count(i => i is InventoryLHLoot));
+			Assert.Contains(host.Server.Logger.Lines, l => l.Contains("Audit") && l.Contains("opened search of Bob"));
+			// The loose view shows the captive's hotbar stack; clicking it puts it in the looter's mouse slot.
+			var cell = dlg.Root.Walk().OfType<SlotCell>().First(c => c.Slot.Itemstack?.Collectible?.Code?.Path == "bread-spelt");
+			Assert.True(cell.Press());
+			host.Run(300);
+
+			Assert.Null(bob.InventoryManager.GetHotbarInventory()[3].Itemstack);
+			Assert.Equal(4, alice.InventoryManager.MouseItemSlot.StackSize);
+			Assert.Equal(4, alice.ClientPlayer.InventoryManager.MouseItemSlot.StackSize);
+			Assert.Null(bob.ClientPlayer.InventoryManager.GetHotbarInventory()[3].Itemstack);
+
+			// Walking out of reach closes the window on the client and the server lets the looter go.
+			alice.Entity.TeleportTo(bob.Entity.Pos.XYZ.Add(5, 0, 0));
+			host.Run(600);
+			Assert.Null(LootWindow(alice));
+			Assert.DoesNotContain(alice.InventoryManager.Opened, i => LHLootPatches.IsLootInv((i as InventoryBase)?.InventoryID));
+		}
+
+		[Fact]
+		public void PuttingIntoTheCaptiveIsRefusedAndOnlyTheBinderMaySearch()
+		{
+			var (host, alice, bob) = Bound();
+			using var _ = host;
+			alice.Interact(bob.Entity, holdMs: 100);
+			host.Run(300);
+			Assert.NotNull(LootWindow(alice));
+
+			// The engine's move and swap of the looter's own inventory into a loot view are refused by the patches, with an audit line each.
+			Give(host, alice, "hotbar", 1, "game:bread-spelt", 2);
+			var hotbar = (InventoryBase)alice.InventoryManager.GetHotbarInventory();
+			string loose = "lhlootloose-" + bob.Entity.EntityId;
+			var op = new ItemStackMoveOperation(host.Server.World, 2) { ActingPlayer = alice };
+			Assert.False(hotbar.TryMoveItemStack(alice, new[] { hotbar.InventoryID, loose }, new[] { 1, 3 }, ref op));
+			Assert.False(hotbar.TryFlipItemStack(alice, new[] { hotbar.InventoryID, loose }, new[] { 1, 3 }, null));
+			Assert.Null(bob.InventoryManager.GetHotbarInventory()[3].Itemstack);
+			Assert.Equal(2, hotbar[1].StackSize);
+			Assert.Contains(host.Server.Logger.Lines, l => l.Contains("tried to put into a searched captive"));
+			Assert.Contains(host.Server.Logger.Lines, l => l.Contains("tried to swap with a searched captive"));
+
+			// Someone else may not search the captive; a free player cannot be searched at all.
+			var carol = host.Join("Carol");
+			carol.Entity.TeleportTo(bob.Entity.Pos.XYZ.Add(1, 0, 0));
+			host.Run(100);
+			carol.Interact(bob.Entity, holdMs: 100);
+			host.Run(200);
+			Assert.True(WasTold(carol, "lhinsignia:loot-not-yours"));
+			Assert.Null(LootWindow(carol));
+			host.Server.ModLoader.GetModSystem<LHLootSystem>().Open(alice, carol.Entity);
+			host.Run(200);
+			Assert.True(WasTold(alice, "lhinsignia:loot-need-bound-hood"));
+		}
+
+		[Fact]
+		public void SneakSearchTakesEverythingButLockedStacks()
+		{
+			var (host, alice, bob) = Bound();
+			using var _ = host;
+			Give(host, bob, "hotbar", 2, "game:bread-spelt", 3);
+			Give(host, bob, "backpack", 1, "game:knife-copper");
+			var locked = Give(host, bob, "hotbar", 5, "game:knife-flint");
+			locked.Attributes.SetBool("lhlocked", true);
+			host.Run(100);
+
+			alice.Sneak(true);
+			alice.Interact(bob.Entity, holdMs: 100);
+			host.Run(200);
+
+			var mine = alice.InventoryManager.GetHotbarInventory().Select(s => s.Itemstack?.Collectible?.Code?.Path).ToList();
+			Assert.Contains("bread-spelt", mine);
+			Assert.Contains("knife-copper", mine);
+			Assert.DoesNotContain("knife-flint", mine);
+			Assert.Same(locked, bob.InventoryManager.GetHotbarInventory()[5].Itemstack);
+			Assert.Null(bob.InventoryManager.GetOwnInventory("backpack")[1].Itemstack);
+			Assert.Contains(host.Server.Logger.Lines, l => l.Contains("took all (2 stacks) from bound Bob"));
+
+			alice.SelectHotbarSlot(5);
+			alice.Interact(bob.Entity, holdMs: 100);
+			host.Run(200);
+			Assert.True(WasTold(alice, "lhinsignia:loot-empty"));
+		}
+
+		[Fact]
+		public void EvidenceTabAsksTheServerAndShowsTheFindings()
+		{
+			var (host, alice, bob) = Bound();
+			using var _ = host;
+			alice.Interact(bob.Entity, holdMs: 100);
+			host.Run(300);
+			var dlg = LootWindow(alice);
+
+			dlg.Root.Walk().OfType<LeatherTab>().Single(t => t.Label == En("lhinsignia:loot-tab-evidence")).Press();
+			host.Run(50);
+			Assert.Contains(dlg.Root.Walk().OfType<VtmlText>(), v => v.Vtml == En("lhinsignia:loot-evidence-wait"));
+			host.Run(300);
+
+			// Nothing is known against Bob: the server's answer is an empty read-out.
+			Assert.Contains(dlg.Root.Walk().OfType<VtmlText>(), v => v.Vtml == En("lhinsignia:loot-evidence-none"));
+		}
+
+		[Fact]
+		public void ABoundPlayersRefusedMousePressIsBlockedWithItsNotice()
+		{
+			var (host, alice, bob) = Bound();
+			using var _ = host;
+			float health = alice.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>()?.Health ?? 0;
+
+			Assert.False(bob.Attack(alice.Entity));
+			Assert.True(WasTold(bob, "lhinsignia:bind-no-action"));
+			Assert.Equal(health, alice.Entity.GetBehavior<Vintagestory.GameContent.EntityBehaviorHealth>()?.Health ?? 0);
+			// A free player's press goes through.
+			Assert.True(alice.Client.Input.Act(EnumEntityAction.LeftMouseDown, true));
+		}
+
+		[Fact]
+		public void BridgesReachTheirSystemsAndAreClearedOnDispose()
+		{
+			var host = HostTests.StartHost();
+			var bob = host.Join("Bob");
+			host.Server.ModLoader.GetModSystem<LHPunishSystem>().AddExec(bob.Entity, 2f, 0f, 1);
+
+			Assert.True(LHCore.LHBridge.ClearPunish(bob.PlayerUID));
+			Assert.False(LHCore.LHBridge.ClearPunish(bob.PlayerUID));
+			LHCore.LHBridge.WitnessPoison(bob, "wolfsbane");
+			Assert.Contains(host.Server.ModLoader.GetModSystem<LHEvidenceSystem>().MarksOf(bob.PlayerUID), m => m.Weapon == "wolfsbane");
+
+			host.Dispose();
+			Assert.Null(LHCore.LHBridge.ClearPunish);
+			Assert.Null(LHCore.LHBridge.WitnessPoison);
 		}
 	}
 }
