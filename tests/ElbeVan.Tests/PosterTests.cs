@@ -35,9 +35,9 @@ namespace ElbeVan.Tests
 			return stack;
 		}
 
-		/// <summary>No step of the mod's code failed or logged an error or warning on any side.</summary>
+		/// <summary>No step of the mod's code failed or logged an error or warning on any side (the Downed mod's absence aside).</summary>
 		static void NoErrors(GameHost.GameHost host)
-			=> Assert.DoesNotContain(host.LogLines, l => l.Contains(" Error] ") || l.Contains(" Warning] ") || l.Contains(" failed:"));
+			=> Assert.DoesNotContain(host.LogLines, l => l.Contains(" Error] ") || (l.Contains(" Warning] ") && !l.Contains("Downed")) || l.Contains(" failed:"));
 
 		static T Dialog<T>(HostPlayer p) => p.Client.OpenedDialogs.OfType<T>().SingleOrDefault();
 

@@ -449,10 +449,11 @@ namespace ElbeVan.Tests
 			Assert.Equal(health.MaxHealth, health.Health);
 			Assert.True(Told(bob, "shackles-no-action"));
 
+			// The shackle system's chat guard stops the command before the command's own precondition.
 			host.Chat(bob, "/kill");
 			host.Run(100);
 			Assert.True(bob.Entity.Alive);
-			Assert.True(Told(bob, "restrained-no-kill"));
+			Assert.True(Told(bob, "shackles-no-kill"));
 		}
 
 		[Fact]
