@@ -89,6 +89,13 @@ namespace GameHost
 				return TextCommandResult.Error(SubCommands.Count > 0 ? "Choose a subcommand: " + string.Join(", ", SubCommands.Values.Select(s => s.Name)) : "This command does nothing", "nosubcommand");
 			for (int i = 0; i < parsers.Count; i++)
 			{
+				if (parsers[i] is Vintagestory.API.Common.WordArgParser w)
+				{
+					// The engine's word parser: the next word.
+					if (words.Count == 0) return TextCommandResult.Error("Missing argument: " + w.ArgName, "missingarg");
+					args[i] = words.Dequeue();
+					continue;
+				}
 				if (parsers[i] is not WordArgParser p) return TextCommandResult.Error("Unsupported argument parser " + parsers[i]?.GetType().Name);
 				if (!p.TryParse(words, out object value)) return TextCommandResult.Error("Missing argument: " + p.ArgName, "missingarg");
 				args[i] = value;
