@@ -490,7 +490,7 @@ namespace Vintagestory.API.Common
 
 	public enum EnumBlockMaterial
 	{
-		Stone, Ore, Gravel, Sand, Soil, Ice, Mantle, Glass, Ceramic, Brick, Metal
+		Air, Wood, Stone, Ore, Gravel, Sand, Soil, Ice, Mantle, Glass, Ceramic, Brick, Metal
 	}
 
 	/// <summary>The character inventory's slots, in slot order (the host's character inventory has one slot per value).</summary>

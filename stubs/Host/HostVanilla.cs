@@ -40,12 +40,13 @@ namespace GameHost
 			return File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : null;
 		}
 
-		/// <summary>The type properties the engine reads from item and block JSON: tool, durability, attack power, nutrition.</summary>
+		/// <summary>The type properties the engine reads from item and block JSON: tool, durability, attack power, nutrition, block material.</summary>
 		internal static void FillProperties(CollectibleObject c, JObject json)
 		{
 			c.Durability = (int?)json["durability"] ?? 0;
 			c.Tool = Enum.TryParse((string)json["tool"], true, out EnumTool tool) ? tool : null;
 			c.HostAttackPower = (float?)json["attackpower"] ?? 0.5f;
+			if (c is Block b && Enum.TryParse((string)json["blockmaterial"], true, out EnumBlockMaterial material)) b.BlockMaterial = material;
 			if (json["nutritionProps"] is JObject n)
 				c.NutritionProps = new FoodNutritionProperties
 				{

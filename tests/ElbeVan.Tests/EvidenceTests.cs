@@ -147,20 +147,9 @@ namespace ElbeVan.Tests
 			Assert.DoesNotContain(LhHud.Shown(alice.Client), IsEvidencePanel);
 		}
 
-		static bool IsEvidencePanel(Gui.Widgets.Framework.Widget w) => Texts(w).Any(t => t.Contains(Lang.GetL("en", "lhinsignia:evid-self-counts", 1, 0)));
+		static bool IsEvidencePanel(Gui.Widgets.Framework.Widget w) => Texts(w).Contains(Lang.GetL("en", "lhinsignia:evid-self-counts", 1, 0));
 
-		static IEnumerable<string> Texts(object w)
-		{
-			if (w == null) yield break;
-			foreach (var f in w.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
-				.Concat(w.GetType().BaseType?.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public) ?? []))
-			{
-				var v = f.GetValue(w);
-				if (v is string s) yield return s;
-				else if (v is Gui.Widgets.Framework.Widget c) foreach (var t in Texts(c)) yield return t;
-				else if (v is System.Collections.IEnumerable list and not string) foreach (var o in list) if (o is Gui.Widgets.Framework.Widget cw) foreach (var t in Texts(cw)) yield return t;
-			}
-		}
+		static IEnumerable<string> Texts(Gui.Widgets.Framework.Widget w) => w.Walk().OfType<Gui.Widgets.Basic.Text>().Select(t => t.Data);
 
 		[Fact]
 		public void EvidCommandShowsAddsCoolsAndClears()
@@ -188,6 +177,214 @@ namespace ElbeVan.Tests
 			Assert.Contains("Нет улик у Bob", alice.Told);
 			// Without controlserver the command is refused.
 			host.Chat(bob, "/lhevid add Bob");
+			Assert.Empty(Marks(host, bob));
+		}
+
+		static BlockPos Floor(GameHost.GameHost host, HostPlayer p, string code = "game:planks-oak")
+		{
+			var pos = p.Entity.Pos.AsBlockPos.DownCopy();
+			host.Server.World.BlockAccessor.SetBlock(host.Server.World.GetBlock(new AssetLocation(code)).BlockId, pos);
+			return pos;
+		}
+
+		static List<BlockPos> Splats(GameHost.GameHost host)
+		{
+			var list = new List<BlockPos>();
+			for (int x = 505; x < 545; x++) for (int y = 105; y < 115; y++) for (int z = 505; z < 520; z++)
+				if (host.Server.World.BlockAccessor.GetBlock(new BlockPos(x, y, z, 0)) is BlockLHBlood) list.Add(new BlockPos(x, y, z, 0));
+			return list;
+		}
+
+		[Fact]
+		public void BleedingPlayerLeavesSplatsThatExpireAndAreCapped()
+		{
+			using var host = Start();
+			var bob = host.Join("Bob");
+			var floor = Floor(host, bob);
+			var health = bob.Entity.GetBehavior<EntityBehaviorHealth>();
+			health.ActiveDoTEffects.Add(new DamageOverTimeEffect { EffectType = (int)EnumDamageOverTimeEffectType.Bleeding, TicksLeft = 100 });
+
+			// At most one drop in eight seconds: several ticks leave a single splat on the floor.
+			host.Run(3000);
+			var splat = Assert.Single(Splats(host));
+			Assert.Equal(floor.UpCopy(), splat);
+
+			// An expired splat is swept on the fifth tick.
+			((BELHBlood)host.Server.World.BlockAccessor.GetBlockEntity(splat)).UntilMs = LHBloodSystem.NowUnix - 1;
+			host.Run(5000);
+			Assert.Empty(Splats(host));
+
+			// Twelve splats a player: the thirteenth drop erases the oldest.
+			var lastDrop = (Dictionary<string, long>)typeof(LHBloodSystem).GetField("lastDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+			var first = bob.Entity.Pos.AsBlockPos;
+			for (int i = 0; i < 13; i++)
+			{
+				bob.Entity.TeleportTo(new Vec3d(first.X + 0.5 + i * 2, first.Y, first.Z + 0.5));
+				Floor(host, bob);
+				lastDrop.Clear();   // eight seconds of the wall clock pass
+				host.Run(1000);
+			}
+			Assert.Equal(12, Splats(host).Count);
+			Assert.DoesNotContain(new BlockPos(first.X, first.Y, first.Z, 0), Splats(host));
+		}
+
+		static BlockPos Reinforced(GameHost.GameHost host, HostPlayer owner, BlockPos pos, string code = "game:planks-oak")
+		{
+			var ba = host.Server.World.BlockAccessor;
+			ba.SetBlock(host.Server.World.GetBlock(new AssetLocation(code)).BlockId, pos);
+			ba.SetBlock(host.Server.World.GetBlock(new AssetLocation("game:rock-granite")).BlockId, pos.DownCopy());
+			host.Server.ModLoader.GetModSystem<ModSystemBlockReinforcement>().Reinforcements[pos.Copy()] =
+				new BlockReinforcement { PlayerUID = owner.PlayerUID, LastPlayername = owner.PlayerName, Strength = 2 };
+			return pos;
+		}
+
+		static void BreakThrough(GameHost.GameHost host, HostPlayer p, BlockPos pos)
+		{
+			for (int i = 0; i < 5 && host.Server.World.BlockAccessor.GetBlock(pos).Code.Path.StartsWith("planks") | host.Server.World.BlockAccessor.GetBlock(pos).Code.Path.StartsWith("rock-"); i++) { p.BreakBlock(pos); host.Run(100); }
+		}
+
+		[Fact]
+		public void BreakInLeavesChipsAndDebrisThatDropsItselfAndGoesAfterFourHours()
+		{
+			using var host = Start();
+			var alice = host.Join("Alice");
+			var bob = host.Join("Bob");
+			var door = Reinforced(host, alice, new BlockPos(520, 110, 520, 0));
+
+			BreakThrough(host, bob, door);
+
+			var chips = Assert.Single(Marks(host, bob));
+			Assert.Equal(("chips", "wood", alice.PlayerUID), (chips.Kind, chips.Material, chips.VictimUid));
+			Assert.True(bob.Entity.WatchedAttributes.GetTreeAttribute(LHHotMark.Tree).HasAttribute("chips"));
+			var ba = host.Server.World.BlockAccessor;
+			Assert.Equal("breakdebris-wood", ba.GetBlock(door).Code.Path);
+			var debris = (BELHDebris)ba.GetBlockEntity(door);
+
+			// Broken, the debris drops itself with the time of the break-in.
+			long at = debris.AtMs;
+			bob.BreakBlock(door);
+			var drop = host.Server.World.Entities.Values.OfType<EntityItem>().Single(e => e.Itemstack.Collectible.Code.Path == "breakdebris-wood");
+			Assert.Equal(at, drop.Itemstack.Attributes.GetLong(BELHDebris.AtKey));
+
+			// Left alone, debris removes itself once four hours have passed.
+			var door2 = Reinforced(host, alice, new BlockPos(530, 110, 530, 0));
+			BreakThrough(host, bob, door2);
+			((BELHDebris)ba.GetBlockEntity(door2)).AtMs = LHEvidenceSystem.NowMs - (long)(BELHDebris.Hours * 3_600_000) - 1000;
+			host.Run(31_000);
+			Assert.Equal(0, ba.GetBlock(door2).BlockId);
+		}
+
+		[Fact]
+		public void ChipsOnlyForForeignReinforcedBlocksAndOneHotMarkPerMaterial()
+		{
+			using var host = Start();
+			var alice = host.Join("Alice");
+			var bob = host.Join("Bob");
+
+			// Own reinforced block, a plain block, a creative break: no evidence.
+			BreakThrough(host, alice, Reinforced(host, alice, new BlockPos(520, 110, 520, 0)));
+			var plain = new BlockPos(522, 110, 520, 0);
+			host.Server.World.BlockAccessor.SetBlock(host.Server.World.GetBlock(new AssetLocation("game:planks-oak")).BlockId, plain);
+			BreakThrough(host, bob, plain);
+			bob.WorldData.CurrentGameMode = EnumGameMode.Creative;
+			BreakThrough(host, bob, Reinforced(host, alice, new BlockPos(524, 110, 520, 0)));
+			bob.WorldData.CurrentGameMode = EnumGameMode.Survival;
+			Assert.Empty(Marks(host, alice));
+			Assert.Empty(Marks(host, bob));
+
+			// Two wooden doors give one hot wood mark; a stone wall adds a stone one.
+			BreakThrough(host, bob, Reinforced(host, alice, new BlockPos(530, 110, 520, 0)));
+			BreakThrough(host, bob, Reinforced(host, alice, new BlockPos(534, 110, 520, 0)));
+			BreakThrough(host, bob, Reinforced(host, alice, new BlockPos(538, 110, 520, 0), "game:rock-granite"));
+			Assert.Equal(new[] { "wood", "stone" }, Marks(host, bob).Select(m => m.Material));
+			Assert.Equal(534, Marks(host, bob)[0].X);
+		}
+
+		[Fact]
+		public void TakingFromAnotherPlayersCorpseLeavesStench()
+		{
+			using var host = Start("dead");
+			var alice = host.Join("Alice");
+			var bob = host.Join("Bob");
+			bob.TakeInHand("game:knife-flint");
+			host.Run(100);
+			host.Chat(bob, "/kill");
+			host.Run(1200);
+
+			var corpse = host.Server.World.Entities.Values.Single(e => e.Code.Path == "playercorpse");
+			var loose = corpse.GetBehavior<Dead.EntityBehaviorDeadContents>().LooseInventory;
+			alice.InventoryManager.OpenInventory(loose);
+			var stack = loose[0].Itemstack;
+			loose[0].Itemstack = null;
+			loose.MarkSlotDirty(0);
+			alice.InventoryManager.TryGiveItemstack(stack, true);
+			host.Run(300);
+
+			var stench = Assert.Single(Marks(host, alice));
+			Assert.Equal(("stench", bob.PlayerUID, "game:knife-flint"), (stench.Kind, stench.VictimUid, stench.Weapon));
+		}
+
+		[Fact]
+		public void SearcherGetsTheFindingsOfABoundCaptive()
+		{
+			using var host = Start();
+			var alice = host.Join("Alice", admin: true);
+			var bob = host.Join("Bob");
+			host.Chat(alice, "/lhevid add Bob");
+			bob.Entity.WatchedAttributes.SetBool(LHBindSystem.BoundKey, true);
+			bob.Entity.WatchedAttributes.SetString(LHBindSystem.TiedKey, alice.PlayerUID);
+			host.Run(100);
+
+			alice.Interact(bob.Entity);
+			host.Run(200);
+			var loot = alice.Client.OpenedDialogs.OfType<GuiDialogLHLoot>().Single();
+			loot.Root.Find<LeatherTab>(t => t.Label == Lang.Get("lhinsignia:loot-tab-evidence")).Press();
+			host.Run(300);
+
+			string text = string.Join("\n", loot.Root.Walk().OfType<Gui.Rendering.Text.VtmlText>().Select(v => v.Vtml));
+			Assert.Contains(L("evid-insp-blood", "").Split(',')[0], text);
+		}
+
+		[Fact]
+		public void MarksSurviveSaveAndLoadAndExpiredOnesArePruned()
+		{
+			byte[] saved;
+			using (var host = Start())
+			{
+				var alice = host.Join("Alice", admin: true);
+				var bob = host.Join("Bob");
+				host.Chat(alice, "/lhevid add Bob");
+				host.Chat(alice, "/lhevid stench Alice");
+				host.Chat(alice, "/lhevid cool Alice");
+				host.Save();
+				saved = host.Server.SaveGame.Data["lhinsignia-evidence"];
+			}
+			using var again = new GameHost.GameHost(HostTests.ModFolder(), typeof(ElbeVanModSystem).Assembly);
+			again.Server.SaveGame.Data["lhinsignia-evidence"] = saved;
+			again.Start();
+
+			Assert.Equal("blood", Assert.Single(Ev(again).MarksOf("uid-bob")).Kind);
+			Assert.Empty(Ev(again).MarksOf("uid-alice"));
+		}
+
+		[Fact]
+		public void MarksExpireByHotTimeAndByGameDay()
+		{
+			using var host = Start();
+			var alice = host.Join("Alice", admin: true);
+			var bob = host.Join("Bob");
+			host.Chat(alice, "/lhevid add Bob");
+			host.Chat(alice, "/lhevid stench Bob");
+			var marks = Marks(host, bob);
+
+			// The hot time over: stench (no cold life) goes, blood turns cold.
+			foreach (var m in marks) m.HotUntilMs = LHEvidenceSystem.NowMs - 1;
+			Assert.Equal("blood", Assert.Single(Marks(host, bob)).Kind);
+			host.Run(15_100);
+			Assert.Contains(LhHud.Shown(bob.Client), w => Texts(w).Contains(Lang.GetL("en", "lhinsignia:evid-self-counts", 0, 1)));
+
+			// Three weeks of the game calendar later the cold blood is gone too.
+			host.Calendar.StartHours += LHEvidenceSystem.ColdDays * 24;
 			Assert.Empty(Marks(host, bob));
 		}
 	}
