@@ -3,6 +3,7 @@ using System.Text;
 using ElbeVan.Evidence;
 using GameHost;
 using LHCore.Ui;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
@@ -386,6 +387,181 @@ namespace ElbeVan.Tests
 			// Three weeks of the game calendar later the cold blood is gone too.
 			host.Calendar.StartHours += LHEvidenceSystem.ColdDays * 24;
 			Assert.Empty(Marks(host, bob));
+		}
+
+		[Fact]
+		public void WitnessQuestionedWithLConsentsAndTestimonyIsListed()
+		{
+			using var host = Start();
+			var alice = host.Join("Alice");
+			var bob = host.Join("Bob");
+			var carol = host.Join("Carol");
+			alice.TakeInHand("game:knife-flint");
+			Kill(host, alice, bob);
+			host.Respawn(bob);
+			host.Run(200);
+
+			// Bob aims at the witness Carol and presses L; Carol is asked and presses L herself.
+			bob.Entity.TeleportTo(new Vec3d(carol.Entity.Pos.X + 2, carol.Entity.Pos.Y, carol.Entity.Pos.Z));
+			bob.CurrentEntitySelection = new EntitySelection { Entity = carol.Entity };
+			Assert.True(bob.Client.Event.PressKey(GlKeys.L));
+			host.Run(200);
+			Assert.Contains(carol.Told, l => l.Contains(L("witness-ask", "Bob", 12)));
+			carol.CurrentEntitySelection = null;
+			carol.Client.Event.PressKey(GlKeys.L);
+			host.Run(200);
+
+			var testimony = Assert.Single(Marks(host, bob), m => m.Kind == LHWitnessSystem.TestimonyKind);
+			Assert.Equal(carol.PlayerUID, testimony.VictimUid);
+			Assert.Contains(bob.Told, l => l.StartsWith(L("witness-testimony-head", "Carol")) && l.Contains(L("witness-saw-kill", "Bob")));
+			Assert.Contains(L("witness-revealed", "Bob"), carol.Told);
+			host.Chat(bob, "/lhtestimony");
+			Assert.Contains(bob.Told, l => l.StartsWith("- Carol: " + L("witness-saw-kill", "Bob")));
+			host.Chat(carol, "/lhtestimony");
+			Assert.Contains(L("witness-none"), carol.Told);
+
+			// Another mod reports a poisoning through the bridge: the victim carries it.
+			LHCore.LHBridge.WitnessPoison(carol, "hemlock");
+			Assert.Contains(Marks(host, carol), m => m.Kind == LHWitnessSystem.PoisonKind && m.Weapon == "hemlock");
+		}
+
+		static SealDialog SealDialogOf(HostPlayer p) => p.Client.OpenedDialogs.OfType<SealDialog>().Single(d => d.IsOpened());
+		static Plate Button(SealDialog d, string key) => d.Root.Find<Plate>(b => b.Text == Lang.Get("lhinsignia:" + key));
+		static ItemSlot Backpack(HostPlayer p, int i) => p.InventoryManager.GetOwnInventory(GlobalConstants.backpackInvClassName)[i];
+
+		static void Give(GameHost.GameHost host, ItemSlot slot, string code, int n = 1)
+		{
+			slot.Itemstack = new ItemStack(host.Server.World.GetItem(new AssetLocation(code)), n);
+			slot.MarkDirty();
+		}
+
+		[Fact]
+		public void SealDialogSealsWithWaxBindsTheSealAndReleases()
+		{
+			using var host = Start();
+			var alice = host.Join("Alice");
+			alice.TakeInHand("lhinsignia:seal");
+			Give(host, Backpack(alice, 0), "game:clothes-upperbody-shirt");
+			Give(host, Backpack(alice, 1), "lhinsignia:sealingwax", 2);
+			host.Run(100);
+
+			alice.Interact(alice.Entity.Pos.AsBlockPos.DownCopy());
+			host.Run(400);
+			var dlg = SealDialogOf(alice);
+			Assert.True(Button(dlg, "seal-btn-on").Press());
+			host.Run(400);
+
+			var shirt = Backpack(alice, 0).Itemstack;
+			Assert.Equal(alice.PlayerUID, SealMark.ActiveUid(shirt));
+			Assert.Equal(1, Backpack(alice, 1).StackSize);
+			Assert.Equal(alice.PlayerUID, alice.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetString("lhsealOwner"));
+			Assert.Contains(L("seal-ok-on", shirt.GetName()), alice.Told);
+			var dsc = new StringBuilder();
+			var cslot = alice.ClientPlayer.InventoryManager.GetOwnInventory(GlobalConstants.backpackInvClassName)[0];
+			cslot.Itemstack.Collectible.GetHeldItemInfo(cslot, dsc, alice.Client.World, false);
+			Assert.Contains(L("sealmark-on", "Alice"), dsc.ToString());
+
+			Assert.True(Button(dlg, "seal-btn-off").Press());
+			host.Run(400);
+			Assert.Null(SealMark.ActiveUid(shirt));
+			Assert.True(SealMark.Off(shirt));
+		}
+
+		[Fact]
+		public void ForeignSealAndNoWaxAreRefused()
+		{
+			using var host = Start();
+			var alice = host.Join("Alice");
+			var bob = host.Join("Bob");
+			var seal = bob.TakeInHand("lhinsignia:seal");
+			seal.Attributes.SetString("lhsealOwner", alice.PlayerUID);
+			seal.Attributes.SetString("lhsealOwnerName", "Alice");
+			Give(host, Backpack(bob, 0), "game:clothes-upperbody-shirt");
+			Give(host, Backpack(bob, 1), "lhinsignia:sealingwax");
+			host.Run(100);
+
+			// Alice's seal in Bob's hand: the dialog disables the button, the server refuses it.
+			bob.Interact(bob.Entity.Pos.AsBlockPos.DownCopy());
+			host.Run(400);
+			var plate = Button(SealDialogOf(bob), "seal-btn-on");
+			Assert.Equal((false, L("seal-err-notowner")), (plate.Enabled, plate.Why));
+			var seals = bob.Client.ModLoader.GetModSystem<LHSealSystem>();
+			seals.Send("seal", GlobalConstants.backpackInvClassName, 0, "game:clothes-upperbody-shirt");
+			host.Run(300);
+			Assert.Contains(bob.Told, l => l.Contains(L("seal-err-notowner")));
+			Assert.Null(SealMark.Uid(Backpack(bob, 0).Itemstack));
+			Assert.Equal(1, Backpack(bob, 1).StackSize);
+
+			// Bob's own seal without wax.
+			bob.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.RemoveAttribute("lhsealOwner");
+			Backpack(bob, 1).Itemstack = null;
+			Backpack(bob, 1).MarkDirty();
+			host.Run(100);
+			seals.Send("seal", GlobalConstants.backpackInvClassName, 0, "game:clothes-upperbody-shirt");
+			host.Run(300);
+			Assert.Contains(bob.Told, l => l.Contains(L("seal-err-nowax")));
+			Assert.Null(SealMark.Uid(Backpack(bob, 0).Itemstack));
+		}
+
+		static readonly GlKeys[] ArrowKeys = { GlKeys.Up, GlKeys.Right, GlKeys.Down, GlKeys.Left };
+
+		/// <summary>Bob holds Alice's sealed shirt and a rasp in his left hand and starts filing: sneak and right-click.</summary>
+		static HostPlayer StartFiling(GameHost.GameHost host)
+		{
+			var bob = host.Join("Bob");
+			var shirt = bob.TakeInHand("game:clothes-upperbody-shirt");
+			SealMark.Put(shirt, "uid-alice", "Alice", LHEvidenceSystem.NowMs);
+			Give(host, bob.Entity.LeftHandItemSlot, "lhinsignia:rasp");
+			host.Run(100);
+			bob.Sneak(true);
+			Assert.True(bob.Client.Event.PressMouse(EnumMouseButton.Right));
+			host.Run(100);
+			return bob;
+		}
+
+		/// <summary>Waits for the step's arrow on the HUD and presses it (or another arrow when wrong).</summary>
+		static void Press(GameHost.GameHost host, HostPlayer p, bool right)
+		{
+			host.Run(800);
+			string arrow = LhHud.Shown(p.Client).SelectMany(Texts).First(t => t is "↑" or "→" or "↓" or "←");
+			int dir = Array.IndexOf(new[] { "↑", "→", "↓", "←" }, arrow);
+			p.Client.Event.PressKey(ArrowKeys[right ? dir : (dir + 2) % 4]);
+			host.Run(100);
+		}
+
+		[Fact]
+		public void FilingASealOffCleanly()
+		{
+			using var host = Start();
+			var bob = StartFiling(host);
+			var shirt = bob.InventoryManager.ActiveHotbarSlot.Itemstack;
+
+			for (int i = 0; i < LHSealSystem.Steps; i++) Press(host, bob, true);
+
+			Assert.Null(SealMark.Tree(shirt));
+			Assert.Contains(L("seal-file-clean", shirt.GetName()), bob.Told);
+			Assert.Equal(39, bob.Entity.LeftHandItemSlot.Itemstack.Collectible.GetRemainingDurability(bob.Entity.LeftHandItemSlot.Itemstack));
+		}
+
+		[Fact]
+		public void FilingOutcomeFollowsTheErrorCount()
+		{
+			using var host = Start();
+			// Two wrong keys: filed, with traces.
+			var bob = StartFiling(host);
+			var shirt = bob.InventoryManager.ActiveHotbarSlot.Itemstack;
+			for (int i = 0; i < LHSealSystem.Steps; i++) Press(host, bob, i >= 2);
+			Assert.True(SealMark.Filed(shirt));
+			Assert.Contains(L("seal-file-traces", shirt.GetName(), 2), bob.Told);
+
+			// Idle: each step times out on the 100 ms tick; the third miss scratches the seal.
+			SealMark.Put(shirt, "uid-alice", "Alice", LHEvidenceSystem.NowMs);
+			bob.InventoryManager.ActiveHotbarSlot.MarkDirty();
+			host.Run(500);
+			Assert.True(bob.Client.Event.PressMouse(EnumMouseButton.Right));
+			host.Run(3 * (LHSealSystem.StepMs + 250));
+			Assert.True(SealMark.Scratched(shirt));
+			Assert.Contains(L("seal-file-fail"), bob.Told);
 		}
 	}
 }
