@@ -1,4 +1,4 @@
-// Stand-in for the game engine: what the engine shows of an entity when a player looks at it (its behaviours' info text), and a world loaded again from its save.
+// Stand-in for the game engine: what the engine shows of an entity when a player looks at it (its behaviours' info text).
 namespace Vintagestory.API.Common.Entities
 {
 	public partial class Entity
