@@ -1,4 +1,4 @@
-// Stand-in for the game engine's block type loading and land claims: the block properties it reads from block JSON (replaceable, sidesolid, sounds), and claim checks answered by the server's place-or-break handlers.
+// Stand-in for the game engine's block type loading and land claims: the block properties it reads from block JSON (replaceable, sidesolid, sounds, material), and claim checks answered by the server's place-or-break handlers.
 using Newtonsoft.Json.Linq;
 
 namespace GameHost
@@ -6,7 +6,7 @@ namespace GameHost
 	/// <summary>The properties the engine reads from a block type's JSON.</summary>
 	public static class HostBlockTypes
 	{
-		/// <summary>"replaceable", "sidesolid" ("all" and then per face code), "sounds" ("place").</summary>
+		/// <summary>"replaceable", "sidesolid" ("all" and then per face code), "sounds" ("place"), "blockmaterial".</summary>
 		internal static void Fill(Block block, JObject json)
 		{
 			block.Replaceable = (int?)json["replaceable"] ?? 0;
@@ -17,6 +17,7 @@ namespace GameHost
 				foreach (string face in new[] { "north", "east", "south", "west", "up", "down" })
 					block.SideSolid[BlockFacing.FromCode(face).Index] = (bool?)solid[face] ?? all;
 			}
+			if (Enum.TryParse((string)json["blockmaterial"], true, out EnumBlockMaterial material)) block.BlockMaterial = material;
 			if ((string)json["sounds"]?["place"] is string place) block.Sounds = new BlockSounds { Place = new AssetLocation(place) };
 		}
 	}

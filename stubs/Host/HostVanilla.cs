@@ -40,7 +40,7 @@ namespace GameHost
 			return File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : null;
 		}
 
-		/// <summary>The type properties the engine reads from item and block JSON: tool, durability, attack power, nutrition.</summary>
+		/// <summary>The type properties the engine reads from item and block JSON: tool, durability, attack power, nutrition, block material.</summary>
 		internal static void FillProperties(CollectibleObject c, JObject json)
 		{
 			c.Durability = (int?)json["durability"] ?? 0;
