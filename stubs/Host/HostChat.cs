@@ -1,18 +1,6 @@
 // Stand-in for the game engine's host: chat commands (sub-commands, argument parsers, privileges, preconditions) run for a player, with the result's message sent back to the caller; the game's own /kill.
 namespace GameHost
 {
-	/// <summary>A one-word argument.</summary>
-	public class WordArgParser : ICommandArgumentParser
-	{
-		public string ArgName { get; }
-		public WordArgParser(string argName) { ArgName = argName; }
-		public bool TryParse(Queue<string> words, out object value)
-		{
-			value = words.Count > 0 ? words.Dequeue() : null;
-			return value != null;
-		}
-	}
-
 	/// <summary>The server's chat commands by name.</summary>
 	public class HostChatCommands : IChatCommandApi
 	{
@@ -89,16 +77,10 @@ namespace GameHost
 				return TextCommandResult.Error(SubCommands.Count > 0 ? "Choose a subcommand: " + string.Join(", ", SubCommands.Values.Select(s => s.Name)) : "This command does nothing", "nosubcommand");
 			for (int i = 0; i < parsers.Count; i++)
 			{
-				if (parsers[i] is Vintagestory.API.Common.WordArgParser w)
-				{
-					// The engine's word parser: the next word.
-					if (words.Count == 0) return TextCommandResult.Error("Missing argument: " + w.ArgName, "missingarg");
-					args[i] = words.Dequeue();
-					continue;
-				}
-				if (parsers[i] is not WordArgParser p) return TextCommandResult.Error("Unsupported argument parser " + parsers[i]?.GetType().Name);
-				if (!p.TryParse(words, out object value)) return TextCommandResult.Error("Missing argument: " + p.ArgName, "missingarg");
-				args[i] = value;
+				// The engine's word parser takes the next word.
+				if (parsers[i] is not WordArgParser w) return TextCommandResult.Error("Unsupported argument parser " + parsers[i]?.GetType().Name);
+				if (words.Count == 0) return TextCommandResult.Error("Missing argument: " + w.ArgName, "missingarg");
+				args[i] = words.Dequeue();
 			}
 			return handler(args);
 		}
