@@ -107,7 +107,7 @@ namespace GameHost
 		{
 			Api = api;
 			BlockAccessor = new HostBlockAccessor(this);
-			Blocks.Add(new Block { Code = new AssetLocation("game", "air"), BlockId = 0 });
+			Blocks.Add(new Block { Code = new AssetLocation("game", "air"), BlockId = 0, Replaceable = 9999 });
 		}
 
 		ICoreAPI IWorldAccessor.Api => Api;
