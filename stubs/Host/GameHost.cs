@@ -8,7 +8,7 @@ namespace GameHost
 	/// Plays the game's part: <c>new GameHost(modFolder, modAssembly).Start()</c> loads the mod's systems and assets on the server,
 	/// <see cref="Join"/> adds a player with its client, <see cref="Chat"/> types a line for a player, <see cref="Run"/> advances time.
 	/// </summary>
-	public class GameHost : IDisposable
+	public partial class GameHost : IDisposable
 	{
 		/// <summary>Path of the player's entity type, which entity patches target.</summary>
 		public const string PlayerEntityFile = "game:entities/humanoid/player";
@@ -55,7 +55,7 @@ namespace GameHost
 			var player = HostVanilla.EntityJson(this, "entities/humanoid/player")
 				?? new JObject { ["code"] = "player", ["server"] = new JObject { ["behaviors"] = new JArray() }, ["client"] = new JObject { ["behaviors"] = new JArray() } };
 			Assets.ApplyPatches(PlayerEntityFile, player, Server.Logger);
-			EntityTypes["game:player"] = new EntityProperties { Code = new AssetLocation("game", "player"), HostJson = player, Attributes = new JsonObject(player["attributes"]) };
+			EntityTypes["game:player"] = new EntityProperties { Code = new AssetLocation("game", "player"), HostJson = player, Attributes = new JsonObject(player["attributes"]), Client = ClientProperties(player) };
 			LoadSide(Server);
 			Server.Event.RaiseSaveGameLoaded();
 			Server.Event.RaiseGameReady();
@@ -135,6 +135,7 @@ namespace GameHost
 		/// <summary>The behaviour codes one side gives entities of this type (its JSON's server / client "behaviors").</summary>
 		internal IEnumerable<string> BehaviorCodes(EntityProperties type, EnumAppSide side)
 		{
+			if (side == EnumAppSide.Client && type?.Client?.BehaviorsAsJsonObj is JsonObject[] client) return client.Select(b => b["code"].AsString()).Where(c => c != null);
 			var list = type?.HostJson?[side == EnumAppSide.Server ? "server" : "client"]?["behaviors"] as JArray;
 			return list == null ? Enumerable.Empty<string>() : list.Select(b => b is JObject o ? (string)o["code"] : (string)b).Where(c => c != null);
 		}
