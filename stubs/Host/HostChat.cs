@@ -89,7 +89,9 @@ namespace GameHost
 				return TextCommandResult.Error(SubCommands.Count > 0 ? "Choose a subcommand: " + string.Join(", ", SubCommands.Values.Select(s => s.Name)) : "This command does nothing", "nosubcommand");
 			for (int i = 0; i < parsers.Count; i++)
 			{
-				if (parsers[i] is not WordArgParser p) return TextCommandResult.Error("Unsupported argument parser " + parsers[i]?.GetType().Name);
+				// The engine's Parsers.Word gives its own parser, read here as the host's.
+				var p = parsers[i] is Vintagestory.API.Common.WordArgParser w ? new WordArgParser(w.ArgName) : parsers[i] as WordArgParser;
+				if (p == null) return TextCommandResult.Error("Unsupported argument parser " + parsers[i]?.GetType().Name);
 				if (!p.TryParse(words, out object value)) return TextCommandResult.Error("Missing argument: " + p.ArgName, "missingarg");
 				args[i] = value;
 			}

@@ -1,4 +1,7 @@
 // Tests: pillories, stocks, punishment boards and branding (issue 7) as the host runs them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using GameHost;
 using LHCore.Ui;
 using Vintagestory.API.Common;
@@ -272,8 +275,10 @@ namespace ElbeVan.Tests
 			host.Run(100);
 			LockThroughDialog(host, alice, 10);
 
-			host.Chat(bob, "/kill");
+			// A heavy blow kills him (a prisoner may not end his own life by command).
+			bob.Entity.ReceiveDamage(new DamageSource { Type = EnumDamageType.BluntAttack }, 1000);
 			host.Run(100);
+			Assert.False(bob.Entity.Alive);
 			Assert.False(Board(host).Occupied);
 			Assert.False(BlockStocks.IsStocked(bob.Entity));
 			host.Respawn(bob);
@@ -410,6 +415,184 @@ namespace ElbeVan.Tests
 			carol.Attack(bob.Entity);
 			Assert.True(health.Health < hp);
 			Assert.Equal(3, Board(host).Strikes);
+		}
+
+		[Fact]
+		public void J10_PenaltiesAreSavedLoadedReappliedAndDecay()
+		{
+			var (host, alice, bob) = Headblock();
+			alice.Attack(bob.Entity);
+			host.Run(100);
+			host.Save();
+			var saved = new Dictionary<string, byte[]>(host.Server.SaveGame.Data);
+			host.Dispose();
+
+			using var next = new GameHost.GameHost(HostTests.ModFolder(), typeof(ElbeVanModSystem).Assembly);
+			foreach (var kv in saved) next.Server.SaveGame.Data[kv.Key] = kv.Value;
+			next.Start();
+			var bob2 = next.Join("Bob");
+			// Joining applies the loaded penalty and tells him of it.
+			Assert.Equal(-2f, Stat(bob2, "maxhealthExtraPoints", "lhpunish"));
+			Assert.Contains(bob2.Told, l => l.Contains(L("punish-title")));
+			next.Chat(bob2, "/lhstatus");
+			Assert.Contains(bob2.Told, l => l.Contains(L("punish-hp", "2", 0).Split(',')[0]) && l.Contains(L("punish-walk", 10, 0).Split(',')[0]));
+
+			// Respawn applies it again; four game days later the 3-day penalty is gone on the next 10 s tick.
+			bob2.Entity.Stats.Remove("maxhealthExtraPoints", "lhpunish");
+			next.Respawn(bob2);
+			Assert.Equal(-2f, Stat(bob2, "maxhealthExtraPoints", "lhpunish"));
+			next.Calendar.StartHours += 4 * 24;
+			next.StepMs = 500;
+			next.Run(10500);
+			Assert.Equal(0f, Stat(bob2, "maxhealthExtraPoints", "lhpunish"));
+			Assert.Equal(0f, Stat(bob2, "walkspeed", "lhpunish"));
+		}
+
+		[Fact]
+		public void AdminListsAndClearsPenalties()
+		{
+			var (host, alice, bob) = Headblock();
+			using var _ = host;
+			alice.Attack(bob.Entity);
+			host.Run(100);
+
+			host.Chat(bob, "/lhpunish list");
+			Assert.DoesNotContain(bob.Told, l => l.StartsWith("Bob:"));
+			host.Chat(alice, "/lhpunish list");
+			Assert.Contains(alice.Told, l => l.StartsWith("Bob:"));
+			host.Chat(alice, "/lhpunish clear Nobody");
+			Assert.Contains("Нет штрафов у Nobody", alice.Told);
+			host.Chat(alice, "/lhpunish clear bob");
+			Assert.Contains("Сняты штрафы: Bob", alice.Told);
+			Assert.Equal(0f, Stat(bob, "maxhealthExtraPoints", "lhpunish"));
+			host.Chat(bob, "/lhstatus");
+			Assert.Contains(L("punish-none"), bob.Told);
+		}
+
+		[Fact]
+		public void J15_SneakUseOfTheBrandingIronSetsItsTerm()
+		{
+			var (host, alice, bob) = Setup();
+			using var _ = host;
+			alice.TakeInHand("lhinsignia:brandingiron");
+			alice.Sneak(true);
+			host.Run(100);
+
+			alice.Interact(bob.Entity);
+			var dlg = Dialog<GuiDialogLHTerm>(alice);
+			Assert.NotNull(dlg);
+			// 500 days is beyond 12 months of 9 days.
+			dlg.Root.Find<TubeSlider>().Drag(500);
+			Dialog<GuiDialogLHTerm>(alice).Root.Walk().OfType<Plate>().Single(pl => pl.Text == L("brand-term-ok")).Press();
+			host.Run(200);
+
+			Assert.Equal(108, alice.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetInt(ItemLHBrandingIron.DaysAttr, 0));
+			Assert.Equal(108, alice.ClientPlayer.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetInt(ItemLHBrandingIron.DaysAttr, 0));
+			Assert.Contains(alice.Told, l => l.Contains(L("brand-term-set", L("brand-term-value", 108, "12"))));
+		}
+
+		[Fact]
+		public void J16_BrandingABoardedPlayerShowsHisNameToAll()
+		{
+			var (host, alice, bob) = Setup();
+			using var _ = host;
+			Bind(bob, alice);
+			host.Run(100);
+			LockThroughDialog(host, alice, 10);
+			alice.TakeInHand("lhinsignia:brandingiron");
+			host.Run(100);
+
+			Assert.True(alice.Interact(bob.Entity, holdMs: 3100));
+			host.Run(200);
+
+			var wa = bob.Entity.WatchedAttributes;
+			Assert.Equal(host.Calendar.TotalDays + 27, wa.GetDouble(LHBrandSystem.UntilKey, 0), 1);
+			Assert.Equal("Bob", wa.GetString(LHBrandSystem.NameKey));
+			Assert.True(host.Server.SaveGame.Data.ContainsKey("lhinsignia-brands"));
+			Assert.Contains(bob.Told, l => l.Contains(L("brand-victim", 27)));
+			Assert.Contains(alice.Told, l => l.Contains(L("brand-done", "Bob", 27)));
+			// Alice's client draws the tag texture; no player carries the game's own name tag.
+			Assert.Contains(alice.Client.Render.Frame, d => d.Kind == "2d" && alice.Client.Render.Textures[d.TextureId].Source == "cairo");
+			Assert.DoesNotContain(host.EntityTypes["game:player"].Client.BehaviorsAsJsonObj, b => b["code"].AsString() == "nametag");
+			Assert.DoesNotContain(host.LogLines, l => l.Contains("no behaviour class nametag"));
+		}
+
+		[Fact]
+		public void BrandNeedsABoardedTargetExpiresAndAdminsClearIt()
+		{
+			var (host, alice, bob) = Setup();
+			using var _ = host;
+			alice.TakeInHand("lhinsignia:brandingiron");
+			host.Run(100);
+			alice.Interact(bob.Entity, holdMs: 3100);
+			host.Run(100);
+			Assert.Contains(alice.Told, l => l.Contains(L("brand-need-boarded")));
+			Assert.Equal(0, bob.Entity.WatchedAttributes.GetDouble(LHBrandSystem.UntilKey, 0));
+
+			Bind(bob, alice);
+			host.Run(100);
+			LockThroughDialog(host, alice, 10);
+			alice.Interact(bob.Entity, holdMs: 3100);
+			host.Run(100);
+			host.Chat(alice, "/lhbrand list");
+			Assert.Contains(alice.Told, l => l.StartsWith("Bob:"));
+			host.Chat(alice, "/lhbrand clear bob");
+			Assert.Contains("Клеймо снято: bob", alice.Told);
+			Assert.Equal(0, bob.Entity.WatchedAttributes.GetDouble(LHBrandSystem.UntilKey, 0));
+
+			// Branded again; 28 days on the 10 s tick lets it fade.
+			alice.Interact(bob.Entity, holdMs: 3100);
+			host.Run(100);
+			Assert.True(LHBrandSystem.IsBranded(bob.Entity));
+			host.Calendar.StartHours += 28 * 24;
+			host.StepMs = 500;
+			host.Run(10500);
+			Assert.False(LHBrandSystem.IsBranded(bob.Entity));
+			Assert.Equal("", bob.Entity.WatchedAttributes.GetString(LHBrandSystem.NameKey));
+			host.Chat(alice, "/lhbrand list");
+			Assert.Contains("Клейм нет", alice.Told);
+		}
+
+		[Fact]
+		public void J20_ClientsKeepABoardedBodyAtTheBoardsYaw()
+		{
+			var (host, alice, bob) = Setup("lhinsignia:pillory-east");
+			using var _ = host;
+			Bind(bob, alice);
+			host.Run(100);
+			LockThroughDialog(host, alice, 10);
+			var copy = bob.ClientCopies[alice.Client].Entity;
+			copy.BodyYaw = 0; copy.Pos.Yaw = 0;
+
+			host.Run(100);
+
+			float yaw = (float)Math.PI / 2;
+			Assert.Equal(yaw, copy.BodyYaw, 3);
+			Assert.Equal(yaw, copy.Pos.Yaw, 3);
+			Assert.Equal(yaw, bob.ClientPlayer.Entity.BodyYaw, 3);
+		}
+
+		[Fact]
+		public void J21_BoardInfoShowsTimeLeftAndPunishBoardsFaceThePlacer()
+		{
+			var (host, alice, bob) = Setup();
+			using var _ = host;
+			Bind(bob, alice);
+			host.Run(100);
+			LockThroughDialog(host, alice, 12);
+			var cblock = alice.Client.World.BlockAccessor.GetBlock(At);
+			Assert.Contains(L("board-info-left", 12), cblock.GetPlacedBlockInfo(alice.Client.World, At, alice.ClientPlayer));
+
+			// Alice stands west of the spot: the headblock faces west, its box turned with it.
+			var spot = new BlockPos((int)alice.Entity.Pos.X + 4, At.Y, (int)alice.Entity.Pos.Z, 0);
+			alice.TakeInHand("lhinsignia:headblock-north");
+			Assert.True(alice.PlaceBlock(spot));
+			var placed = host.Server.World.BlockAccessor.GetBlock(spot);
+			Assert.Equal("headblock-west", placed.Code.Path);
+			var box = placed.GetSelectionBoxes(host.Server.World.BlockAccessor, spot).Single();
+			Assert.Equal(0.25f, box.X1, 3);
+			Assert.Equal(0f, box.Z1, 3);
+			Assert.Equal("headblock-north", placed.GetDrops(host.Server.World, spot, alice).Single().Collectible.Code.Path);
 		}
 	}
 }
