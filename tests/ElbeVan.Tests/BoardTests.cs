@@ -44,7 +44,7 @@ namespace ElbeVan.Tests
 		{
 			alice.Interact(At);
 			var dlg = Dialog<GuiDialogLHTerm>(alice);
-			Assert.True(dlg != null, string.Join("\n", host.LogLines.Concat(alice.Told)));
+			Assert.NotNull(dlg);
 			dlg.Root.Find<TubeSlider>().Drag(minutes);
 			Assert.True(Dialog<GuiDialogLHTerm>(alice).Root.Find<HoldPlate>().Hold(900));
 			host.Run(200);
@@ -503,6 +503,8 @@ namespace ElbeVan.Tests
 			host.Run(100);
 
 			Assert.True(alice.Interact(bob.Entity, holdMs: 3100));
+			// Alice looks south, at Bob in the pillory.
+			alice.Entity.Pos.Yaw = (float)Math.PI;
 			host.Run(200);
 
 			var wa = bob.Entity.WatchedAttributes;
