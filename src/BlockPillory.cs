@@ -132,7 +132,7 @@ public class BlockPillory : Block
     private static bool HoldsKey(IPlayer p) => p?.InventoryManager?.ActiveHotbarSlot?.Itemstack?.Collectible is ItemLHShackleKey;
 
     /// <summary>Время последнего отпирания на клиенте: тот же клик не откроет диалог.</summary>
-    static long cliLastUnlockMs = long.MinValue / 2;
+    static long cliLastUnlockMs;
     /// <summary>Ключ в руке подходит к замку кандалов жертвы; если замка нет, подходит любой ключ.</summary>
     private static bool KeyFits(EntityPlayer occ, IPlayer byPlayer)
     {
@@ -337,11 +337,9 @@ public class BlockPillory : Block
                 if (key) LHCore.LHOverlay.Hold = .01f;
                 return true;
             }
-            // On an empty board, holding a key or being within 1500 ms after a completed unlock
-            // blocks the dialog, so the click that freed a prisoner does not reopen it; an unlock
-            // "in the future" (a clock restarted with a new world) blocks nothing.
-            long sinceUnlock = world.ElapsedMilliseconds - cliLastUnlockMs;
-            if (key || sinceUnlock >= 0 && sinceUnlock < (long)(UnlockSeconds * 1000)) return false;
+            // On an empty board, holding a key or being within 1500 ms of a completed unlock
+            // blocks the dialog, so the click that freed a prisoner does not reopen it.
+            if (key || world.ElapsedMilliseconds - cliLastUnlockMs < (long)(UnlockSeconds * 1000)) return false;
             // Runs the same prisoner search on the client so the notice can be shown without
             // opening the dialog.
             if (FindPrisoner(world, blockSel.Position, byPlayer?.Entity, needRope) == null) { LHNotice.Show(world.Api as Vintagestory.API.Client.ICoreClientAPI, "lhboard", Lang.Get("lhinsignia:" + msg + "-needprisoner")); return false; }

@@ -279,7 +279,6 @@ public class LHKnockoutSystem : ModSystem
     public override void Dispose()
     {
         LHOverlay.Dispose();
-        GetUpUntilMs = 0;   // a get-up lock ends with the world it began in
     }
 
     /// <summary>Holds the local player's camera, facing and movement still while knocked out and getting up.</summary>

@@ -27,7 +27,11 @@ namespace GameHost
 		/// <summary>The ModConfig folder (a fresh temporary folder per host).</summary>
 		public string ConfigFolder { get; }
 		public HostCalendar Calendar { get; }
-		public long ElapsedMilliseconds { get; private set; }
+		/// <summary>The game's clock runs from the program's start, not the world's: each host in this process starts an hour past the last one's time.</summary>
+		public long ElapsedMilliseconds { get; private set; } = processClock + 3_600_000;
+		/// <summary>The clock when this host started; the calendar counts from it.</summary>
+		public long StartMilliseconds { get; } = processClock + 3_600_000;
+		static long processClock;
 		/// <summary>Length of one host step in Run, in milliseconds.</summary>
 		public int StepMs { get; set; } = 50;
 		/// <summary>Called for every line a player is told (the example prints them).</summary>
@@ -199,7 +203,7 @@ namespace GameHost
 		/// <summary>One step: the clock moves, last step's packets arrive, the server's timers fire, each client is synced, runs its timers, tasks and renderers.</summary>
 		public void Step()
 		{
-			ElapsedMilliseconds += StepMs;
+			processClock = ElapsedMilliseconds += StepMs;
 			Action[] deliver;
 			lock (pending) { deliver = pending.ToArray(); pending.Clear(); }
 			foreach (var d in deliver) d();

@@ -11,7 +11,7 @@ namespace GameHost
 		public float SpeedOfTime => 60f;
 		public float CalendarSpeedMul => 0.5f;
 		public int DaysPerMonth => 9;
-		public double TotalHours => StartHours + host.ElapsedMilliseconds / 1000.0 * SpeedOfTime * CalendarSpeedMul / 3600.0;
+		public double TotalHours => StartHours + (host.ElapsedMilliseconds - host.StartMilliseconds) / 1000.0 * SpeedOfTime * CalendarSpeedMul / 3600.0;
 		public double TotalDays => TotalHours / 24.0;
 	}
 
