@@ -417,9 +417,8 @@ namespace ElbeVan.Tests
 			var bob = host.Join("Bob");
 			var amulet = Wear(alice, "lhinsignia:amulet-iron", EnumCharacterDressType.Neck);
 			bob.TakeInHand("game:knife-flint");
-			// Bob looks down at Alice's legs, where the amulet's band (0..1 above the feet) lies.
+			// A level blow lands at 1.5, in the amulet's band (1.2..1.7 above the feet).
 			bob.Entity.Pos.Yaw = (float)(Math.PI / 2);
-			bob.Entity.Pos.Pitch = -0.5f;
 			host.Run(100);
 
 			float before = Health(alice);
@@ -439,15 +438,16 @@ namespace ElbeVan.Tests
 			var amulet = Wear(alice, "lhinsignia:amulet-iron", EnumCharacterDressType.Neck);
 			bob.TakeInHand("game:knife-flint");
 			bob.Entity.Pos.Yaw = (float)(Math.PI / 2);
+			bob.Entity.Pos.Pitch = -0.5f;
 			host.Run(100);
 
-			// A level blow lands at 1.5, above the band.
+			// A blow aimed low lands below the band.
 			float before = Health(alice);
 			bob.Attack(alice.Entity);
 			Assert.Equal(before - 1.5f, Health(alice), 3);
 
-			// Aimed low, but under chain armour the amulet gives nothing.
-			bob.Entity.Pos.Pitch = -0.5f;
+			// Level, but under chain armour the amulet gives nothing.
+			bob.Entity.Pos.Pitch = 0;
 			Wear(alice, "game:armor-body-chain-iron", EnumCharacterDressType.ArmorBody);
 			before = Health(alice);
 			bob.Attack(alice.Entity);
