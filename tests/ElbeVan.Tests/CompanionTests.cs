@@ -1,5 +1,6 @@
 // Tests: the companion code's parts that the jobs rest on, run through the host.
 using GameHost;
+using LHCore;
 using LHCore.Ui;
 using Xunit;
 
@@ -19,6 +20,19 @@ namespace ElbeVan.Tests
 
 			Assert.Contains(bob.Told, l => l.Contains("Press Up to wrench free."));
 			Assert.DoesNotContain(alice.Told, l => l.Contains("wrench free"));
+		}
+
+		[Fact]
+		public void AThrowingTickIsLoggedWithItsLabelAndKeepsRunning()
+		{
+			using var host = HostTests.StartHost();
+			int calls = 0;
+			host.Server.Event.RegisterGameTickListener(LHTicks.W("lhtest-tick", _ => { calls++; throw new InvalidOperationException("boom"); }), 100);
+
+			host.Run(1000);
+
+			Assert.True(calls >= 5);
+			Assert.Single(host.LogLines, l => l.Contains("lhtest-tick") && l.Contains("boom"));
 		}
 	}
 }
