@@ -122,8 +122,6 @@ namespace LHCore.Ui
 
 		/// <summary>The built tree while open (title line, then the body); null while closed.</summary>
 		public Widget Root { get; private set; }
-		/// <summary>The window title.</summary>
-		public string TitleText => Title;
 		/// <summary>The top left corner on screen, set when the tree is built.</summary>
 		public Vector2 Pos { get; private set; }
 

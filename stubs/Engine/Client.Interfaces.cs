@@ -51,8 +51,6 @@ namespace Vintagestory.API.Client
 		ITextureAtlasAPI ItemTextureAtlas { get; }
 		IClientNetworkAPI Network { get; }
 		IRenderAPI Render { get; }
-		/// <summary>Shows a line in this client's chat (the host records it as told to the player).</summary>
-		void ShowChatMessage(string message);
 		ITesselatorAPI Tesselator { get; }
 		/// <summary>Shows an in-game error notice on this client (the host records it as told to the player).</summary>
 		void TriggerIngameError(object sender, string errorCode, string text);

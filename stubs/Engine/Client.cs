@@ -244,7 +244,6 @@ namespace Vintagestory.API.Client
 		public int Id { get; }
 		public MeshData Data { get; }
 		internal MeshRef(GameHost.HostRender render, int id, MeshData data) { this.render = render; Id = id; Data = data; }
-		public bool Disposed => !render.Meshes.Contains(this);
 		public void Dispose() => render.Meshes.Remove(this);
 	}
 
@@ -267,7 +266,6 @@ namespace Vintagestory.API.Client
 		public int Id { get; }
 		public MeshData Data { get; }
 		internal MultiTextureMeshRef(GameHost.HostRender render, int id, MeshData data) { this.render = render; Id = id; Data = data; }
-		public bool Disposed => !render.Meshes.Contains(this);
 		public void Dispose() => render.Meshes.Remove(this);
 	}
 

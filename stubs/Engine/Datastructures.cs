@@ -147,13 +147,6 @@ namespace Vintagestory.API.Datastructures
 			return ms.ToArray();
 		}
 
-		/// <summary>Reads a tree written by ToBytes.</summary>
-		public static TreeAttribute FromBytes(byte[] data)
-		{
-			using var r = new BinaryReader(new MemoryStream(data));
-			return Read(r);
-		}
-
 		internal void Write(BinaryWriter w)
 		{
 			w.Write(values.Count);

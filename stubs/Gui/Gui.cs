@@ -102,17 +102,14 @@ namespace Gui.Widgets.Animations
 		public Curve Curve { get; }
 	}
 
-	/// <summary>An easing curve from time fraction to progress fraction.</summary>
+	/// <summary>An easing curve, named by an animation; the stand-in draws no frames, so it holds no function.</summary>
 	public partial class Curve
 	{
-		readonly Func<float, float> f;
-		public Curve(Func<float, float> f) { this.f = f; }
-		public float Transform(float t) => f(Math.Clamp(t, 0f, 1f));
 	}
 
 	public static partial class Curves
 	{
-		public static Curve EaseOut { get; } = new(t => 1 - (1 - t) * (1 - t));
+		public static Curve EaseOut { get; } = new();
 	}
 
 }

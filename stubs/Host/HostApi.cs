@@ -168,9 +168,6 @@ namespace GameHost
 		public ITextureAtlasAPI ItemTextureAtlas => null;
 		public ITesselatorAPI Tesselator => null;
 
-		/// <summary>A chat line shown on this client; kept in the player's Told list.</summary>
-		public void ShowChatMessage(string message) => Player.Tell(message);
-
 		/// <summary>An in-game error notice shown on this client; kept in the player's Told list.</summary>
 		public void TriggerIngameError(object sender, string errorCode, string text) => Player.Tell($"[error {errorCode}] {text}");
 

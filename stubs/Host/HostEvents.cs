@@ -84,7 +84,6 @@ namespace GameHost
 		internal void RaiseDeath(IServerPlayer p, DamageSource s) => Each(PlayerDeath, "PlayerDeath", d => d(p, s));
 		internal void RaiseRespawn(IServerPlayer p) => Each(PlayerRespawn, "PlayerRespawn", d => d(p));
 		internal void RaiseEntitySpawn(Entity e) => Each(OnEntitySpawn, "OnEntitySpawn", d => d(e));
-		internal void RaiseEntityLoaded(Entity e) => Each(OnEntityLoaded, "OnEntityLoaded", d => d(e));
 
 		/// <summary>The chat event: handlers may change the message or consume it; returns the line to broadcast, or null.</summary>
 		internal string RaiseChat(IServerPlayer p, int group, string message)

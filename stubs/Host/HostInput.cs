@@ -1,4 +1,4 @@
-// Stand-in for the game engine's host: a player's hands in the world, as the game runs them on the player's client first and then on the server: right-click use of the held stack on an entity or a block (start, held steps, stop, cancel), attacks, placing and breaking blocks, sneak and sprint, the active hotbar slot.
+// Stand-in for the game engine's host: a player's hands in the world, as the game runs them on the player's client first and then on the server: right-click use of the held stack on an entity or a block (start, held steps, stop), attacks, placing and breaking blocks, sneak and sprint, the active hotbar slot.
 namespace GameHost
 {
 	public partial class HostPlayer
@@ -13,9 +13,6 @@ namespace GameHost
 			public bool Client, Server;
 		}
 		Use use;
-
-		/// <summary>Whether a right-click use is in progress (ended by its step answering false, <see cref="StopInteract"/> or <see cref="CancelInteract"/>).</summary>
-		public bool Using => use != null;
 
 		EntityPlayer ClientEntity => ClientPlayer?.Entity;
 		ItemSlot ClientSlot => ClientPlayer?.InventoryManager.ActiveHotbarSlot;
@@ -68,7 +65,7 @@ namespace GameHost
 		/// OnHeldInteractStart runs on the client's item with the client's copy of the entity, then (unless a HandInteract handler
 		/// prevents it) on the server's. When neither side handles it, the server raises OnPlayerInteractEntity (mode Interact) and,
 		/// unless prevented, the entity's behaviours' OnInteract run (client copy first, then server).
-		/// Returns whether a held use goes on: <see cref="Hold"/> steps it, <see cref="StopInteract"/> or <see cref="CancelInteract"/> ends it.
+		/// Returns whether a held use goes on: <see cref="Hold"/> steps it, <see cref="StopInteract"/> ends it.
 		/// </summary>
 		public bool StartInteract(Entity target)
 		{
@@ -200,30 +197,6 @@ namespace GameHost
 			if (u.OnBlock) api.Guard("OnBlockInteractStop", () => world.BlockAccessor.GetBlock(u.BlockSel.Position).OnBlockInteractStop(u.Seconds, world, player, client ? Copy(u.BlockSel) : u.BlockSel));
 			else if ((client ? ClientSlot : ServerSlot)?.Itemstack?.Collectible is CollectibleObject c)
 				api.Guard("OnHeldInteractStop " + c.Code, () => c.OnHeldInteractStop(u.Seconds, client ? ClientSlot : ServerSlot, player.Entity, client ? Copy(u.BlockSel) : u.BlockSel, client ? ClientSel(u.Target) : CurrentEntitySelection));
-		}
-
-		/// <summary>Cancels the use in progress (OnHeldInteractCancel or OnBlockInteractCancel) on the client, then on the server; the client's false refuses and the use goes on. Returns whether it ended.</summary>
-		public bool CancelInteract(EnumItemUseCancelReason reason = EnumItemUseCancelReason.ReleasedMouse)
-		{
-			var u = use;
-			if (u == null) return true;
-			if (u.Client && !CancelSide(u, true, reason)) return false;
-			if (u.Server) CancelSide(u, false, reason);
-			use = null;
-			Client.Input.Act(EnumEntityAction.RightMouseDown, false);
-			return true;
-		}
-
-		bool CancelSide(Use u, bool client, EnumItemUseCancelReason reason)
-		{
-			HostApi api = client ? Client : host.Server;
-			HostWorld world = api.HostWorld;
-			IPlayer player = client ? ClientPlayer : this;
-			bool ok = true;
-			if (u.OnBlock) api.Guard("OnBlockInteractCancel", () => ok = world.BlockAccessor.GetBlock(u.BlockSel.Position).OnBlockInteractCancel(u.Seconds, world, player, client ? Copy(u.BlockSel) : u.BlockSel, reason));
-			else if ((client ? ClientSlot : ServerSlot)?.Itemstack?.Collectible is CollectibleObject c)
-				api.Guard("OnHeldInteractCancel " + c.Code, () => ok = c.OnHeldInteractCancel(u.Seconds, client ? ClientSlot : ServerSlot, player.Entity, client ? Copy(u.BlockSel) : u.BlockSel, client ? ClientSel(u.Target) : CurrentEntitySelection, reason));
-			return ok;
 		}
 
 		/// <summary>Right-click on the entity held for holdMs, then released: <see cref="StartInteract(Entity)"/>, <see cref="Hold"/>, <see cref="StopInteract"/>. Returns whether a held use started.</summary>
