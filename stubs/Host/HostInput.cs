@@ -1,4 +1,4 @@
-// Stand-in for the game engine's host: a player's hands in the world, as the game runs them on the player's client first and then on the server: right-click use of the held stack on an entity or a block (start, held steps, stop), attacks, placing and breaking blocks, sneak and sprint, the active hotbar slot.
+// Stand-in for the game engine's host: a player's hands in the world, as the game runs them on the player's client first and then on the server: right-click use of the held stack on an entity or a block (start, held steps, cancel on release, stop), attacks, placing and breaking blocks, sneak and sprint, the active hotbar slot.
 namespace GameHost
 {
 	public partial class HostPlayer
@@ -162,7 +162,7 @@ namespace GameHost
 				bool go = false;
 				if (u.OnBlock) Client.Guard("OnBlockInteractStep", () => go = Client.World.BlockAccessor.GetBlock(u.BlockSel.Position).OnBlockInteractStep(secs, Client.World, ClientPlayer, Copy(u.BlockSel)));
 				else if (ClientSlot?.Itemstack?.Collectible is CollectibleObject cc) Client.Guard("OnHeldInteractStep " + cc.Code, () => go = cc.OnHeldInteractStep(secs, ClientSlot, ClientEntity, Copy(u.BlockSel), ClientSel(u.Target)));
-				if (!go) { StopInteract(); return; }
+				if (!go) { EndUse(); return; }
 			}
 			if (u.Server)
 			{
@@ -178,8 +178,22 @@ namespace GameHost
 			if (!u.Client && !u.Server) use = null;
 		}
 
-		/// <summary>Releases the right mouse button: the use in progress stops (OnHeldInteractStop or OnBlockInteractStop) on the client, then on the server.</summary>
-		public void StopInteract()
+		/// <summary>
+		/// Releases the right mouse button. A use its steps have not ended is cancelled first (OnHeldInteractCancel or
+		/// OnBlockInteractCancel with ReleasedMouse, on the client, then on the server; the client's false refuses and the use
+		/// goes on), then it stops on both sides. Returns whether the use ended.
+		/// </summary>
+		public bool StopInteract()
+		{
+			var u = use;
+			if (u != null && u.Client && !CancelSide(u, true)) return false;
+			if (u != null && u.Server) CancelSide(u, false);
+			EndUse();
+			return true;
+		}
+
+		/// <summary>The use in progress stops (OnHeldInteractStop or OnBlockInteractStop) on the client, then on the server.</summary>
+		void EndUse()
 		{
 			var u = use;
 			use = null;
@@ -187,6 +201,18 @@ namespace GameHost
 			if (u == null) return;
 			if (u.Client) StopSide(u, true);
 			if (u.Server) StopSide(u, false);
+		}
+
+		bool CancelSide(Use u, bool client)
+		{
+			HostApi api = client ? Client : host.Server;
+			HostWorld world = api.HostWorld;
+			IPlayer player = client ? ClientPlayer : this;
+			bool ok = true;
+			if (u.OnBlock) api.Guard("OnBlockInteractCancel", () => ok = world.BlockAccessor.GetBlock(u.BlockSel.Position).OnBlockInteractCancel(u.Seconds, world, player, client ? Copy(u.BlockSel) : u.BlockSel, EnumItemUseCancelReason.ReleasedMouse));
+			else if ((client ? ClientSlot : ServerSlot)?.Itemstack?.Collectible is CollectibleObject c)
+				api.Guard("OnHeldInteractCancel " + c.Code, () => ok = c.OnHeldInteractCancel(u.Seconds, client ? ClientSlot : ServerSlot, player.Entity, client ? Copy(u.BlockSel) : u.BlockSel, client ? ClientSel(u.Target) : CurrentEntitySelection, EnumItemUseCancelReason.ReleasedMouse));
+			return ok;
 		}
 
 		void StopSide(Use u, bool client)

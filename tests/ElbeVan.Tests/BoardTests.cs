@@ -534,6 +534,11 @@ namespace ElbeVan.Tests
 			Bind(bob, alice);
 			host.Run(100);
 			LockThroughDialog(host, alice, 10);
+			// Let go after 1 s: the iron cools off him and no brand is set.
+			alice.Interact(bob.Entity, holdMs: 1000);
+			host.Run(100);
+			Assert.False(LHBrandSystem.IsBranded(bob.Entity));
+			Assert.False(bob.Entity.WatchedAttributes.HasAttribute(LHRestraintFx.HeatKey));
 			alice.Interact(bob.Entity, holdMs: 3100);
 			host.Run(100);
 			host.Chat(alice, "/lhbrand list");
