@@ -12,13 +12,6 @@ public class AssetsTests
 {
     static readonly JsonDocumentOptions Opts = new() { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
 
-    static string Root()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (d != null && !(Directory.Exists(Path.Combine(d.FullName, "assets")) && Directory.Exists(Path.Combine(d.FullName, "src")))) d = d.Parent;
-        return d?.FullName ?? throw new DirectoryNotFoundException("repo root with assets/ and src/");
-    }
-
     static IEnumerable<JsonElement> Docs(string root, string sub) =>
         Directory.GetDirectories(Path.Combine(root, "assets")).Select(dom => Path.Combine(dom, sub)).Where(Directory.Exists)
             .SelectMany(dir => Directory.GetFiles(dir, "*.json"))
@@ -47,7 +40,7 @@ public class AssetsTests
     [Fact]
     public void AssetsUseEveryRegisteredClassAndHoldEveryLangKeyTheCodeNames()
     {
-        string root = Root();
+        string root = HostTests.ModFolder();
         var src = Directory.GetFiles(Path.Combine(root, "src"), "*.cs", SearchOption.AllDirectories)
             .ToDictionary(f => Path.GetFileName(f), File.ReadAllText);
         string all = string.Join("\n", src.Values);
