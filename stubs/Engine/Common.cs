@@ -496,7 +496,7 @@ namespace Vintagestory.API.Common
 	/// <summary>The character inventory's slots, in slot order (the host's character inventory has one slot per value).</summary>
 	public enum EnumCharacterDressType
 	{
-		Head, Shoulder, UpperBody, Necklace, UpperBodyOver, LowerBody, Foot, Hand, Neck, Emblem, Waist, Arm, ArmorHead, ArmorBody, ArmorLegs
+		Unknown = -1, Head, Shoulder, UpperBody, LowerBody, Foot, Hand, Neck, Emblem, Face, Waist, Arm, UpperBodyOver, ArmorHead, ArmorBody, ArmorLegs
 	}
 
 	public enum EnumChatType

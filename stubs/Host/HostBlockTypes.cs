@@ -1,4 +1,4 @@
-// Stand-in for the game engine's block type loading and land claims: the block properties it reads from block JSON (replaceable, sidesolid, sounds, material), and claim checks answered by the server's place-or-break handlers.
+// Stand-in for the game engine's block type loading and land claims: the block properties it reads from block JSON (replaceable, collision box, sidesolid, sounds, material), and claim checks answered by the server's place-or-break handlers.
 using Newtonsoft.Json.Linq;
 
 namespace GameHost
@@ -6,10 +6,11 @@ namespace GameHost
 	/// <summary>The properties the engine reads from a block type's JSON.</summary>
 	public static class HostBlockTypes
 	{
-		/// <summary>"replaceable", "sidesolid" ("all" and then per face code), "sounds" ("place"), "blockmaterial".</summary>
+		/// <summary>"replaceable", "collisionbox" (null: none), "sidesolid" ("all" and then per face code), "sounds" ("place"), "blockmaterial".</summary>
 		internal static void Fill(Block block, JObject json)
 		{
 			block.Replaceable = (int?)json["replaceable"] ?? 0;
+			if (json.GetValue("collisionbox", StringComparison.OrdinalIgnoreCase)?.Type == JTokenType.Null) block.CollisionBoxes = null;
 			if (json["sidesolid"] is JObject solid)
 			{
 				bool all = (bool?)solid["all"] ?? true;

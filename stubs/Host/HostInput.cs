@@ -291,7 +291,7 @@ namespace GameHost
 			return placed;
 		}
 
-		/// <summary>The server places the held block: CanPlaceOrBreakBlock, the block's TryPlaceBlock, one taken from the stack (not in creative), its place sound, the neighbours told.</summary>
+		/// <summary>The server places the held block: CanPlaceOrBreakBlock, the block's TryPlaceBlock (its refusal told as the game lang's placefailure-code line, none for "__ignore__"), one taken from the stack (not in creative), its place sound, the neighbours told.</summary>
 		bool PlaceHeld(BlockSelection sel)
 		{
 			var slot = ServerSlot;
@@ -302,7 +302,7 @@ namespace GameHost
 			host.Server.Guard("TryPlaceBlock " + block.Code, () => placed = block.TryPlaceBlock(host.Server.World, this, slot.Itemstack, sel, ref failure));
 			if (!placed)
 			{
-				if (failure != null) Client.TriggerIngameError(this, failure, Lang.GetL(LanguageCode, "placefailure-" + failure));
+				if (failure != null && failure != "__ignore__") Client.TriggerIngameError(this, failure, Lang.GetL(LanguageCode, "placefailure-" + failure));
 				return false;
 			}
 			if (WorldData.CurrentGameMode != EnumGameMode.Creative) { slot.TakeOut(1); slot.MarkDirty(); }

@@ -1,11 +1,11 @@
 // Stand-in for the game engine's host: players (the server's IServerPlayer and each client's IClientPlayer copy), their inventories, and what each player was told.
 namespace GameHost
 {
-	/// <summary>A player inventory: a fixed number of slots under the game's class name; the hotbar's last slot is the off hand, the character inventory's slots take one dress type each.</summary>
+	/// <summary>A player inventory: a fixed number of slots, its id the game's class name, a dash and the player's uid; the hotbar's last slot is the off hand, the character inventory's slots take one dress type each.</summary>
 	public class HostInventory : InventoryBase
 	{
 		readonly ItemSlot[] slots;
-		public HostInventory(string className, string playerUid, ICoreAPI api, int count) : base(className, className + "-" + playerUid, api)
+		public HostInventory(string className, string playerUid, ICoreAPI api, int count) : base(className, playerUid, api)
 		{
 			ClassName = className;
 			slots = new ItemSlot[count];
@@ -20,7 +20,7 @@ namespace GameHost
 		public override void ToTreeAttributes(ITreeAttribute tree) { }
 	}
 
-	/// <summary>A player's inventories by class name (hotbar, backpack, character, mouse, crafting grid) and the ones opened.</summary>
+	/// <summary>A player's inventories by id (hotbar, backpack, character, mouse, crafting grid, each "class-uid") and the ones opened.</summary>
 	public class HostInventoryManager : IPlayerInventoryManager
 	{
 		public Dictionary<string, IInventory> Inventories { get; } = new();
@@ -28,10 +28,12 @@ namespace GameHost
 		public int ActiveHotbarSlotNumber { get; set; }
 		/// <summary>The player this manager belongs to (a client's copy for a client's manager).</summary>
 		internal IPlayer Owner { get; set; }
+		readonly string uid;
 
 		internal HostInventoryManager(string uid, ICoreAPI api)
 		{
-			void Add(string className, int count) => Inventories[className] = new HostInventory(className, uid, api, count);
+			this.uid = uid;
+			void Add(string className, int count) => Inventories[className + "-" + uid] = new HostInventory(className, uid, api, count);
 			Add(GlobalConstants.hotBarInvClassName ?? "hotbar", 11);
 			Add(GlobalConstants.backpackInvClassName ?? "backpack", 4);
 			Add(GlobalConstants.characterInvClassName ?? "character", 15);
@@ -39,7 +41,7 @@ namespace GameHost
 			Add(GlobalConstants.craftingInvClassName ?? "craftinggrid", 10);
 		}
 
-		public IInventory GetOwnInventory(string inventoryClassName) => Inventories.TryGetValue(inventoryClassName, out var inv) ? inv : null;
+		public IInventory GetOwnInventory(string inventoryClassName) => Inventories.TryGetValue(inventoryClassName + "-" + uid, out var inv) ? inv : null;
 		public IInventory GetHotbarInventory() => GetOwnInventory(GlobalConstants.hotBarInvClassName ?? "hotbar");
 		public ItemSlot ActiveHotbarSlot => GetHotbarInventory()[ActiveHotbarSlotNumber];
 		public ItemSlot MouseItemSlot => GetOwnInventory(GlobalConstants.mouseCursorInvClassName ?? "mouse")[0];

@@ -107,7 +107,7 @@ namespace GameHost
 		{
 			Api = api;
 			BlockAccessor = new HostBlockAccessor(this);
-			Blocks.Add(new Block { Code = new AssetLocation("game", "air"), BlockId = 0, Replaceable = 9999, SideSolid = new bool[6] });
+			Blocks.Add(new Block { Code = new AssetLocation("game", "air"), BlockId = 0, Replaceable = 9999, SideSolid = new bool[6], CollisionBoxes = null });
 		}
 
 		ICoreAPI IWorldAccessor.Api => Api;
@@ -137,8 +137,32 @@ namespace GameHost
 		public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer, bool randomizePitch, float range, float volume)
 			=> Sounds.Add($"{Key(location)}@{posx:0.#},{posy:0.#},{posz:0.#}");
 
-		/// <summary>Nothing in this world blocks a ray: the selections are left as they are.</summary>
-		public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, Func<BlockPos, Block, bool> bfilter, Func<Entity, bool> efilter) { }
+		/// <summary>
+		/// Walks the segment from fromPos to toPos through the world's blocks, in steps of a twentieth of a block: blockSelection is the first block
+		/// that bfilter accepts, with the face the ray entered by, or null when none does. Entities are not traced: entitySelection is left as it is.
+		/// </summary>
+		public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, Func<BlockPos, Block, bool> bfilter, Func<Entity, bool> efilter)
+		{
+			blockSelection = null;
+			double dx = toPos.X - fromPos.X, dy = toPos.Y - fromPos.Y, dz = toPos.Z - fromPos.Z;
+			int steps = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(dx * dx + dy * dy + dz * dz) * 20));
+			BlockPos prev = null;
+			for (int i = 0; i <= steps; i++)
+			{
+				double t = (double)i / steps;
+				var pos = new BlockPos((int)Math.Floor(fromPos.X + dx * t), (int)Math.Floor(fromPos.Y + dy * t), (int)Math.Floor(fromPos.Z + dz * t), 0);
+				if (pos.Equals(prev)) continue;
+				if (bfilter == null || bfilter(pos, BlockAccessor.GetBlock(pos)))
+				{
+					// Entered from the previous block: the face toward it (the start block's face is the one the ray leaves from, reversed).
+					var (fx, fy, fz) = prev == null ? (-Math.Sign(dx), -Math.Sign(dy), -Math.Sign(dz)) : (prev.X - pos.X, prev.Y - pos.Y, prev.Z - pos.Z);
+					var face = fx > 0 ? BlockFacing.EAST : fx < 0 ? BlockFacing.WEST : fz > 0 ? BlockFacing.SOUTH : fz < 0 ? BlockFacing.NORTH : fy > 0 ? BlockFacing.UP : BlockFacing.UP.Opposite;
+					blockSelection = new BlockSelection { Position = pos, Face = face };
+					return;
+				}
+				prev = pos;
+			}
+		}
 
 		internal void MarkBlockEntityDirty(BlockEntity be) { if (Side == EnumAppSide.Server) DirtyBlockEntities.Add(be); }
 

@@ -46,6 +46,11 @@ namespace ElbeVan.Tests
 			var alice = host.Join("Alice");
 			var bob = host.Join("Bob");
 			var carol = host.Join("Carol");
+			// Eve stands 8 blocks off, behind a granite wall.
+			var eve = host.Join("Eve");
+			eve.Entity.Pos.X = 512.5; eve.Entity.Pos.Z = 520.5;
+			int granite = host.Server.World.GetBlock(new AssetLocation("game:rock-granite")).BlockId;
+			for (int x = 506; x <= 520; x++) for (int y = 110; y <= 113; y++) host.Server.World.BlockAccessor.SetBlock(granite, new BlockPos(x, y, 516, 0));
 			var shirt = Wear(host, alice, "game:clothes-upperbody-shirt", EnumCharacterDressType.UpperBody);
 			alice.TakeInHand("game:knife-flint");
 			host.Run(100);
@@ -63,6 +68,7 @@ namespace ElbeVan.Tests
 			var seen = Assert.Single(Marks(host, carol));
 			Assert.Equal(LHWitnessSystem.WitnessKind, seen.Kind);
 			Assert.Equal(bob.PlayerUID, seen.VictimUid);
+			Assert.Empty(Marks(host, eve));
 			Assert.Empty(Marks(host, bob));
 		}
 

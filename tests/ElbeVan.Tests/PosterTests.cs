@@ -494,7 +494,7 @@ namespace ElbeVan.Tests
 
 			// Nowhere to put it: dropped, marked as the player's.
 			foreach (var s in alice.InventoryManager.GetOwnInventory("backpack")) s.Itemstack ??= new ItemStack(host.Server.World.GetItem(new AssetLocation("game:knife-flint")));
-			Wear(alice, "lhinsignia:amulet-iron", EnumCharacterDressType.Necklace);
+			Wear(alice, "lhinsignia:amulet-iron", EnumCharacterDressType.Neck);
 			host.Run(300);
 			var drop = Assert.Single(Drops(host));
 			Assert.Equal("amulet-iron", drop.Itemstack.Collectible.Code.Path);
