@@ -607,7 +607,8 @@ public class LHBindSystem : ModSystem
         // The owner is read before Unbind removes the tie attribute, so the binder can still be
         // told.
         string owner = BindTarget(self);
-        Unbind(self);
+        ItemStack returned = Unbind(self);
+        if (returned != null) sapi.World.SpawnItemEntity(returned, self.Pos.XYZ.Add(0, 0.5, 0), null);
         sapi.World.PlaySoundAt(new AssetLocation("game:sounds/effect/clothrip"), self, null, true, 32, 1);
         Msg(plr, "lhtug", "tug-broke-victim");
         // The binder only hears about it while playing and within 32 blocks of the victim.

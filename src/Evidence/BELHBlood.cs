@@ -189,15 +189,15 @@ public class LHBloodSystem : ModSystem
         IBlockAccessor ba = sapi.World.BlockAccessor;
         BlockPos at = e.Pos.AsBlockPos;
 
-        // опора: первый непустой блок не ниже двух под игроком; над ней должно быть пусто
+        // опора: первый непустой блок (не пятно) не ниже двух под игроком; над ней должно быть пусто
         BlockPos slot = null;
         // Checks the player's own block, then one and two below it; a solid block in the player's
-        // own space puts the splat one block higher, if that block is free.
+        // own space puts the splat one block higher, if that block is free. A splat is no floor.
         for (int down = 0; down <= 2; down++)
         {
             BlockPos floor = at.DownCopy(down);
             Block under = ba.GetBlock(floor);
-            if (under == null || under.Id == 0) continue;
+            if (under == null || under.Id == 0 || under is BlockLHBlood) continue;
             BlockPos above = floor.UpCopy();
             Block over = ba.GetBlock(above);
             if (over?.Id != 0) break;   // над опорой занято — пятна нет

@@ -140,6 +140,9 @@ namespace ElbeVan.Tests
 			Assert.True(WasTold(bob, "lhinsignia:tug-broke-victim"));
 			Assert.True(WasTold(alice, "lhinsignia:tug-broke-binder"));
 			Assert.False(bob.Entity.WatchedAttributes.HasAttribute(LHBindSystem.TiedKey));
+			// The kept rope drops at the captive's feet.
+			var rope = Assert.Single(host.Server.World.Entities.Values.OfType<EntityItem>(), e => ItemLHRope.IsRope(e.Itemstack));
+			Assert.True(rope.Pos.SquareDistanceTo(bob.Entity.Pos) < 1);
 		}
 
 		[Fact]

@@ -210,11 +210,16 @@ namespace ElbeVan.Tests
 			var floor = Floor(host, bob);
 			var health = bob.Entity.GetBehavior<EntityBehaviorHealth>();
 			health.ActiveDoTEffects.Add(new DamageOverTimeEffect { EffectType = (int)EnumDamageOverTimeEffectType.Bleeding, TicksLeft = 100 });
+			var lastDrop = (Dictionary<string, long>)typeof(LHBloodSystem).GetField("lastDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
 
 			// At most one drop in eight seconds: several ticks leave a single splat on the floor.
 			host.Run(3000);
 			var splat = Assert.Single(Splats(host));
 			Assert.Equal(floor.UpCopy(), splat);
+			// Eight seconds on, in the same place: a splat is no floor, so none goes above it.
+			lastDrop.Clear();
+			host.Run(1000);
+			Assert.Single(Splats(host));
 
 			// An expired splat is swept on the fifth tick.
 			((BELHBlood)host.Server.World.BlockAccessor.GetBlockEntity(splat)).UntilMs = LHBloodSystem.NowUnix - 1;
@@ -222,7 +227,6 @@ namespace ElbeVan.Tests
 			Assert.Empty(Splats(host));
 
 			// Twelve splats a player: the thirteenth drop erases the oldest.
-			var lastDrop = (Dictionary<string, long>)typeof(LHBloodSystem).GetField("lastDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
 			var first = bob.Entity.Pos.AsBlockPos;
 			for (int i = 0; i < 13; i++)
 			{
