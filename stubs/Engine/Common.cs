@@ -493,7 +493,7 @@ namespace Vintagestory.API.Common
 		Air, Wood, Stone, Ore, Gravel, Sand, Soil, Ice, Mantle, Glass, Ceramic, Brick, Metal
 	}
 
-	/// <summary>The character inventory's slots, in slot order (the host's character inventory has one slot per value).</summary>
+	/// <summary>The character inventory's slots, in slot order, as the engine numbers them (the host's character inventory has one slot per value from Head on).</summary>
 	public enum EnumCharacterDressType
 	{
 		Unknown = -1, Head, Shoulder, UpperBody, LowerBody, Foot, Hand, Neck, Emblem, Face, Waist, Arm, UpperBodyOver, ArmorHead, ArmorBody, ArmorLegs
