@@ -33,7 +33,7 @@ namespace GameHost
 		internal HostInventoryManager(string uid, ICoreAPI api)
 		{
 			this.uid = uid;
-			void Add(string className, int count) => Inventories[className + "-" + uid] = new HostInventory(className, uid, api, count);
+			void Add(string className, int count) { var inv = new HostInventory(className, uid, api, count); Inventories[inv.InventoryID] = inv; }
 			Add(GlobalConstants.hotBarInvClassName ?? "hotbar", 11);
 			Add(GlobalConstants.backpackInvClassName ?? "backpack", 4);
 			Add(GlobalConstants.characterInvClassName ?? "character", 15);
