@@ -26,9 +26,10 @@ namespace ElbeVan
         readonly Dictionary<string, (string body, string acc)> lastArmor = new();
         readonly Dictionary<string, long> lastSig = new();
         /// <summary>
-        /// Shared by all instances; remembers per Key whether a collectible has lharmor.
+        /// Remembers per Key whether a collectible has lharmor; kept per world, since another world
+        /// may give the same numeric id to another collectible.
         /// </summary>
-        static readonly Dictionary<int, bool> isAcc = new();
+        readonly Dictionary<int, bool> isAcc = new();
 
         public override bool ShouldLoad(EnumAppSide forSide)
         {
@@ -78,7 +79,7 @@ namespace ElbeVan
             return (!(c is Block)) ? c.Id : (-c.Id - 1);
         }
 
-        static bool IsAcc(CollectibleObject c)
+        bool IsAcc(CollectibleObject c)
         {
             int k = Key(c);
             if (isAcc.TryGetValue(k, out var was))
@@ -90,7 +91,7 @@ namespace ElbeVan
             return v;
         }
 
-        static long Sig(IInventory inv)
+        long Sig(IInventory inv)
         {
             long h = 17L;
             CollectibleObject body = inv[13]?.Itemstack?.Collectible;

@@ -75,7 +75,7 @@ public class BELHDebris : BlockEntity
 
     private void Check(float dt)
     {
-        if (AtMs <= 0) { AtMs = LHEvidenceSystem.NowMs; return; }   // без времени ломки отсчёт начинается сейчас
+        if (AtMs <= 0) { Refresh(LHEvidenceSystem.NowMs); return; }   // без времени ломки отсчёт начинается сейчас
         // Example: four hours is 14 400 000 ms, so debris made at time 0 is removed by the first
         // check after 14 400 000.
         if (LHEvidenceSystem.NowMs - AtMs > Hours * 3_600_000)

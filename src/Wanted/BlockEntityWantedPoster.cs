@@ -38,6 +38,8 @@ public class BlockEntityWantedPoster : BlockEntity
         if (d != null)
         {
             Data = d;
+            // A later sync with the same data counts as unchanged, so the renderer is built here.
+            UpdateRenderer();
         }
     }
 

@@ -214,7 +214,11 @@ public class GuiDialogWantedEditor : LhDialog
 
             W.Gap(4),
             JUi.Section(Lang.Get("lhcoins:wanted-field-crime"), 290),
-            Field(crime, 140, 290, false, v => data.Crime = v),
+            Field(crime, 140, 290, false, v =>
+            {
+                data.Crime = v;
+                poke.Fire();
+            }),
             new SizedBox(290, null,
                 W.Txt((crime.Text?.Length ?? 0) + " / " + 140, T.Right(T.Body(14, Pal.Muted)))),
 
