@@ -1,4 +1,4 @@
-// Tests: ropes, leashes and searching a captive (issue 6) through the host: the bind contest, tugging free, untying, the lead, bound upkeep, the loot window, take-all, the evidence tab, hand rules and the bridges.
+// Tests: ropes, leashes and searching a captive through the host: the bind contest, tugging free, untying, the lead, bound upkeep, the loot window, take-all, the evidence tab, hand rules and the bridges.
 using ElbeVan;
 using ElbeVan.Evidence;
 using GameHost;

@@ -1,4 +1,4 @@
-// Tests: pillories, stocks, punishment boards and branding (issue 7) as the host runs them.
+// Tests: pillories, stocks, punishment boards and branding as the host runs them.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Tests: evidence, witnesses and seals (issue 9) through the host: murder, corpse read-out, stained clothes, blood splats, break-in, corpse looting, own status, inspection, /lhevid, save and load, witnesses, seals and filing.
+// Tests: evidence, witnesses and seals through the host: murder, corpse read-out, stained clothes, blood splats, break-in, corpse looting, own status, inspection, /lhevid, save and load, witnesses, seals and filing.
 using System.Text;
 using ElbeVan.Evidence;
 using GameHost;
