@@ -59,7 +59,7 @@ public class ItemLHHood : Item
         // Squared distance compared with 9, so the target must be within three blocks.
         if (target.Pos.SquareDistanceTo(byEntity.Pos) > 3*3) return;
         // An already hooded target is skipped without any notice.
-        if (target.WatchedAttributes.GetBool("lhhooded")) return;
+        if (target.WatchedAttributes.GetBool(LHHoodSystem.HoodedKey)) return;
 
         // This check runs on both sides, and only on the client does the cast yield a client api
         // for the notice.

@@ -119,7 +119,7 @@ namespace ElbeVan
                 var capi = api as ICoreClientAPI; // уведомление — только у держащего клиента
                 if (LHShackleSystem.IsShackled(target)) { LHNotice.Show(capi, "lhshackle", Lang.Get("lhinsignia:shackles-already")); return; }
                 if (!LHShackleSystem.Helpless(target)) { LHNotice.Show(capi, "lhshackle", Lang.Get("lhinsignia:shackles-need-helpless")); return; }
-                ((ITreeAttribute)byEntity.Attributes).SetLong(TargetKey, target.EntityId);
+                byEntity.Attributes.SetLong(TargetKey, target.EntityId);
                 // A small non-zero value starts the ring before the first step updates it.
                 if (capi != null) LHCore.LHOverlay.Hold = 0.01f;
             }
@@ -133,7 +133,7 @@ namespace ElbeVan
             // Кольцо усилия у накладывающего (клиент).
             if (api.Side == EnumAppSide.Client) LHCore.LHOverlay.Hold = System.Math.Min(1f, secondsUsed / PutOnSeconds);
             // Looking away from the remembered player, or at nothing, ends the use early.
-            if (entitySel?.Entity == null || entitySel.Entity.EntityId != ((ITreeAttribute)byEntity.Attributes).GetLong(TargetKey, 0))
+            if (entitySel?.Entity == null || entitySel.Entity.EntityId != byEntity.Attributes.GetLong(TargetKey, 0))
                 return false;
             // Plays a clank once per half-second mark after the first 0.5 s. At 1.02 s,
             // (int)(2.04)=2 differs from (int)(1.94)=1, so it sounds; at 1.2 s both give 2, so it
@@ -160,7 +160,7 @@ namespace ElbeVan
             if (api.Side == EnumAppSide.Client) { LHCore.LHOverlay.Hold = 0f; return; }
             // A 0.05 s tolerance accepts holds of 2.45 s or more.
             if (!IsOpen || secondsUsed < PutOnSeconds - 0.05f) return;
-            var target = api.World.GetEntityById(((ITreeAttribute)byEntity.Attributes).GetLong(TargetKey, 0)) as EntityPlayer;
+            var target = api.World.GetEntityById(byEntity.Attributes.GetLong(TargetKey, 0)) as EntityPlayer;
             // The stored id is looked up again, so a target that has left the world is skipped.
             if (target != null) api.ModLoader.GetModSystem<LHShackleSystem>(true)?.PutOn(target, byEntity, slot);
         }
@@ -232,7 +232,7 @@ namespace ElbeVan
             if (firstEvent && entitySel?.Entity is EntityPlayer target && target != byEntity && LHShackleSystem.IsShackled(target))
             {
                 handling = EnumHandHandling.PreventDefault;
-                ((ITreeAttribute)byEntity.Attributes).SetLong(TargetKey, target.EntityId);
+                byEntity.Attributes.SetLong(TargetKey, target.EntityId);
                 if (api.Side == EnumAppSide.Client) LHCore.LHOverlay.Hold = 0.01f; // кольцо усилия (как над кандалами)
             }
             else base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
@@ -243,7 +243,7 @@ namespace ElbeVan
             // Ring fill against 2 s, e.g. 1 s gives 0.5.
             if (api.Side == EnumAppSide.Client) LHCore.LHOverlay.Hold = System.Math.Min(1f, secondsUsed / UnlockSeconds);
             // Aim must stay on the player stored at start.
-            if (entitySel?.Entity == null || entitySel.Entity.EntityId != ((ITreeAttribute)byEntity.Attributes).GetLong(TargetKey, 0))
+            if (entitySel?.Entity == null || entitySel.Entity.EntityId != byEntity.Attributes.GetLong(TargetKey, 0))
                 return false;
             return secondsUsed < UnlockSeconds;
         }
@@ -260,7 +260,7 @@ namespace ElbeVan
             if (api.Side == EnumAppSide.Client) { LHCore.LHOverlay.Hold = 0f; return; }
             // Accepts holds of 1.95 s or more.
             if (secondsUsed < UnlockSeconds - 0.05f) return;
-            var target = api.World.GetEntityById(((ITreeAttribute)byEntity.Attributes).GetLong(TargetKey, 0)) as EntityPlayer;
+            var target = api.World.GetEntityById(byEntity.Attributes.GetLong(TargetKey, 0)) as EntityPlayer;
             // The key's own stack is passed along, presumably so the system can compare its mark
             // with the shackles.
             if (target != null) api.ModLoader.GetModSystem<LHShackleSystem>(true)?.Unlock(target, byEntity, slot.Itemstack);

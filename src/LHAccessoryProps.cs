@@ -50,7 +50,7 @@ namespace ElbeVan
         {
             // Returns null for items without lharmor, which callers treat as not an accessory.
             JsonObject attr = stack?.ItemAttributes?["lharmor"];
-            if (((attr != null) ? new bool?(attr.Exists) : null) != true)
+            if (attr?.Exists != true)
             {
                 return null;
             }
@@ -158,7 +158,7 @@ namespace ElbeVan
                 // Wear grows with the unreduced damage and with how far the hit's tier exceeds the
                 // accessory's, multiplier at least 0.5; the example gives 0.5 + 10 × 3 = 30.5,
                 // rounded randomly to 30 or 31.
-                float wear = 0.5f + before * Math.Max(0.5f, (float)((src.DamageTier - amulet.Tier) * 3));
+                float wear = 0.5f + before * Math.Max(0.5f, (src.DamageTier - amulet.Tier) * 3);
                 slot.Itemstack.Collectible.DamageItem(target.World, target, slot, GameMath.RoundRandom(rand, wear), true);
                 slot.MarkDirty();
                 // Only one accessory absorbs each hit.

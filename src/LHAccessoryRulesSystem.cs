@@ -42,13 +42,12 @@ namespace ElbeVan
             api.Event.PlayerDisconnect += (IServerPlayer plr) =>
             {
                 // Dropping the entries forces a full check on the first tick after reconnecting.
-                this.lastArmor.Remove((plr as IPlayer).PlayerUID);
-                this.lastSig.Remove((plr as IPlayer).PlayerUID);
+                this.lastArmor.Remove(plr.PlayerUID);
+                this.lastSig.Remove(plr.PlayerUID);
             };
-            api.Event.RegisterGameTickListener(LHTicks.W("AccessoryRules EnforceAll", (Action<float>)delegate(float _)
+            api.Event.RegisterGameTickListener(LHTicks.W("AccessoryRules EnforceAll", delegate(float _)
             {
-                IServerPlayer[] allOnlinePlayers = this.sapi.World.AllOnlinePlayers;
-                foreach (IServerPlayer onlinePlayer in allOnlinePlayers)
+                foreach (IServerPlayer onlinePlayer in this.sapi.World.AllOnlinePlayers)
                 {
                     if (onlinePlayer == null || onlinePlayer.ConnectionState == EnumClientState.Queued)
                     {
@@ -62,10 +61,7 @@ namespace ElbeVan
                     }
                     catch (Exception e)
                     {
-                        this.sapi.Logger.Warning("[elbevan] accessory rules: {0}", new object[]
-                        {
-                            e.Message
-                        });
+                        this.sapi.Logger.Warning("[elbevan] accessory rules: {0}", e.Message);
                     }
                 }
             }), 250);

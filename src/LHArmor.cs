@@ -1,7 +1,6 @@
 /*
  * Reads the protection tier of the armour worn in one slot of a player's character inventory.
  */
-using System.Collections.Generic;
 using Vintagestory.API.Common;
 
 namespace ElbeVan
@@ -16,7 +15,7 @@ namespace ElbeVan
         public static int TierAt(EntityPlayer target, int slotId)
         {
             var inv = target?.Player?.InventoryManager?.GetOwnInventory("character");
-            if (inv == null || ((IReadOnlyCollection<ItemSlot>)inv).Count <= slotId) return -1;
+            if (inv == null || inv.Count <= slotId) return -1;
             var slot = inv[slotId];
             if (slot?.Itemstack == null) return -1;
             var stats = slot.Itemstack.Collectible.GetCollectibleInterface<IWearableStatsSupplier>();

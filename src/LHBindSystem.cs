@@ -518,7 +518,7 @@ public class LHBindSystem : ModSystem
         {
             Msg(vic, "lhbind", "bind-untied-victim");
             // Untying also takes off a hood.
-            if (target.WatchedAttributes.GetBool("lhhooded"))
+            if (target.WatchedAttributes.GetBool(LHHoodSystem.HoodedKey))
             {
                 // Only a player who is hooded has the hood taken off.
                 sapi.ModLoader.GetModSystem<LHHoodSystem>(true)?.TakeOff(vic, false);

@@ -37,10 +37,10 @@ namespace ElbeVan
 
         public override void StartClientSide(ICoreClientAPI capi)
         {
-            capi.Event.RegisterGameTickListener(LHTicks.W("CoreBridge ScreenFx", (Action<float>)delegate
+            capi.Event.RegisterGameTickListener(LHTicks.W("CoreBridge ScreenFx", delegate
             {
                 EntityPlayer localPlayer = capi.World?.Player?.Entity;
-                float left = (localPlayer == null) ? 0f : ((TreeAttribute)localPlayer.WatchedAttributes).GetFloat("lhkoLeft");
+                float left = (localPlayer == null) ? 0f : localPlayer.WatchedAttributes.GetFloat(LHKnockoutSystem.LeftKey);
                 // The effect is lhkoLeft divided by 3, capped at 1, e.g. 1.5 gives 0.5; a missing
                 // or zero value clears it.
                 LHCore.ScreenFx.Target[14] = (left > 0f) ? Math.Min(1f, left / 3f) : 0f;

@@ -248,9 +248,8 @@ namespace ElbeVan
             long now = sapi.World.ElapsedMilliseconds;
             // Every 20th tick also unlocks locked copies held by players who are not hooded.
             bool sweep = (++sweepTick) % 20 == 0;
-            foreach (IPlayer up in sapi.World.AllOnlinePlayers)
+            foreach (IServerPlayer plr in sapi.World.AllOnlinePlayers)
             {
-                IServerPlayer plr = up as IServerPlayer;
                 // Players still connecting or without an entity are skipped.
                 if (plr == null || plr.ConnectionState != EnumClientState.Playing || plr.Entity == null) continue;
                 // An exception for one player is logged and the loop goes on with the next.
@@ -291,12 +290,12 @@ namespace ElbeVan
         {
             IInventory invH = CharInv(plr);
             if (invH == null || invH.Count < 1) return;
-            ItemSlot chest = invH[0];
-            if (IsLockedHood(chest.Itemstack)) return;
+            ItemSlot headSlot = invH[0];
+            if (IsLockedHood(headSlot.Itemstack)) return;
 
             foreach (IInventory inv in OwnInvs(plr))
                 for (int i = 0; i < inv.Count; i++)
-                    if (inv[i] != chest && IsLockedHood(inv[i]?.Itemstack))
+                    if (inv[i] != headSlot && IsLockedHood(inv[i]?.Itemstack))
                     {
                         inv[i].Itemstack = null;
                         inv[i].MarkDirty();
@@ -305,9 +304,9 @@ namespace ElbeVan
             foreach (Entity en in sapi.World.GetEntitiesAround(plr.Entity.Pos.XYZ, 6, 4, x => x is EntityItem))
                 if (IsLockedHood((en as EntityItem).Itemstack)) en.Die(EnumDespawnReason.Removed);
 
-            if (!chest.Empty) Stash(plr, chest);
-            chest.Itemstack = LockedHood(sapi);
-            chest.MarkDirty();
+            if (!headSlot.Empty) Stash(plr, headSlot);
+            headSlot.Itemstack = LockedHood(sapi);
+            headSlot.MarkDirty();
         }
 
         /// <summary>
@@ -431,20 +430,20 @@ namespace ElbeVan
             if (LHBindSystem.IsBound(e)) return null;
             if (LHShackleSystem.IsShackled(e) || BlockStocks.IsStocked(e))
                 return LHCore.Ui.HudPanel.Action(ColC(8,
-                    LHCore.Ui.HudPanel.Line(dn("hood-hud-title"), LHCore.Ui.HudPanel.Title(), 420),
+                    LHCore.Ui.HudPanel.Line(L("hood-hud-title"), LHCore.Ui.HudPanel.Title(), 420),
                     LHCore.Ui.W.Rule(420),
-                    LHCore.Ui.HudPanel.Line(dn("hood-cant-bound"), LHCore.Ui.T.Centered(LHCore.Ui.T.Body(15, LHCore.Ui.Pal.Parchment)), 420)
+                    LHCore.Ui.HudPanel.Line(L("hood-cant-bound"), LHCore.Ui.T.Centered(LHCore.Ui.T.Body(15, LHCore.Ui.Pal.Parchment)), 420)
                 ), null);
             // The bar is capped at 1 below.
             float prog = e.WatchedAttributes.GetFloat(ProgKey, 0f);
             bool knock = LHCore.LHKeys.IsKnockedOut(e);
             return LHCore.Ui.HudPanel.Action(ColC(8,
-                LHCore.Ui.HudPanel.Line(dn("hood-hud-title"), LHCore.Ui.HudPanel.Title(), 420),
+                LHCore.Ui.HudPanel.Line(L("hood-hud-title"), LHCore.Ui.HudPanel.Title(), 420),
                 LHCore.Ui.W.Rule(420),
-                LHCore.Ui.HudPanel.Line(dn(knock ? "hood-hud-ko" : "hood-hud-hint"),
+                LHCore.Ui.HudPanel.Line(L(knock ? "hood-hud-ko" : "hood-hud-hint"),
                     T.Centered(T.Body(15, knock ? LHCore.Ui.Pal.ParchmentDim : LHCore.Ui.Pal.Parchment)), 420),
                 new Tube(Math.Min(1f, prog), Pal.Hex("d6b26e"), 420, 2f),
-                JUi.NoteC(dn("hood-hud-rule"), 420)
+                JUi.NoteC(L("hood-hud-rule"), 420)
             ), null);
         }
 
@@ -456,23 +455,23 @@ namespace ElbeVan
         /// </summary>
         Vec4f SackTint(float dt)
         {
-            float day = 0f, night = 0f;
+            float sunLight = 0f, blockLight = 0f;
             try
             {
                 BlockPos pos = capi.World.Player.Entity.Pos.AsBlockPos.Up();
-                day = capi.World.BlockAccessor.GetLightLevel(pos, EnumLightLevelType.TimeOfDaySunLight) / 24f;
-                night = capi.World.BlockAccessor.GetLightLevel(pos, EnumLightLevelType.OnlyBlockLight) / 24f;
+                sunLight = capi.World.BlockAccessor.GetLightLevel(pos, EnumLightLevelType.TimeOfDaySunLight) / 24f;
+                blockLight = capi.World.BlockAccessor.GetLightLevel(pos, EnumLightLevelType.OnlyBlockLight) / 24f;
             }
             catch { }
-            day = GameMath.Clamp(day, 0f, 1f);
-            night = GameMath.Clamp(night, 0f, 1f);
-            float flick = night > 0.05f ? (float)(lrnd.NextDouble() - 0.5) * 0.12f * night : 0f;
-            float target = 0.35f + 1.1f * Math.Max(day, night * 0.9f) + flick;
+            sunLight = GameMath.Clamp(sunLight, 0f, 1f);
+            blockLight = GameMath.Clamp(blockLight, 0f, 1f);
+            float flick = blockLight > 0.05f ? (float)(lrnd.NextDouble() - 0.5) * 0.12f * blockLight : 0f;
+            float target = 0.35f + 1.1f * Math.Max(sunLight, blockLight * 0.9f) + flick;
             // Eases at a rate of 3 per second: at 60 fps each frame closes 5% of the gap, and a dt
             // above a third of a second jumps straight to the target.
             sackLight += (target - sackLight) * Math.Min(1f, dt * 3f);
             // Example: block light 0.5 over sky light 0.2 gives w = 0.6.
-            float w = night > day ? Math.Min(1f, (night - day) * 2f) : 0f;
+            float w = blockLight > sunLight ? Math.Min(1f, (blockLight - sunLight) * 2f) : 0f;
             return new Vec4f(sackLight * (1f + 0.15f * w), sackLight * (1f - 0.05f * w), sackLight * (1f - 0.3f * w), 1f);
         }
 
@@ -485,10 +484,10 @@ public override void Dispose()
         }
 
         /// <summary>
-        /// Example: dn("hood-hud-title") looks up lhinsignia:hood-hud-title with any arguments
+        /// Example: L("hood-hud-title") looks up lhinsignia:hood-hud-title with any arguments
         /// passed on.
         /// </summary>
-        internal static string dn(string k, params object[] a)
+        internal static string L(string k, params object[] a)
         {
             return Vintagestory.API.Config.Lang.Get("lhinsignia:" + k, a);
         }

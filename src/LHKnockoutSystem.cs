@@ -209,7 +209,7 @@ public class LHKnockoutSystem : ModSystem
     /// <summary>
     /// True while knocked out and through the get-up window that follows.
     /// </summary>
-    private bool Self => IsKnockedOut(capi?.World?.Player?.Entity)
+    private bool InputLocked => IsKnockedOut(capi?.World?.Player?.Entity)
                       || (capi != null && capi.ElapsedMilliseconds < GetUpUntilMs);
 
     private static AnimationMetaData KoMeta()
@@ -271,7 +271,7 @@ public class LHKnockoutSystem : ModSystem
     {
         // Only presses are swallowed; releases pass through, so keys held before the knockout can
         // still be let go.
-        if (!on || !Self) return;
+        if (!on || !InputLocked) return;
         // While knocked out or getting up, every action is swallowed.
         handled = EnumHandling.PreventSubsequent;
     }

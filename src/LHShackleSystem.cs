@@ -125,7 +125,7 @@ namespace ElbeVan
             if (w == null) return null;
             var stk = new ItemStack(w);
             stk.Attributes.SetBool(LockedKey, true);
-            if (lockId != null) stk.Attributes.SetString("lhlockId", lockId);
+            if (lockId != null) stk.Attributes.SetString(ItemLHShackles.LockKey, lockId);
             return stk;
         }
 
@@ -233,16 +233,16 @@ namespace ElbeVan
             // here, before the attribute is removed below, so the lock id carries over.
             if (restore?.Collectible == null)
             {
-                Item el = sapi.World.GetItem(new AssetLocation("lhinsignia:shackles-open"));
-                restore = el == null ? null : new ItemStack(el);
-                if (restore != null) restore.Attributes.SetString("lhlockId", wa.GetString(LockAttr));
+                Item openItem = sapi.World.GetItem(new AssetLocation("lhinsignia:shackles-open"));
+                restore = openItem == null ? null : new ItemStack(openItem);
+                if (restore != null) restore.Attributes.SetString(ItemLHShackles.LockKey, wa.GetString(LockAttr));
             }
             wa.SetBool(ShackledKey, false);
             wa.RemoveAttribute(LockAttr);
             wa.RemoveAttribute(ShackledByKey);
             wa.RemoveAttribute(StackAttr);
             target.Stats?.Remove("walkspeed", StatCode);
-            if ((target.Player as IServerPlayer) is IServerPlayer victim)
+            if (target.Player is IServerPlayer victim)
             {
                 IInventory inv = CharInv(victim);
                 if (inv != null && inv.Count > HandSlot && IsWornToken(inv[HandSlot].Itemstack))

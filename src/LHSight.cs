@@ -21,10 +21,10 @@ namespace ElbeVan
             // Missing inputs and ray trace failures count as clear, and a single unobstructed
             // sample height is enough.
             if (world == null || from == null || target == null) return true;
-            double asH = target.SelectionBox?.Y2 ?? 1.0;
+            double boxHeight = target.SelectionBox?.Y2 ?? 1.0;
             foreach (double h in Heights)
             {
-                var to = target.Pos.XYZ.Add(0, asH * h, 0);
+                var to = target.Pos.XYZ.Add(0, boxHeight * h, 0);
                 BlockSelection bs = null;
                 EntitySelection es = null;
                 try
