@@ -161,7 +161,7 @@ public class BlockPillory : Block
         // lets by lock this player.
         if (leash != 0) return leash == by.EntityId;
         string byUid = (by as EntityPlayer)?.PlayerUID;
-        if (byUid != null && LHBindSystem.IsBound(e) && LHBindSystem.BindTarget(e) == byUid) return true;
+        if (byUid != null && LHBindSystem.IsBound(e) && LHBindSystem.BoundBy(e) == byUid) return true;
         if (LHShackleSystem.IsShackled(e))
         {
             string lockId = e.WatchedAttributes.GetString("lhshackleLock");

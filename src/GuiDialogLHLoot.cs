@@ -99,11 +99,11 @@ namespace ElbeVan {
 			looseUsed = msg.LooseUsed;
 			// Client-owned views of the remote inventories. OnInventoryClick sends the
 			// slot-click straight to the owner's own inventory controller, which writes back.
-			gear  = new InventoryLHLoot("lhlootgear",  TargetId, capi, msg.GearCount, gear: true)
+			gear  = new InventoryLHLoot(InventoryLHLoot.GearCls,  TargetId, capi, msg.GearCount, gear: true)
 					{ Send = p => SendGear(p) };
-			bags  = new InventoryLHLoot("lhlootbags",  TargetId, capi, 260, gear: false)
+			bags  = new InventoryLHLoot(InventoryLHLoot.BagCls,  TargetId, capi, InventoryLHLoot.BagCap, gear: false)
 					{ Send = p => SendBags(p) };
-			loose = new InventoryLHLoot("lhlootloose", TargetId, capi, 64, gear: false)
+			loose = new InventoryLHLoot(InventoryLHLoot.LooseCls, TargetId, capi, InventoryLHLoot.LooseCap, gear: false)
 					{ Send = p => SendLoose(p) };
 			ApplyIcons();
 		}
@@ -113,13 +113,13 @@ namespace ElbeVan {
 			// The viewer's own character inventory supplies the empty-slot icons position by
 			// position, up to the shorter of the two counts. If there is no player or inventory,
 			// the gear slots keep no icon.
-			var chr = capi.World.Player?.InventoryManager?.GetOwnInventory("character");
+			var chr = capi.World.Player?.InventoryManager?.GetOwnInventory(GlobalConstants.characterInvClassName);
 			if(chr != null)
 				for(int i = 0; i < Math.Min(chr.Count, gear.Count); i++)
 					if(chr[i] != null) gear[i].BackgroundIcon = chr[i].BackgroundIcon;
 			// Bag slots 0 to 3 hold the bags themselves, which is why BackpacksTab starts the
 			// contents grid at index 4.
-			for(int i = 0; i < 4; i++) bags[i].BackgroundIcon = "basket";
+			for(int i = 0; i < InventoryLHLoot.BagSlots; i++) bags[i].BackgroundIcon = "basket";
 			loose[10].BackgroundIcon = "left_hand";
 		}
 
@@ -177,13 +177,13 @@ namespace ElbeVan {
 			// With zero or fewer filled slots, a note replaces the grid, so the well is never
 			// built with zero rows.
 			Widget contents = bagContents <= 0 ? JUi.Note(Lang.Get("lhinsignia:loot-nobags"), GridW)
-				: new ScrollWell(W.Grid(Range(bags, 4, bagContents), Cols, slots),
+				: new ScrollWell(W.Grid(Range(bags, InventoryLHLoot.BagSlots, bagContents), Cols, slots),
 					GridW + 8, rows * Cell + (rows - 1) * Gap);
 			Widget other = looseUsed <= 0 ? JUi.Note(Lang.Get("lhinsignia:loot-noother"), GridW)
 				: W.Grid(Range(loose, 0, looseUsed), Cols, slots);
 			return W.Col(6,
 				JUi.Section(Lang.Get("lhinsignia:loot-section-bags"), GridW),
-				W.Grid(Range(bags, 0, 4), Cols, slots),  // the four kept bags
+				W.Grid(Range(bags, 0, InventoryLHLoot.BagSlots), Cols, slots),  // the four kept bags
 				W.Gap(6),
 				JUi.Section(Lang.Get("lhinsignia:loot-section-contents"), GridW),
 				contents,
@@ -220,19 +220,19 @@ namespace ElbeVan {
 					e => { if(rotating) { yaw -= (e.X - lastX) / 100f; lastX = e.X; } },
 					null, null, null),
 				null, null, null, MouseCursor.LinkSelect);
-			// special and pock may be null when the gear inventory has fewer than 15 or 16 slots.
+			// special and extraSlots may be null when the gear inventory has fewer than 15 or 16 slots.
 			var row = W.RowTop(10, special,
 				GearColumn(0, 1, 2, 11, 3, 4),
 				model,
 				GearColumn(6, 7, 8, 10, 5, 9));
 			// the slots past the first fifteen
-			Widget pock = gear.Count > 15
+			Widget extraSlots = gear.Count > 15
 				? W.Grid(Range(gear, 15, gear.Count - 15), Cols, slots
 				) : null;
 			return W.Col(8,
 				JUi.Section(Lang.Get("elbevan:ui-loot-gear"), GridW),
 				row,
-				pock,
+				extraSlots,
 				JUi.Note(Lang.Get("lhinsignia:loot-sec-character"), GridW));
 		}
 
@@ -269,7 +269,7 @@ namespace ElbeVan {
 		/// matching store of the target.
 		/// </summary>
 		void SendGear(object p)  => capi.Network.SendEntityPacketWithOffset(TargetId, 0,    p);
-		void SendBags(object p)  => capi.Network.SendEntityPacketWithOffset(TargetId, 4096, p);
+		void SendBags(object p)  => capi.Network.SendEntityPacketWithOffset(TargetId, LHLootSystem.Band, p);
 		void SendLoose(object p) => capi.Network.SendEntityPacketWithOffset(TargetId, 8192, p);
 
 		public override void OnRenderGUI(float deltaTime) {
@@ -328,7 +328,7 @@ namespace ElbeVan {
 			// Records that the stores were opened, so OnGuiClosed closes them once and only after
 			// a real open.
 			invOpened = true;
-			capi.Network.SendEntityPacket(TargetId, 1000000, null);
+			capi.Network.SendEntityPacket(TargetId, LHLootSystem.PacketOpen, null);
 			capi.Input.InWorldAction += OnInWorldAction;   // freeze the player's input *and actions* for *this* dialog
 			pl.Entity?.Controls?.StopAllMovement();
 			// Checks the distance four times a second and closes the dialog as soon as a check
@@ -378,7 +378,7 @@ namespace ElbeVan {
 			pl?.InventoryManager.CloseInventory(gear);
 			pl?.InventoryManager.CloseInventory(bags);
 			pl?.InventoryManager.CloseInventory(loose);
-			capi.Network.SendEntityPacket(TargetId, 1000001, null);	// the look is done
+			capi.Network.SendEntityPacket(TargetId, LHLootSystem.PacketClose, null);	// the look is done
 		}
 	}
 }

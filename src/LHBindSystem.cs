@@ -161,7 +161,7 @@ public class LHBindSystem : ModSystem
         return e.WatchedAttributes.GetBool(BoundKey, false);
     }
 
-    public static string BindTarget(Entity e)
+    public static string BoundBy(Entity e)
     {
         if (e == null) return null;
         // Holds a player uid for rope binds, or "npc:" plus an entity id when BindByNpc tied the
@@ -311,7 +311,7 @@ public class LHBindSystem : ModSystem
     {
         // Time left in the 3 s window since the last press by either side. For example, 700 ms
         // after a press the clients are told 2300.
-        int owed = (int)Math.Max(0, TimeoutMs - (sapi.World.ElapsedMilliseconds - a.LastClickMs));
+        int msLeft = (int)Math.Max(0, TimeoutMs - (sapi.World.ElapsedMilliseconds - a.LastClickMs));
         var ch = sapi.Network.GetChannel(Channel);
         ch.SendPacket(new BindStateMsg
         {
@@ -320,7 +320,7 @@ public class LHBindSystem : ModSystem
             Progress = a.Progress,
             NextRight = BinderCycle[a.BinderStep % BinderCycle.Length],
             Step = a.BinderStep,
-            MsLeft = owed,
+            MsLeft = msLeft,
             CycleMask = Mask(BinderCycle),
             CycleLen = BinderCycle.Length,
             NextDir = a.BinderDir,
@@ -333,7 +333,7 @@ public class LHBindSystem : ModSystem
             Progress = a.Progress,
             NextRight = VictimCycle[a.VictimStep % VictimCycle.Length],
             Step = a.VictimStep,
-            MsLeft = owed,
+            MsLeft = msLeft,
             CycleMask = Mask(VictimCycle),
             CycleLen = VictimCycle.Length,
             Power = ResistPower(a.Victim.Entity),
@@ -350,8 +350,8 @@ public class LHBindSystem : ModSystem
         if (p == null) return;
         // Clamped so an out-of-range direction cannot index past the four names.
         string d = "lhinsignia:" + DirLang[Math.Clamp(dir, 0, 3)];
-        string proverb = victim ? "lhinsignia:bind-hint-victim" : "lhinsignia:bind-hint-binder";
-        LHNotice.Send(p, "lhbindhint", proverb, Lang.GetL(p.LanguageCode, d));
+        string hintKey = victim ? "lhinsignia:bind-hint-victim" : "lhinsignia:bind-hint-binder";
+        LHNotice.Send(p, "lhbindhint", hintKey, Lang.GetL(p.LanguageCode, d));
     }
 
     static int Mask(bool[] cycle)
@@ -531,11 +531,11 @@ public class LHBindSystem : ModSystem
     {
         if (e == null || !IsBound(e)) return null;
         ITreeAttribute wa = e.WatchedAttributes;
-        ItemStack backk = wa.GetItemstack(StackKey);
+        ItemStack rope = wa.GetItemstack(StackKey);
         // The stored stack must be resolved against the world before use. A stack whose item
         // cannot be resolved is discarded rather than returned.
-        backk?.ResolveBlockOrItem(sapi.World);
-        if (backk?.Collectible == null) backk = null;
+        rope?.ResolveBlockOrItem(sapi.World);
+        if (rope?.Collectible == null) rope = null;
         wa.SetBool(BoundKey, false);
         wa.SetBool(LHBindSystem.KneelKey, false);
         // Both tug attributes are removed, not zeroed, so a later bind starts from the fresh
@@ -547,7 +547,7 @@ public class LHBindSystem : ModSystem
         e.Stats?.Remove("walkspeed", StatCode);
         // Without shackles there is nothing left to lead by.
         if (!LHShackleSystem.IsShackled(e) && leashes.TryGetValue((e as EntityPlayer)?.PlayerUID ?? "", out var l)) { StopLeash(l, false); }
-        return backk;
+        return rope;
     }
 
     void OnTug(IServerPlayer plr, RopeTugMsg msg)
@@ -595,8 +595,7 @@ public class LHBindSystem : ModSystem
         prog = Math.Clamp(prog, 0f, 1f);
         // The next direction is drawn after every tug, hit or miss, and is never the same as the
         // last one.
-        int dirNext = (next + 1 + sapi.World.Rand.Next(3)) % 4;
-        wa.SetInt(RopeNextKey, dirNext);
+        wa.SetInt(RopeNextKey, (next + 1 + sapi.World.Rand.Next(3)) % 4);
 
         if (prog < 1f)
         {
@@ -606,16 +605,16 @@ public class LHBindSystem : ModSystem
 
         // The owner is read before Unbind removes the tie attribute, so the binder can still be
         // told.
-        string owner = BindTarget(self);
+        string owner = BoundBy(self);
         ItemStack returned = Unbind(self);
         if (returned != null) sapi.World.SpawnItemEntity(returned, self.Pos.XYZ.Add(0, 0.5, 0), null);
         sapi.World.PlaySoundAt(new AssetLocation("game:sounds/effect/clothrip"), self, null, true, 32, 1);
         Msg(plr, "lhtug", "tug-broke-victim");
         // The binder only hears about it while playing and within 32 blocks of the victim.
-        if (owner != null && sapi.World.PlayerByUid(owner) is IServerPlayer bind && bind.ConnectionState == EnumClientState.Playing
-            && bind.Entity != null && bind.Entity.Pos.SquareDistanceTo(self.Pos) < 32 * 32)
+        if (owner != null && sapi.World.PlayerByUid(owner) is IServerPlayer binder && binder.ConnectionState == EnumClientState.Playing
+            && binder.Entity != null && binder.Entity.Pos.SquareDistanceTo(self.Pos) < 32 * 32)
         {
-            Msg(bind, "lhtug", "tug-broke-binder");
+            Msg(binder, "lhtug", "tug-broke-binder");
         }
         sapi.Logger.Notification("[elbevan] {0} tore the ropes", plr.PlayerName);
     }
@@ -713,7 +712,7 @@ public class LHBindSystem : ModSystem
     void LeashTick(long now)
     {
         if (leashes.Count == 0) return;
-        List<Leash> rope_broken = null;
+        List<Leash> broken = null;
         foreach (Leash l in leashes.Values)
         {
             EntityPlayer leader = l.Leader.Entity, victim = l.Victim.Entity;
@@ -723,7 +722,7 @@ public class LHBindSystem : ModSystem
             bool goneWrong = l.Leader.ConnectionState != EnumClientState.Playing || l.Victim.ConnectionState != EnumClientState.Playing || leader == null || victim == null || !leader.Alive || !victim.Alive
                 || !(IsBound(victim) || LHShackleSystem.IsShackled(victim)) || !ItemLHRope.IsRope(leader.RightHandItemSlot?.Itemstack)
                 || leader.Pos.Dimension != victim.Pos.Dimension || leader.Pos.SquareDistanceTo(victim.Pos) >= LeashBreak * LeashBreak;
-            if (goneWrong) { (rope_broken ??= new List<Leash>()).Add(l); continue; }
+            if (goneWrong) { (broken ??= new List<Leash>()).Add(l); continue; }
 
             // Record the trail the leader walked.
             Vec3d lp = leader.Pos.XYZ;
@@ -753,7 +752,7 @@ public class LHBindSystem : ModSystem
         }
         // Broken leads are stopped after the loop, with notices, for the same reason as in
         // StopLeashesOf.
-        if (rope_broken != null) foreach (Leash l in rope_broken) StopLeash(l, false);
+        if (broken != null) foreach (Leash l in broken) StopLeash(l, false);
     }
 
     // ==================================================================
@@ -944,7 +943,7 @@ public class LHBindSystem : ModSystem
         if (e == null) return;
         if (on)
         {
-            float yaw = e.WatchedAttributes.GetFloat("lhpilloryYaw", 0f);
+            float yaw = e.WatchedAttributes.GetFloat(BlockPillory.YawKey, 0f);
             // Body yaw is held almost fixed at the stored yaw, while the head may still turn a
             // wider range around it.
             e.BodyYawLimits = new AngleConstraint(yaw, 0.05f);
@@ -970,19 +969,19 @@ public class LHBindSystem : ModSystem
             bool stocked = BlockStocks.IsStocked(e);
             // A stocked player's pose code comes from the stocks attribute, falling back to the
             // plain stocks pose when none is set.
-            string psc = stocked ? (e.WatchedAttributes.GetString("lhstocksAnim", null) ?? "lhstocks") : null;
-            bool psGal = psc == "lhpillory", psStoc = psc == "lhstocks";
+            string pose = stocked ? (e.WatchedAttributes.GetString(BlockPillory.AnimKey, null) ?? "lhstocks") : null;
+            bool inPillory = pose == "lhpillory", inStocks = pose == "lhstocks";
             // Kneel and upright never hold together, and a downed player gets neither, leaving the
             // pose to the knockout animation.
             bool kneel = !stocked && IsBound(e) && !e.WatchedAttributes.GetBool("downed") && e.WatchedAttributes.GetBool(KneelKey, false);
             bool upright = !stocked && IsBound(e) && !e.WatchedAttributes.GetBool("downed") && !kneel;
-            if (psStoc && !am.IsAnimationActive("lhstocks")) am.TryStartAnimation(StocksMeta());
-            else if (!psStoc && am.IsAnimationActive("lhstocks")) am.StopAnimation("lhstocks");
-            if (psGal && !am.IsAnimationActive("lhpillory")) am.TryStartAnimation(PilloryMeta());
-            else if (!psGal && am.IsAnimationActive("lhpillory")) am.StopAnimation("lhpillory");
+            if (inStocks && !am.IsAnimationActive("lhstocks")) am.TryStartAnimation(StocksMeta());
+            else if (!inStocks && am.IsAnimationActive("lhstocks")) am.StopAnimation("lhstocks");
+            if (inPillory && !am.IsAnimationActive("lhpillory")) am.TryStartAnimation(PilloryMeta());
+            else if (!inPillory && am.IsAnimationActive("lhpillory")) am.StopAnimation("lhpillory");
             foreach (string cc in PunishAnims)
             {
-                bool on = psc == cc;
+                bool on = pose == cc;
                 if (on && !am.IsAnimationActive(cc)) am.TryStartAnimation(BoardMeta(cc));
                 else if (!on && am.IsAnimationActive(cc)) am.StopAnimation(cc);
             }
@@ -1155,7 +1154,7 @@ public class LHBindSystem : ModSystem
         if (BlockStocks.IsStocked(victim)) { return false; }
         // A contest the victim is in, on either side, is ended first so its state cannot overwrite
         // the NPC tie.
-        if (attempts.TryGetValue(target.PlayerUID, out Attempt atk) || byBinder.TryGetValue(target.PlayerUID, out atk)) { EndAttempt(atk); }
+        if (attempts.TryGetValue(target.PlayerUID, out Attempt a) || byBinder.TryGetValue(target.PlayerUID, out a)) { EndAttempt(a); }
         Item rope = sapi.World.GetItem(new AssetLocation("lhinsignia:bindrope"));
         if (rope == null) { return false; }
         ITreeAttribute wa = victim.WatchedAttributes;

@@ -49,7 +49,7 @@ namespace ElbeVan
                 }
                 // The leader is stored as an entity ID in a watched attribute; passing null writes
                 // 0, which releases the leash.
-                v.WatchedAttributes.SetLong("lhleashBy", by != null ? by.EntityId : 0L);
+                v.WatchedAttributes.SetLong(LHBindSystem.LeashKey, by != null ? by.EntityId : 0L);
                 if (by != null)
                 {
                     // The cloth sound plays only when a leader is attached, not on release.
@@ -74,13 +74,13 @@ namespace ElbeVan
             // The scan covers every chunk touched by a cube of half-size ceil(r); for example X=40
             // and r=10 gives chunk columns 30/32=0 to 50/32=1, and the lower Y chunk is clamped to
             // 0.
-            int num = (int)Math.Ceiling(r);
-            int cx0 = (pos.X - num) / chunkSize;
-            int cx1 = (pos.X + num) / chunkSize;
-            int cz0 = (pos.Z - num) / chunkSize;
-            int cz1 = (pos.Z + num) / chunkSize;
-            int cy0 = Math.Max(0, (pos.Y - num) / chunkSize);
-            int cy1 = (pos.Y + num) / chunkSize;
+            int reach = (int)Math.Ceiling(r);
+            int cx0 = (pos.X - reach) / chunkSize;
+            int cx1 = (pos.X + reach) / chunkSize;
+            int cz0 = (pos.Z - reach) / chunkSize;
+            int cz1 = (pos.Z + reach) / chunkSize;
+            int cy0 = Math.Max(0, (pos.Y - reach) / chunkSize);
+            int cy1 = (pos.Y + reach) / chunkSize;
             for (int cx = cx0; cx <= cx1; cx++)
             {
                 for (int cy = cy0; cy <= cy1; cy++)
@@ -105,10 +105,10 @@ namespace ElbeVan
                                     // Squared distance from the block's horizontal centre to the
                                     // entity is compared with r squared, trimming the cube scan to
                                     // a sphere.
-                                    double len = be.Pos.ToVec3d().Add(0.5, 0.0, 0.5).SquareDistanceTo(near.Pos.XYZ);
-                                    if (len <= r * r)
+                                    double distSq = be.Pos.ToVec3d().Add(0.5, 0.0, 0.5).SquareDistanceTo(near.Pos.XYZ);
+                                    if (distSq <= r * r)
                                     {
-                                        found.Add((len, be.Pos.Copy()));
+                                        found.Add((distSq, be.Pos.Copy()));
                                     }
                                 }
                             }

@@ -53,9 +53,9 @@ public static class LHLootPatches
             // Only the server writes the audit line; on the client the same refusal happens
             // silently. Any exception is swallowed, so logging cannot change the refusal the
             // caller returns.
-            var s = by?.Entity?.Api;
-            if (s != null && s.Side == EnumAppSide.Server)
-                s.Logger.Audit("[elbevan] {0} tried to {1} a searched captive's inventory ({2} -> {3}) - refused",
+            var api = by?.Entity?.Api;
+            if (api != null && api.Side == EnumAppSide.Server)
+                api.Logger.Audit("[elbevan] {0} tried to {1} a searched captive's inventory ({2} -> {3}) - refused",
                     by.PlayerName, what, invIds[0], invIds[1]);
         }
         catch { }

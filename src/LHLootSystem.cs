@@ -68,12 +68,12 @@ public class LHLootSystem : ModSystem
         if (p == null || target == null || p == target || !CanBeLooted(target)) return false;
         var w = target.WatchedAttributes;
         string uid = looter.PlayerUID;
-        if (LHBindSystem.IsBound(target) && w.GetString("lhboundBy") == uid) return true;
+        if (LHBindSystem.IsBound(target) && w.GetString(LHBindSystem.TiedKey) == uid) return true;
         // Bound but not shackled: apart from the binder, only the current leash holder may search,
         // matched by entity id.
         if (!LHShackleSystem.IsShackled(target)) return LHBindSystem.LeashedBy(target) == p.EntityId;
-        if (w.GetString("lhshackledBy") == uid || LHBindSystem.LeashedBy(target) == p.EntityId) return true;
-        return HasKey(looter, w.GetString("lhshackleLock"));
+        if (w.GetString(LHShackleSystem.ShackledByKey) == uid || LHBindSystem.LeashedBy(target) == p.EntityId) return true;
+        return HasKey(looter, w.GetString(LHShackleSystem.LockAttr));
     }
 
     static bool HasKey(IPlayer p, string lockId)
@@ -141,7 +141,7 @@ public class LHLootSystem : ModSystem
     /// to 0..256 to fit the Bags view. Example: 44 slots give 40.
     /// </summary>
     static int BagContents(Session s)
-        => Math.Clamp((Own(s.Owner, GlobalConstants.backpackInvClassName)?.Count ?? 0) - 4, 0, 256);
+        => Math.Clamp((Own(s.Owner, GlobalConstants.backpackInvClassName)?.Count ?? 0) - InventoryLHLoot.BagSlots, 0, 256);
 
     /// <summary>Пересобрать список слотов «добычи» из реального состояния игрока: каждый слот
     /// привязан к своему инвентарю, так что положенный предмет сразу лежит у игрока. Кроме хотбара
@@ -182,11 +182,11 @@ public class LHLootSystem : ModSystem
                 skip.Add(cls);
                 // Stops at 64 because the Loose view has 64 slots; the trim below also covers
                 // lists that were already past 64 from hotbar and crafting.
-                for (int i = 0; i < inv.Count && l.Count < 64; i++) l.Add((inv, i));
+                for (int i = 0; i < inv.Count && l.Count < InventoryLHLoot.LooseCap; i++) l.Add((inv, i));
             }
         }
         catch { }
-        if (l.Count > 64) l.RemoveRange(64, l.Count - 64);
+        if (l.Count > InventoryLHLoot.LooseCap) l.RemoveRange(InventoryLHLoot.LooseCap, l.Count - InventoryLHLoot.LooseCap);
     }
 
     Session GetSession(EntityPlayer target)
@@ -197,27 +197,26 @@ public class LHLootSystem : ModSystem
             if (s.Owner?.Entity == target) return s;
         var owner = target.Player as IServerPlayer;
         if (owner == null) return null;
-        s = new Session { Target = target, Owner = owner, CreatedMs = sapi.World.ElapsedMilliseconds };
+        s = new Session { Target = target, Owner = owner, LastActiveMs = sapi.World.ElapsedMilliseconds };
         // The gear view's size is fixed at creation: the character inventory's count, 15 if it is
         // missing, and at least 1.
         int gearSlots = Math.Max(1, Own(owner, GlobalConstants.characterInvClassName)?.Count ?? 15);
         // Each Map looks the real inventory up again on every call instead of keeping a reference.
-        s.Gear = new InventoryLHLoot("lhlootgear", target.EntityId, sapi, gearSlots, true)
+        s.Gear = new InventoryLHLoot(InventoryLHLoot.GearCls, target.EntityId, sapi, gearSlots, true)
         {
             Map = i => (Own(owner, GlobalConstants.characterInvClassName), i)
         };
         // Room for the 4 bag slots plus the largest content count BagContents can report (256).
-        s.Bags = new InventoryLHLoot("lhlootbags", target.EntityId, sapi,
-            4 + 256, false)
+        s.Bags = new InventoryLHLoot(InventoryLHLoot.BagCls, target.EntityId, sapi,
+            InventoryLHLoot.BagCap, false)
         {
             Map = i => (Own(owner, GlobalConstants.backpackInvClassName), i)
         };
-        var sess = s;
         // Map reads LooseMap live, so RebuildLoose re-points the view at once; indexes past the
         // list map to (null, -1).
-        s.Loose = new InventoryLHLoot("lhlootloose", target.EntityId, sapi, 64, false)
+        s.Loose = new InventoryLHLoot(InventoryLHLoot.LooseCls, target.EntityId, sapi, InventoryLHLoot.LooseCap, false)
         {
-            Map = i => i < sess.LooseMap.Count ? sess.LooseMap[i] : (null, -1)
+            Map = i => i < s.LooseMap.Count ? s.LooseMap[i] : (null, -1)
         };
         // When the clicked real slot holds a locked hood, the hood system takes it off the
         // captive.
@@ -245,9 +244,9 @@ public class LHLootSystem : ModSystem
         if (!InReach(looter, target)) return;
         var s = GetSession(target);
         if (s == null) return;
-        // Refreshing CreatedMs restarts the 10 s grace that Tick gives a session without looters,
+        // Refreshing LastActiveMs restarts the 10 s grace that Tick gives a session without looters,
         // leaving time for the client's PacketOpen.
-        s.CreatedMs = sapi.World.ElapsedMilliseconds;
+        s.LastActiveMs = sapi.World.ElapsedMilliseconds;
         RebuildLoose(s);
         sapi.Network.GetChannel(Channel).SendPacket(Layout(s), looter);
     }
@@ -312,7 +311,7 @@ public class LHLootSystem : ModSystem
     {
         for (int i = 0; i < s.Gear.Count; i++) s.Gear.MarkSlotDirty(i);
         // Only the 4 bag slots plus the current content slots are marked, not all 260.
-        int bags = 4 + BagContents(s);
+        int bags = InventoryLHLoot.BagSlots + BagContents(s);
         for (int i = 0; i < bags; i++) s.Bags.MarkSlotDirty(i);
         for (int i = 0; i < s.LooseMap.Count; i++) s.Loose.MarkSlotDirty(i);
     }
@@ -354,10 +353,10 @@ public class LHLootSystem : ModSystem
             foreach (var uid in new List<string>(s.Looters))
                 if (sapi.World.PlayerByUid(uid) is not IServerPlayer l || l.ConnectionState != EnumClientState.Playing) s.Looters.Remove(uid);
                 else if (!InReach(l, target, 0.5) || !MaySearch(l, target)) CloseFor(l, s, true);
-            // While looters remain, CreatedMs follows now, so an emptied session survives 10 s
+            // While looters remain, LastActiveMs follows now, so an emptied session survives 10 s
             // after the last activity before removal.
-            if (s.Looters.Count == 0) { if (now - s.CreatedMs > 10_000) sessions.Remove(target.EntityId); continue; }
-            s.CreatedMs = now;
+            if (s.Looters.Count == 0) { if (now - s.LastActiveMs > 10_000) sessions.Remove(target.EntityId); continue; }
+            s.LastActiveMs = now;
             // состав хоттара/бэкпэка мог измениться — переразметить и перерисовать размер
             RebuildLoose(s);
             int bags = BagContents(s);
@@ -375,7 +374,7 @@ public class LHLootSystem : ModSystem
             else
             {
                 Compare(s, "g", s.Gear, s.Gear.Count);
-                Compare(s, "b", s.Bags, 4 + bags);
+                Compare(s, "b", s.Bags, InventoryLHLoot.BagSlots + bags);
                 Compare(s, "l", s.Loose, s.LooseMap.Count);
             }
         }
@@ -416,8 +415,8 @@ public class LHLootSystem : ModSystem
         var bag = Own(owner, GlobalConstants.backpackInvClassName);
         if (bag != null)
         {
-            for (int i = bag.Count - 1; i >= 4; i--) n += Take(looter, target, bag[i]);
-            for (int i = Math.Min(4, bag.Count) - 1; i >= 0; i--) n += Take(looter, target, bag[i]);
+            for (int i = bag.Count - 1; i >= InventoryLHLoot.BagSlots; i--) n += Take(looter, target, bag[i]);
+            for (int i = Math.Min(InventoryLHLoot.BagSlots, bag.Count) - 1; i >= 0; i--) n += Take(looter, target, bag[i]);
         }
         // n counts stacks taken, including those dropped on the ground.
         if (n == 0) LHNotice.Send(looter, "lhb-empty", "lhinsignia:loot-empty");
@@ -445,7 +444,7 @@ public class LHLootSystem : ModSystem
     sealed class Session
     {
         public EntityPlayer Target; public IServerPlayer Owner; public InventoryLHLoot Gear, Bags, Loose;
-        public long CreatedMs;
+        public long LastActiveMs;
         /// <summary>
         /// Each entry pairs a real inventory with a slot index; the entry's position in the list is
         /// the Loose view slot.

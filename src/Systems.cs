@@ -174,7 +174,7 @@ public class LHLeashRenderer : IRenderer, IDisposable
 	{
 		var fwd = Fwd((v as EntityAgent)?.BodyYaw ?? v.Pos.Yaw);
 		bool bound = LHBindSystem.IsBound(v);
-		bool kneel = bound && v.WatchedAttributes.GetBool("lhboundKneel");
+		bool kneel = bound && v.WatchedAttributes.GetBool(LHBindSystem.KneelKey);
 		// Hands behind the back, not folded over the lap: down near the hips and a little behind the line of the chest.
 		var bodyGuess = (bound ? v.Pos.XYZ.Add(0, kneel ? 0.45 : 0.8, 0).Add(fwd.Mul(-0.2))
 			: v.Pos.XYZ.Add(0, 0.85, 0).Add(fwd.Mul(0.22)));
@@ -199,9 +199,9 @@ public class LHLeashRenderer : IRenderer, IDisposable
 		var cam = capi.World.Player.Entity.CameraPos;
 		try
 		{
-			foreach (var some in capi.World.AllOnlinePlayers)
+			foreach (var player in capi.World.AllOnlinePlayers)
 			{
-				var pl = some?.Entity;
+				var pl = player?.Entity;
 				if (pl == null) continue;
 				// A leader id of zero means the player is not leashed.
 				long lid = LHBindSystem.LeashedBy(pl);
@@ -393,7 +393,7 @@ public class EntityBehaviorLHBound : EntityBehavior
 			var loot = sapi.ModLoader.GetModSystem<LHLootSystem>(true);
 			// Sneak is read from both the server's copy and the entity's own controls, so either
 			// one being set is enough.
-			if (byEntity.ServerControls?.Sneak == true || (byEntity as EntityPlayer)?.Controls?.Sneak == true) loot?.LootAll(spl, entity as EntityPlayer);
+			if (byEntity.ServerControls?.Sneak == true || cutter.Controls?.Sneak == true) loot?.LootAll(spl, entity as EntityPlayer);
 			else loot?.Open(spl, entity as EntityPlayer);
 		}
 	}
@@ -405,7 +405,7 @@ public class EntityBehaviorLHBound : EntityBehavior
 		if (player?.Entity == null || player.Entity == entity) return;
 		// Accepts ids 1000000 and 1000001, plus ids from 0 to 12287 whose remainder by 4096 is 7
 		// to 9. For example 4103 passes, since 4103 % 4096 = 7, but 4106 does not.
-		bool ours = packetid == 1000000 || packetid == 1000001 || (packetid >= 0 && packetid < 12288 && packetid % 4096 >= 7 && packetid % 4096 <= 9);
+		bool ours = packetid == LHLootSystem.PacketOpen || packetid == LHLootSystem.PacketClose || (packetid >= 0 && packetid < 12288 && packetid % LHLootSystem.Band >= 7 && packetid % LHLootSystem.Band <= 9);
 		if (!ours) return;
 		// PreventSubsequent is set only when the loot system reports the packet as handled.
 		if (entity.Api.ModLoader.GetModSystem<LHLootSystem>(true)?.OnClientPacket(player, entity as EntityPlayer, packetid, data) == true) handled = EnumHandling.PreventSubsequent;
