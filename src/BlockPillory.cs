@@ -26,8 +26,7 @@ public class BlockPillory : Block
 {
     /// <summary>
     /// LockIn writes these watched attribute keys and ClearState removes them. The guard system
-    /// reads the position and term keys using identical literal strings, so renaming one side alone
-    /// breaks holding and timing.
+    /// reads the position and term keys through them too.
     /// </summary>
     public const string KindKey = "lhstocksKind";
     public const string AnimKey = "lhstocksAnim";
@@ -59,7 +58,7 @@ public class BlockPillory : Block
     public string Msg => msg;
 
     /// <summary>Пределы срока запора в минутах.</summary>
-    public int MinMinutes = 5, MaxMinutes = 15;
+    public int MinMinutes = LHTermSystem.BoardMinMinutes, MaxMinutes = LHTermSystem.BoardMaxMinutes;
     /// <summary>
     /// Each override falls back to the current field value when it is absent, and nothing changes
     /// without an "lhboard" object.
@@ -137,13 +136,13 @@ public class BlockPillory : Block
     private static bool KeyFits(EntityPlayer occ, IPlayer byPlayer)
     {
         // Only the stack in the active hotbar slot is checked, unlike HasKeyFor.
-        var head = byPlayer?.InventoryManager?.ActiveHotbarSlot?.Itemstack;
-        if (head?.Collectible is not ItemLHShackleKey) return false;
+        var held = byPlayer?.InventoryManager?.ActiveHotbarSlot?.Itemstack;
+        if (held?.Collectible is not ItemLHShackleKey) return false;
         // The required lock is read only while the occupant is shackled, so a missing or
         // unshackled occupant, or an empty lock id, accepts any key.
-        string need = occ != null && LHShackleSystem.IsShackled(occ) ? occ.WatchedAttributes.GetString("lhshackleLock") : null;
+        string need = occ != null && LHShackleSystem.IsShackled(occ) ? occ.WatchedAttributes.GetString(LHShackleSystem.LockAttr) : null;
         if (string.IsNullOrEmpty(need)) return true;
-        return ItemLHShackles.LockOf(head) == need;
+        return ItemLHShackles.LockOf(held) == need;
     }
     /// <summary>
     /// Search radius in blocks for the nearest prisoner, compared squared (25) against squared
@@ -194,19 +193,19 @@ public class BlockPillory : Block
 
 
     /// <summary>Ищет связанного или скованного игрока рядом: сперва того, кого запирающий ведет на привязи, затем ближайшего, кого он вправе запереть.</summary>
-    public static EntityPlayer FindPrisoner(IWorldAccessor world, BlockPos pos, Entity exclude, bool ropeOnly = false)
+    public static EntityPlayer FindPrisoner(IWorldAccessor world, BlockPos pos, Entity locker, bool ropeOnly = false)
     {
         EntityPlayer best = null;
         double bestD = PrisonerRange * PrisonerRange;
         var here = pos.ToVec3d().Add(.5, 0, .5);
         // The first pass runs only when a locker is given. It returns the first qualifying player
         // leashed by that locker within 9 blocks, in list order rather than by distance.
-        if (exclude != null)
+        if (locker != null)
         {
             foreach (var p in world.AllOnlinePlayers)
             {
                 var e = p?.Entity;
-                if (e == null || !e.Alive || e == exclude || BlockStocks.IsStocked(e) || LHBindSystem.LeashedBy(e) != exclude.EntityId) continue;
+                if (e == null || !e.Alive || e == locker || BlockStocks.IsStocked(e) || LHBindSystem.LeashedBy(e) != locker.EntityId) continue;
                 var sp = p as IServerPlayer;
                 if (sp != null && sp.ConnectionState != EnumClientState.Playing) continue;
                 // A candidate must be rope-bound, or shackled when ropeOnly is false, so needRope
@@ -217,15 +216,15 @@ public class BlockPillory : Block
             }
         }
         // The second pass picks the nearest qualifying player within 5 blocks. With a locker it
-        // also requires MayLock; with a null exclude, anyone bound or shackled qualifies.
+        // also requires MayLock; with a null locker, anyone bound or shackled qualifies.
         foreach (var p in world.AllOnlinePlayers)
         {
             var e = p?.Entity;
-            if (e == null || !e.Alive || e == exclude || BlockStocks.IsStocked(e)) continue;
+            if (e == null || !e.Alive || e == locker || BlockStocks.IsStocked(e)) continue;
             var sp = p as IServerPlayer;
             if (sp != null && sp.ConnectionState != EnumClientState.Playing) continue;
             if (!LHBindSystem.IsBound(e) && (ropeOnly || !LHShackleSystem.IsShackled(e))) continue;
-            if (exclude != null && !MayLock(exclude, e)) continue;
+            if (locker != null && !MayLock(locker, e)) continue;
             double d = e.Pos.SquareDistanceTo(here);
             // Only a strictly greater distance is skipped, so on equal distance the later player
             // in the list wins.
@@ -392,7 +391,7 @@ public class BlockPillory : Block
         if (be == null || !be.Occupied) return;
         if (!KeyFits(be.Occupant(world), byPlayer)) { Say(byPlayer, "wrongkey"); return; }
         Release(world, be, byPlayer);
-        world.PlaySoundAt(new AssetLocation("game:sounds/effect/latch"), be.Pos, 0, (IPlayer)null, true, 16, 1f);
+        world.PlaySoundAt(new AssetLocation("game:sounds/effect/latch"), be.Pos, 0, null, true, 16, 1f);
     }
     public override bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason)
     {
@@ -403,11 +402,11 @@ public class BlockPillory : Block
 
     public override string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
     {
-        var i = base.GetPlacedBlockInfo(world, pos, forPlayer);
+        var info = base.GetPlacedBlockInfo(world, pos, forPlayer);
         var be = BE(world, pos);
         // Remaining minutes appear only while the board is occupied and LeftMin is positive.
-        if (be != null && be.Occupied && be.LeftMin > 0) i += Lang.Get("lhinsignia:board-info-left", be.LeftMin) + "\n";
-        return i;
+        if (be != null && be.Occupied && be.LeftMin > 0) info += Lang.Get("lhinsignia:board-info-left", be.LeftMin) + "\n";
+        return info;
     }
 
     /// <summary>При поломке занятой доски запертый освобождается.</summary>

@@ -198,22 +198,22 @@ public class BlockPunish : BlockPillory, IMultiBlockColSelBoxes
         if (IsExec) return;
         var wa = e.WatchedAttributes;
         // each new crouch (not a held one) swaps the grip: sitting back down, reaching up, sitting back down...
-        bool now = e.ServerControls?.Sneak ?? false;
+        bool sneaking = e.ServerControls?.Sneak ?? false;
         // Stores the current sneak state, so the next tick can tell a new press from one that is
         // held.
-        sneak.TryGetValue(e.EntityId, out var was); sneak[e.EntityId] = now;
+        sneak.TryGetValue(e.EntityId, out var wasSneaking); sneak[e.EntityId] = sneaking;
         // Switches the pose only when anim equals SitAnim.
-        if (now && !was && anim == SitAnim) wa.SetString(AnimKey, wa.GetString(AnimKey) == GripAnim ? SitAnim : GripAnim);
+        if (sneaking && !wasSneaking && anim == SitAnim) wa.SetString(AnimKey, wa.GetString(AnimKey) == GripAnim ? SitAnim : GripAnim);
 
         // Example: 59000 stored plus a 2000 ms tick gives 61000. 1000 is carried over and one
         // hunger step runs.
         long t = (acc.TryGetValue(e.EntityId, out long a) ? a : 0) + dtMs;
         if (t < 60000) { acc[e.EntityId] = t; return; }
         acc[e.EntityId] = t - 60000;
-        long now2 = e.World.ElapsedMilliseconds;
+        long now = e.World.ElapsedMilliseconds;
         // A feeding less than 60000 ms ago skips this step. The accumulator has already been
         // reduced, so the next check comes a minute later.
-        if (fed.TryGetValue(e.EntityId, out long f) && now2 - f < 60000) { Say(plr, "fed-minute"); return; }
+        if (fed.TryGetValue(e.EntityId, out long f) && now - f < 60000) { Say(plr, "fed-minute"); return; }
         var sys = e.Api.ModLoader.GetModSystem<LHPunishSystem>(true);
         // The starve message is sent only when AddHunger returns more than 0.5. If the system is
         // missing, the result counts as 0 and nothing is sent.

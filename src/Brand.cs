@@ -253,8 +253,8 @@ namespace ElbeVan
         /// </summary>
         LoadedTexture MakeTag(string name)
         {
-                double[] gold = { 1.0, 0.32, 0.25, 1 };
-                return capi.Gui.TextTexture.GenUnscaledTextTexture(name, CairoFont.WhiteMediumText().WithColor(gold),
+                double[] tagColor = { 1.0, 0.32, 0.25, 1 };
+                return capi.Gui.TextTexture.GenUnscaledTextTexture(name, CairoFont.WhiteMediumText().WithColor(tagColor),
                     new TextBackground { FillColor = new double[] { 0.18, 0.02, 0.02, 0.75 }, Padding = 3, Radius = GuiStyle.ElementBGRadius, Shade = true, BorderColor = new double[] { 0.85, 0.15, 0.1, 1 }, BorderWidth = 2 });
         }
 
@@ -276,7 +276,7 @@ namespace ElbeVan
         {
             // With no stored term the default is three months. For example, 9 days per month gives
             // 27 days, which is then clamped like any stored value.
-            int fallback = 3 * Math.Max(1, world.Calendar.DaysPerMonth);
+            int fallback = LHBrandSystem.BrandMonths * Math.Max(1, world.Calendar.DaysPerMonth);
             int d = s?.Attributes?.GetInt(DaysAttr, fallback) ?? fallback;
             return GameMath.Clamp(d, 1, LHTermSystem.MaxBrandDays(world));
         }
@@ -332,7 +332,7 @@ namespace ElbeVan
             if (!BlockPillory.IsBoarded(entitySel.Entity)) { Clear(); LHRestraintFx.BrandHeat(entitySel.Entity, 0f); return false; }
             // The client shows progress and the server drives the heat effect, which has a floor
             // of 0.05. For example, 1.5 s out of 3 s gives 0.5.
-            if (api is ICoreClientAPI capi) LHCore.LHOverlay.Hold = Math.Min(1f, secondsUsed / LHBrandSystem.BrandSeconds);
+            if (api is ICoreClientAPI) LHCore.LHOverlay.Hold = Math.Min(1f, secondsUsed / LHBrandSystem.BrandSeconds);
             else LHRestraintFx.BrandHeat(entitySel.Entity, Math.Max(0.05f, Math.Min(1f, secondsUsed / LHBrandSystem.BrandSeconds)));
             return secondsUsed < LHBrandSystem.BrandSeconds;
         }
@@ -366,7 +366,7 @@ namespace ElbeVan
             DamageItem(api.World, byEntity, slot, 1, true);
         }
 
-        void Clear() { if (api is ICoreClientAPI capi) LHCore.LHOverlay.Hold = 0f; }
+        void Clear() { if (api is ICoreClientAPI) LHCore.LHOverlay.Hold = 0f; }
 
         public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
         {

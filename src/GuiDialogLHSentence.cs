@@ -139,7 +139,7 @@ namespace ElbeVan
                         new Plate(Lang.Get("lhinsignia:term-cancel"), () => d.TryClose()),
                         new HoldPlate(d.okText, () => d.Ok(va, vb, vc), true, null, Lang.Get("lhcore:ui-hold-hint")) { Danger = true }),
                 });
-                return new SizedBox(360f, null, form);
+                return new SizedBox(wd, null, form);
             }
         }
 

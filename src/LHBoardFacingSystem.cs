@@ -64,7 +64,7 @@ public class LHBoardFacingSystem : ModSystem, IRenderer
             foreach (var e in boarded)
             {
                 if (e == null || !BlockPillory.IsBoarded(e)) continue;
-                float yaw = e.WatchedAttributes.GetFloat("lhpilloryYaw");
+                float yaw = e.WatchedAttributes.GetFloat(BlockPillory.YawKey);
                 // A new constraint is created only when its center differs from the yaw by more
                 // than 0.0001 rad, so a board that doesn't move keeps its existing constraint. The
                 // 0.05 rad width allows only a slight swing.

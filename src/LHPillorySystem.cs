@@ -48,9 +48,9 @@ public class LHPillorySystem : ModSystem
     {
         var wa = e.WatchedAttributes;
         pos = null;
-        if (!wa.HasAttribute("lhstocksX")) return false;
+        if (!wa.HasAttribute(BlockPillory.PosX)) return false;
         // The position uses the entity's current dimension.
-        pos = new BlockPos(wa.GetInt("lhstocksX"), wa.GetInt("lhstocksY"), wa.GetInt("lhstocksZ"), e.Pos.Dimension);
+        pos = new BlockPos(wa.GetInt(BlockPillory.PosX), wa.GetInt(BlockPillory.PosY), wa.GetInt(BlockPillory.PosZ), e.Pos.Dimension);
         return true;
     }
 
@@ -60,8 +60,8 @@ public class LHPillorySystem : ModSystem
         // Only a board that knows its occupant by entity id alone, without a uid, is adopted.
         if (!string.IsNullOrEmpty(be.OccupantUid) || be.OccupantId == 0 || e.PlayerUID == null) return;
         var wa = e.WatchedAttributes;
-        if (!wa.HasAttribute("lhstocksEid")) return;
-        if (wa.GetLong("lhstocksEid") != be.OccupantId) return;
+        if (!wa.HasAttribute(BlockPillory.EidKey)) return;
+        if (wa.GetLong(BlockPillory.EidKey) != be.OccupantId) return;
         Entity other = sapi.World.GetEntityById(be.OccupantId);
         // A different live entity with that id keeps the board.
         if (other != null && other != e) return;
@@ -71,7 +71,7 @@ public class LHPillorySystem : ModSystem
 
     /// <summary>Доска держит по старому id сущности, которой уже нет, а у игрока метки id нет: игрок остается на месте.</summary>
     private bool LegacyHeld(BlockEntityStocks be, EntityPlayer e) =>
-        string.IsNullOrEmpty(be.OccupantUid) && be.OccupantId != 0 && !e.WatchedAttributes.HasAttribute("lhstocksEid") && sapi.World.GetEntityById(be.OccupantId) == null;
+        string.IsNullOrEmpty(be.OccupantUid) && be.OccupantId != 0 && !e.WatchedAttributes.HasAttribute(BlockPillory.EidKey) && sapi.World.GetEntityById(be.OccupantId) == null;
 
     /// <summary>
     /// Maps entity id to remaining ms and the ElapsedMilliseconds of the last tick. It is not

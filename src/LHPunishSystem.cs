@@ -342,7 +342,7 @@ namespace ElbeVan
         /// Hunger subtree of the watched attributes; null if the entity or the tree is absent.
         /// </summary>
         private static ITreeAttribute HungerTree(Entity e)
-            => (e?.WatchedAttributes as TreeAttribute)?.GetTreeAttribute("hunger");
+            => e?.WatchedAttributes?.GetTreeAttribute("hunger");
 
         /// <summary>Базовый максимум (с учётом харизмы), без прежнего штрафа.</summary>
         private static float BaseMaxSat(Entity e)
@@ -572,7 +572,7 @@ namespace ElbeVan
                 // Every failed check below returns the damage unchanged, so ordinary combat is
                 // unaffected.
                 if (!BlockPillory.IsBoarded(victim)) return dmg;
-                if ((victim.WatchedAttributes as TreeAttribute)?.GetString("lhstocksKind") != "headblock") return dmg;
+                if (victim.WatchedAttributes?.GetString(BlockPillory.KindKey) != "headblock") return dmg;
                 // The cause entity is preferred over the direct source, so the striker is found
                 // even when the source differs.
                 Entity cause = src?.GetCauseEntity() ?? src?.SourceEntity;
@@ -581,10 +581,10 @@ namespace ElbeVan
                 // Only a right-hand item with domain lhinsignia and a path starting with execaxe
                 // counts as a strike.
                 if (weapon == null || weapon.Domain != "lhinsignia" || !weapon.Path.StartsWith("execaxe")) return dmg;
-                TreeAttribute att = victim.WatchedAttributes as TreeAttribute;
+                TreeAttribute att = victim.WatchedAttributes;
                 // The block position comes from the lhstocksX, lhstocksY and lhstocksZ coordinates
                 // stored on the victim when it was boarded.
-                BlockPos pos = new BlockPos(att.GetInt("lhstocksX", 0), att.GetInt("lhstocksY", 0), att.GetInt("lhstocksZ", 0),
+                BlockPos pos = new BlockPos(att.GetInt(BlockPillory.PosX, 0), att.GetInt(BlockPillory.PosY, 0), att.GetInt(BlockPillory.PosZ, 0),
                     victim.Pos.Dimension);
                 if (sapi.World.BlockAccessor.GetBlock(pos) is not BlockPunish block) return dmg;
                 BlockEntityStocks be = block.BE(sapi.World, pos);

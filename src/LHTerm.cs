@@ -72,11 +72,11 @@ namespace ElbeVan
             // they pass the BlockPillory cast.
             if (block == null || block is BlockPunish) return;
             // An occupied stock is left alone, so a second request cannot relock it.
-            if (!(api.World.BlockAccessor.GetBlockEntity(pos) is BlockEntityStocks tube) || tube.Occupied) return;
+            if (!(api.World.BlockAccessor.GetBlockEntity(pos) is BlockEntityStocks be) || be.Occupied) return;
             // The block's own range wins over the message, e.g. a request for 40 minutes on a
             // block limited to 5 to 15 becomes 15.
             int minutes = GameMath.Clamp(m.Minutes, block.MinMinutes, block.MaxMinutes);
-            block.TryLock(tube, plr, minutes);
+            block.TryLock(be, plr, minutes);
         }
 
         private static void OnBrandTerm(ICoreServerAPI api, IServerPlayer plr, BrandTermMsg m)
@@ -86,7 +86,7 @@ namespace ElbeVan
             // the message names no slot.
             if (!(slot?.Itemstack?.Collectible is ItemLHBrandingIron) || m == null) return;
             int days = GameMath.Clamp(m.Days, 1, MaxBrandDays(api.World));
-            slot.Itemstack.Attributes.SetInt("lhbrandDays", days);
+            slot.Itemstack.Attributes.SetInt(ItemLHBrandingIron.DaysAttr, days);
             // Marks the slot so the changed attribute reaches the client.
             slot.MarkDirty();
             LHCore.Ui.LHNotice.Send(plr, Channel, "lhinsignia:brand-term-set", ItemLHBrandingIron.TermText(api.World, days));
@@ -156,13 +156,13 @@ namespace ElbeVan
         public override string DialogCode => "lhterm";
         public override bool PrefersUngrabbedMouse => true;
 
-        public GuiDialogLHTerm(ICoreClientAPI capi, string title, string prompt, int min, int max, int step, int value,
+        public GuiDialogLHTerm(ICoreClientAPI capi, string title, string prompt, int min, int max, int step, int start,
             Func<int, string> fmt, string okText, Action<int> onOk, bool hold = false, string tip = null) : base(capi)
         {
             this.title = title; this.prompt = prompt;
             // step is forced to at least 1, which keeps the snapping in Set and the division count
             // in Build from dividing by zero.
-            this.min = min; this.max = max; this.step = Math.Max(1, step); this.start = value;
+            this.min = min; this.max = max; this.step = Math.Max(1, step); this.start = start;
             this.fmt = fmt; this.okText = okText; this.onOk = onOk; this.hold = hold; this.tip = tip;
         }
 
@@ -218,7 +218,7 @@ namespace ElbeVan
                     ok = new HoldPlate(d.okText, () => d.Ok(value), true, null, Lang.Get("lhcore:ui-hold-hint"), 170f, 900) { Danger = true };
                 }
 
-                var spot = W.Col(8f,
+                var form = W.Col(8f,
                     JUi.Section(d.prompt, 360f, d.tip),
                     new AnimatedText(d.fmt(value), T.Display(24f, Pal.Parchment), Dur.Hover, Curves.EaseOut),
                     new TubeSlider(value, d.min, d.max, Set, 360f, divisions),
@@ -227,7 +227,7 @@ namespace ElbeVan
                     JUi.Actions(360f,
                         new Plate(Lang.Get("lhinsignia:term-cancel"), () => d.TryClose(), true, null, null, 120f, 34f, 15f, false),
                         ok));
-                return new SizedBox(width: 360f, child: spot);
+                return new SizedBox(width: 360f, child: form);
             }
         }
     }
