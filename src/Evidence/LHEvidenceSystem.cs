@@ -267,7 +267,7 @@ namespace ElbeVan.Evidence
             // below, giving the client a full scale for the remaining time.
             var msg = new EvSelfMsg { HotTotalMs = LHEvidenceSystem.HotMs };   // общая шкала
             long now = NowMs;
-            long soonest = 0;
+            long latestHotUntil = 0;
             // Counts hot and cold marks and keeps the hot mark with the latest HotUntilMs.
             // Example: a chips mark ending in 20 minutes and a blood mark ending in 3 hours give
             // Hot 2, HotLeftMs of 3 hours and HotTotalMs of HotMs.
@@ -276,16 +276,16 @@ namespace ElbeVan.Evidence
                 if (m.IsHot(now))
                 {
                     msg.Hot++;
-                    if (m.HotUntilMs > soonest)
+                    if (m.HotUntilMs > latestHotUntil)
                     {
-                        soonest = m.HotUntilMs;
+                        latestHotUntil = m.HotUntilMs;
                         msg.HotTotalMs = LHEvidenceSystem.HotSpanMs(m);
                     }
                 }
                 else msg.Cold++;
             }
-            // With no hot marks, soonest stays 0 and HotLeftMs is 0.
-            msg.HotLeftMs = Math.Max(0, soonest - now);
+            // With no hot marks, latestHotUntil stays 0 and HotLeftMs is 0.
+            msg.HotLeftMs = Math.Max(0, latestHotUntil - now);
             // Пакет не шлём, если ничего не изменилось; раз в 5 минут — всё равно.
             long tNow = NowMs;
             // Only the counts are compared, not HotLeftMs, so while the counts stay the same the
@@ -403,7 +403,7 @@ namespace ElbeVan.Evidence
             if (!(victim?.Entity is EntityPlayer ve)) return;
             // A victim whose lhgaveupUntil time is still in the future produces no evidence at
             // all.
-            if (ve.WatchedAttributes.GetLong("lhgaveupUntil", 0) > LHEvidenceSystem.NowMs) return;
+            if (ve.WatchedAttributes.GetLong(LHEvidenceDowned.GaveUpKey, 0) > LHEvidenceSystem.NowMs) return;
             // Needs a killer that is a player other than the victim and has a server player
             // object; every other death is not recorded.
             if (!(src?.GetCauseEntity() is EntityPlayer ke) || ke == ve || !(ke.Player is IServerPlayer killer)) return;
@@ -424,8 +424,7 @@ namespace ElbeVan.Evidence
             {
                 // With self-defence the corpse evidence is still handed over, but no stain, mark
                 // or witness report is made.
-                LHEvidenceCorpseSystem corpseSys = sapi.ModLoader.GetModSystem<LHEvidenceCorpseSystem>();
-                corpseSys?.Expect(victim.PlayerUID, corpse);
+                sapi.ModLoader.GetModSystem<LHEvidenceCorpseSystem>()?.Expect(victim.PlayerUID, corpse);
                 sapi.World.Logger.Audit("[elbevan] {0} добил {1} — улик нет ({2})", killer.PlayerName, victim.PlayerName, reason);
                 return;
             }
@@ -433,8 +432,7 @@ namespace ElbeVan.Evidence
             BloodyClothes(ke, corpse);
             // BloodyClothes has already filled the fabric fields, so the corpse evidence is handed
             // over only now, and the mark below can read FabricCode.
-            LHEvidenceCorpseSystem sys = sapi.ModLoader.GetModSystem<LHEvidenceCorpseSystem>();
-            sys?.Expect(victim.PlayerUID, corpse);
+            sapi.ModLoader.GetModSystem<LHEvidenceCorpseSystem>()?.Expect(victim.PlayerUID, corpse);
 
             var pos = ve.Pos.AsBlockPos;
             long t0 = LHEvidenceSystem.NowMs;
@@ -442,7 +440,7 @@ namespace ElbeVan.Evidence
             // RealMs keep the start on both clocks.
             var mark = new EvMark
             {
-                Kind = "blood",
+                Kind = EvKind.Blood,
                 HotUntilMs = t0 + LHEvidenceSystem.HotMs,
                 ColdUntilDay = sapi.World.Calendar.TotalDays + LHEvidenceSystem.ColdDays,
                 VictimUid = victim.PlayerUID, VictimName = victim.PlayerName,
@@ -482,7 +480,7 @@ namespace ElbeVan.Evidence
                     {
                         // The sample is a clone with lhblood removed, then serialised, so the
                         // corpse keeps an unstained copy while the worn item gets the stain.
-                        ItemStack copy = s.Itemstack.Clone(); copy.Attributes.RemoveAttribute("lhblood");
+                        ItemStack copy = s.Itemstack.Clone(); copy.Attributes.RemoveAttribute(BloodStain.Key);
                         corpse.FabricBytes = copy.ToBytes();
                         corpse.FabricName = copy.GetName();
                         corpse.FabricSlot = dt.ToString();
@@ -553,7 +551,7 @@ namespace ElbeVan.Evidence
                         // and weapon come from the player's own right hand.
                         AddMark(plr, new EvMark
                         {
-                            Kind = "blood", HotUntilMs = now + HotMs,
+                            Kind = EvKind.Blood, HotUntilMs = now + HotMs,
                             ColdUntilDay = sapi.World.Calendar.TotalDays + ColdDays,
                             VictimUid = "", VictimName = "(проверка)",
                             Wound = Wounds.Kind(plr.Entity.RightHandItemSlot?.Itemstack),
@@ -573,7 +571,7 @@ namespace ElbeVan.Evidence
                         // Test stench mark with zero ColdUntilDay; its hot time uses StenchMs.
                         AddMark(plr, new EvMark
                         {
-                            Kind = "stench", HotUntilMs = now + StenchMs,
+                            Kind = EvKind.Stench, HotUntilMs = now + StenchMs,
                             ColdUntilDay = 0, VictimUid = "", VictimName = "(проверка)", Weapon = "",
                             X = pos.X, Y = pos.Y, Z = pos.Z,
                             GameDay = sapi.World.Calendar.TotalDays, RealMs = now,
@@ -624,7 +622,7 @@ namespace ElbeVan.Evidence
         /// <summary>
         /// Computes 1.5 hours directly: 5,400,000 ms of hot time for chips marks.
         /// </summary>
-        public static long ChipsMs => (long)(1.5 * 3600 * 1000);
+        public static long ChipsMs => (long)(ChipsHours * 3600 * 1000);
         /// <summary>
         /// Pending break-ins by block position: owner UID, display name, group and when the attempt
         /// was recorded.
@@ -691,10 +689,10 @@ namespace ElbeVan.Evidence
                 BlockPos pos = sel.Position;
 
                 if (!breakingIn.TryGetValue(pos, out var m)) return;
-                Block now = sapi.World.BlockAccessor.GetBlock(pos);
+                Block current = sapi.World.BlockAccessor.GetBlock(pos);
                 // The same block id still in place means the block was not replaced, so the entry
                 // stays for later hits.
-                if (now.Id == oldBlockId) return;
+                if (current.Id == oldBlockId) return;
                 // The entry is removed before the other checks, so one attempt yields at most one
                 // mark.
                 breakingIn.Remove(pos);   // блок целиком сменился — улику фиксируем
@@ -734,7 +732,7 @@ namespace ElbeVan.Evidence
         {
             // The hot mark and witness report (with no victim entity) come before the evidence
             // mark and debris.
-            LHHotMark.Mark(plr, "chips");
+            LHHotMark.Mark(plr, EvKind.Chips);
             LHWitnessSystem.Saw(sapi,
                 plr.Entity, null,
                 LHWitnessSystem.What("witness-saw-break", null), "", pos);
@@ -746,7 +744,7 @@ namespace ElbeVan.Evidence
             // The loop keeps the last hot chips mark of the same material. Refreshing moves it to
             // the new spot and restarts its hot time: two wooden doors broken 20 minutes apart
             // leave one mark, hot until 1.5 hours after the second.
-            foreach (EvMark m in MarksOf(plr.PlayerUID)) if (m.Kind == "chips" && m.Material == mat && m.IsHot(now)) same = m;
+            foreach (EvMark m in MarksOf(plr.PlayerUID)) if (m.Kind == EvKind.Chips && m.Material == mat && m.IsHot(now)) same = m;
             if (same != null)
             {
                 same.HotUntilMs = now + ChipsMs;
@@ -755,7 +753,7 @@ namespace ElbeVan.Evidence
             }
             else AddMark(plr, new EvMark
             {
-                Kind = "chips", HotUntilMs = now + ChipsMs,
+                Kind = EvKind.Chips, HotUntilMs = now + ChipsMs,
                 ColdUntilDay = 0,
                 VictimUid = owner, VictimName = ownerName,
                 Material = mat, Weapon = old?.Code?.ToString() ?? "",
@@ -831,9 +829,9 @@ namespace ElbeVan.Evidence
         {
             // Whole minutes, at least 1: 30,000 ms shows 1 minute, and 95 minutes shows 1 hour 35
             // minutes through the hours key.
-            long s = Math.Max(1, ms / 60000);
-            if (s < 60) return Vintagestory.API.Config.Lang.GetL(lc, "lhinsignia:evid-ago-m", s);
-            return Vintagestory.API.Config.Lang.GetL(lc, "lhinsignia:evid-ago-h", s / 60, s % 60);
+            long min = Math.Max(1, ms / 60000);
+            if (min < 60) return Vintagestory.API.Config.Lang.GetL(lc, "lhinsignia:evid-ago-m", min);
+            return Vintagestory.API.Config.Lang.GetL(lc, "lhinsignia:evid-ago-h", min / 60, min % 60);
         }
 
         void OnInspectReq(IServerPlayer looter, EvInspectReq req)
@@ -865,20 +863,20 @@ namespace ElbeVan.Evidence
 
             // Кровь — по меткам улик: горячая поштучно, холодная числом.
             var blood = new List<EvMark>();
-            var stench = new List<EvMark>();
+            var coldBlood = new List<EvMark>();
             foreach (EvMark m in MarksOf(suspect.PlayerUID))
             {
-                if (m.Kind == "blood") ((m.IsHot(now)) ? blood : stench).Add(m);
+                if (m.Kind == EvKind.Blood) ((m.IsHot(now)) ? blood : coldBlood).Add(m);
             }
 
             // Carried items are collected once and reused by all item checks.
             List<ItemStack> carried = Carried(suspect);
 
-            EvMark breach = null;
+            EvMark poison = null;
             // Takes the newest hot poison mark by RealMs and shows its Weapon.
             foreach (EvMark m in MarksOf(suspect.PlayerUID))
-                if (m.Kind == "poison" && m.IsHot(now) && (breach == null || m.RealMs > breach.RealMs)) breach = m;
-            if (breach != null) sb.Append(Line(Tr(looter, "evid-insp-poison", Esc(breach.Weapon))));
+                if (m.Kind == LHWitnessSystem.PoisonKind && m.IsHot(now) && (poison == null || m.RealMs > poison.RealMs)) poison = m;
+            if (poison != null) sb.Append(Line(Tr(looter, "evid-insp-poison", Esc(poison.Weapon))));
 
             if (blood.Count > 0)
             {
@@ -890,7 +888,7 @@ namespace ElbeVan.Evidence
                     line += Tr(looter, "evid-insp-where", Where(m));
                     sb.Append(Line(line, true));
                     // Подходящее оружие и одежда того же кроя при подозреваемом.
-                    if (m.Wound != "bare")
+                    if (m.Wound != Wounds.Bare)
                     {
                         // The first carried weapon-like item with the same wound kind; bare-hand
                         // wounds skip this.
@@ -905,18 +903,18 @@ namespace ElbeVan.Evidence
                     }
                 }
             }
-            if (stench.Count > 0) sb.Append(Line(Tr(looter, "evid-insp-old", stench.Count)));
+            if (coldBlood.Count > 0) sb.Append(Line(Tr(looter, "evid-insp-old", coldBlood.Count)));
 
-            EvMark st2 = null;
+            EvMark hotStench = null;
             foreach (EvMark m in MarksOf(suspect.PlayerUID))
-                if (m.Kind == "stench" && m.IsHot(now) && (st2 == null || m.HotUntilMs > st2.HotUntilMs)) st2 = m;
-            if (st2 != null)
-                sb.Append(Line(Tr(looter, st2.HotUntilMs - now > StenchMs / 2 ? "evid-insp-stench-strong" : "evid-insp-stench-weak")));
+                if (m.Kind == EvKind.Stench && m.IsHot(now) && (hotStench == null || m.HotUntilMs > hotStench.HotUntilMs)) hotStench = m;
+            if (hotStench != null)
+                sb.Append(Line(Tr(looter, hotStench.HotUntilMs - now > StenchMs / 2 ? "evid-insp-stench-strong" : "evid-insp-stench-weak")));
 
             // Взлом — по материалам, без повторов
             var mats = new List<string>();
             // Each hot chips material is listed once; a null material counts as wood.
-            foreach (EvMark m in MarksOf(suspect.PlayerUID)) if (m.Kind == "chips" && m.IsHot(now) && !mats.Contains(m.Material ?? "wood")) mats.Add(m.Material ?? "wood");
+            foreach (EvMark m in MarksOf(suspect.PlayerUID)) if (m.Kind == EvKind.Chips && m.IsHot(now) && !mats.Contains(m.Material ?? "wood")) mats.Add(m.Material ?? "wood");
             foreach (string mt in mats) sb.Append(Line(Tr(looter, "evid-insp-chips-" + mt)));
 
             var marks = new List<string>();
@@ -925,7 +923,7 @@ namespace ElbeVan.Evidence
             foreach (ItemStack st in carried)
                 if (st.Collectible is BlockLHDebris db)
                 {
-                    long at = st.Attributes.GetLong("lhdebrisAt", 0);
+                    long at = st.Attributes.GetLong(BELHDebris.AtKey, 0);
                     string line = MatName(lc, db.Mat) + (at > 0 ? " (" + Ago(lc, now - at) + ")" : "");
                     if (!marks.Contains(line)) marks.Add(line);
                 }
@@ -1004,10 +1002,10 @@ namespace ElbeVan.Evidence
         {
             // Same arithmetic as AgoText: whole minutes, at least 1, then hours with leftover
             // minutes from 60 up.
-            long s = Math.Max(1, ms / 60000);    // реальные мс — минуты/часы, не игровые
-            return s < 60
-                ? Vintagestory.API.Config.Lang.GetL(lc, "lhinsignia:evid-ago-m", s)
-                : Vintagestory.API.Config.Lang.GetL(lc, "lhinsignia:evid-ago-h", s / 60, s % 60);
+            long min = Math.Max(1, ms / 60000);    // реальные мс — минуты/часы, не игровые
+            return min < 60
+                ? Vintagestory.API.Config.Lang.GetL(lc, "lhinsignia:evid-ago-m", min)
+                : Vintagestory.API.Config.Lang.GetL(lc, "lhinsignia:evid-ago-h", min / 60, min % 60);
         }
 
         static string Line(string s, bool strong = false) => (strong ? "<strong>" + s + "</strong>" : s) + "<br>";
@@ -1029,11 +1027,11 @@ namespace ElbeVan.Evidence
         /// <summary>
         /// 1.5 hours gives 5,400,000 ms.
         /// </summary>
-        public static long StenchMs => (long)(1.5 * 3600 * 1000);
+        public static long StenchMs => (long)(StenchHours * 3600 * 1000);
 
         /// <summary>Длина горячей поры улики по её виду.</summary>
         public static long HotSpanMs(EvMark m)
-            => m?.Kind == "stench" ? StenchMs : m?.Kind == "chips" ? ChipsMs : HotMs;
+            => m?.Kind == EvKind.Stench ? StenchMs : m?.Kind == EvKind.Chips ? ChipsMs : HotMs;
 
         /// <summary>
         /// Exceptions from the loot check are logged here and never reach the corpse callback.
@@ -1061,8 +1059,8 @@ namespace ElbeVan.Evidence
             // for the same victim is refreshed instead of adding another.
             foreach (EvMark m in MarksOf(looter.PlayerUID))
             {
-                if (m.Kind == "blood" && m.VictimUid == ownerUid) return;   // на убийце уже кровь этой жертвы
-                if (m.Kind == "stench" && m.VictimUid == ownerUid && m.IsHot(now)) stench = m;
+                if (m.Kind == EvKind.Blood && m.VictimUid == ownerUid) return;   // на убийце уже кровь этой жертвы
+                if (m.Kind == EvKind.Stench && m.VictimUid == ownerUid && m.IsHot(now)) stench = m;
             }
 
             BlockPos pos = corpse.Pos.AsBlockPos;
@@ -1076,7 +1074,7 @@ namespace ElbeVan.Evidence
             // The new stench mark stores the taken item's code in Weapon.
             AddMark(looter, new EvMark
             {
-                Kind = "stench", HotUntilMs = now + StenchMs,
+                Kind = EvKind.Stench, HotUntilMs = now + StenchMs,
                 ColdUntilDay = 0,
                 VictimUid = ownerUid, VictimName = ownerName,
                 Weapon = taken?.Collectible?.Code?.ToString() ?? "",

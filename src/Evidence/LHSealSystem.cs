@@ -124,7 +124,7 @@ public class LHSealSystem : ModSystem
         if (slot == held || !SealMark.Sealable(st) || st.Collectible.Code.ToString() != m.Code) return;
         var seal = held?.Itemstack;
         if (seal?.Collectible is not ItemLHSeal) return;
-        string owner = seal.Attributes.GetString("lhsealOwner");
+        string owner = seal.Attributes.GetString(ItemLHSeal.OwnerKey);
         // An unbound seal (owner null) may be used by anyone, while a bound one only by its owner.
         if (owner != null && owner != plr.PlayerUID) { Say(plr, "seal-err-notowner"); return; }
         string cur = SealMark.ActiveUid(st);
@@ -153,8 +153,8 @@ public class LHSealSystem : ModSystem
         // alongside the UID.
         if (owner == null)
         {
-            seal.Attributes.SetString("lhsealOwner", plr.PlayerUID);
-            seal.Attributes.SetString("lhsealOwnerName", plr.PlayerName);
+            seal.Attributes.SetString(ItemLHSeal.OwnerKey, plr.PlayerUID);
+            seal.Attributes.SetString(ItemLHSeal.OwnerNameKey, plr.PlayerName);
             held.MarkDirty();
             Tell(plr, "seal-ok-bound");
         }
@@ -363,12 +363,12 @@ public class LHSealSystem : ModSystem
         // Compared by reference. If the item left the hand, the filer still wears but the mark is
         // not changed.
         bool same = held != null && held.Itemstack == st;   // the same stack
-        var les = ent?.LeftHandItemSlot;
+        var leftSlot = ent?.LeftHandItemSlot;
         // Wear applies only if a filer is still in the left hand.
-        if (les?.Itemstack != null && SealMark.IsFiler(les.Itemstack.Collectible))
+        if (leftSlot?.Itemstack != null && SealMark.IsFiler(leftSlot.Itemstack.Collectible))
         {
-            les.Itemstack.Collectible.DamageItem(fsapi.World, ent, les, 1, true);
-            les.MarkDirty();
+            leftSlot.Itemstack.Collectible.DamageItem(fsapi.World, ent, leftSlot, 1, true);
+            leftSlot.MarkDirty();
         }
         if (!same) return;
 
@@ -469,7 +469,7 @@ public class LHSealSystem : ModSystem
         float frac = GameMath.Clamp((s.StepMs - (capi.World.ElapsedMilliseconds - cliAt)) / (float)System.Math.Max(1, s.StepMs), 0f, 1f);
         // Zero errors use the dim colour, one error uses yellow, and two or more (MaxErrors - 1)
         // use the danger colour.
-        var mix = s.Errors == 0 ? Pal.ParchmentDim : s.Errors >= MaxErrors - 1 ? Pal.Danger : Pal.Hex("f0d070");
+        var errColor = s.Errors == 0 ? Pal.ParchmentDim : s.Errors >= MaxErrors - 1 ? Pal.Danger : Pal.Hex("f0d070");
         // frac sets both the fill of the Tube and its colour, so 700 ms after a state arrives with
         // StepMs 1400 the bar is half full.
         return HudPanel.Action(W.ColC(8,
@@ -477,7 +477,7 @@ public class LHSealSystem : ModSystem
             W.Rule(420f),
             new Row(AxGap: 6, items: cells),
             new Tube(frac, Pal.Mix(Pal.Danger, Pal.Hex("c8aa5a"), frac), 420f, 1f, Cap: -1, Brd: null),
-            HudPanel.Line(Lang.Get("lhinsignia:seal-file-errors", s.Errors, MaxErrors), T.Centered(T.Body(15f, mix)), 420f),
+            HudPanel.Line(Lang.Get("lhinsignia:seal-file-errors", s.Errors, MaxErrors), T.Centered(T.Body(15f, errColor)), 420f),
             JUi.NoteC(Lang.Get("lhinsignia:seal-file-hint"), 420f)));
     }
 }

@@ -162,7 +162,7 @@ public class LHWitnessSystem : ModSystem
             // строкой: показание тому, кого допрашивают, читается на его языке.
             ev.AddMark(spl, new EvMark
             {
-                Kind = WitnessKind, HotUntilMs = now + (long)(3.5 * 3600000L),
+                Kind = WitnessKind, HotUntilMs = now + (long)(HotHours * 3600000L),
                 ColdUntilDay = day + ColdDays,
                 VictimUid = victim?.PlayerUID ?? "",
                 VictimName = (victim?.Player as IServerPlayer)?.PlayerName ?? victim?.GetName() ?? "",
@@ -345,9 +345,8 @@ public class LHWitnessSystem : ModSystem
 
     private void Press()
     {
-        var ch = capi.Network.GetChannel(Channel);
         // Sends the aimed entity's id, or 0 when nothing is aimed at. The server decides whether
         // this is a question or consent.
-        ch.SendPacket(new WitnessAskMsg { TargetId = capi.World.Player?.CurrentEntitySelection?.Entity?.EntityId ?? 0 });
+        capi.Network.GetChannel(Channel).SendPacket(new WitnessAskMsg { TargetId = capi.World.Player?.CurrentEntitySelection?.Entity?.EntityId ?? 0 });
     }
 }

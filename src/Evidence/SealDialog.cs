@@ -71,8 +71,8 @@ namespace ElbeVan.Evidence
             if (held?.Collectible is not ItemLHSeal)
                 return JUi.Note(L("seal-need-hand"), 300);
 
-            string owner = held.Attributes.GetString("lhsealOwner");
-            string ownerName = held.Attributes.GetString("lhsealOwnerName");
+            string owner = held.Attributes.GetString(ItemLHSeal.OwnerKey);
+            string ownerName = held.Attributes.GetString(ItemLHSeal.OwnerNameKey);
             // A seal with no owner attribute counts as the player's own, so unbound seals can
             // stamp.
             bool mine = owner == null || owner == player.PlayerUID;
@@ -116,21 +116,21 @@ namespace ElbeVan.Evidence
             var s = e.Stack;
             // Uid is any mark on the item and ActiveUid is who currently holds it on. A mark with
             // no active uid reads as off, and an active uid that is not ours reads as foreign.
-            string uid = SealMark.Uid(s), act = SealMark.ActiveUid(s);
-            string stag =
+            string uid = SealMark.Uid(s), activeUid = SealMark.ActiveUid(s);
+            string status =
                 uid == null ? L("seal-st-none") :
-                act == null ? L("seal-st-off", SealMark.Name(s)) :
-                act == me   ? L("seal-st-mine") : L("seal-st-foreign", SealMark.Name(s));
-            if (uid != null && SealMark.Scratched(s)) stag += " · " + L("seal-st-scratched");
-            if (SealMark.Filed(s)) stag += " · " + L("seal-st-filed");
+                activeUid == null ? L("seal-st-off", SealMark.Name(s)) :
+                activeUid == me   ? L("seal-st-mine") : L("seal-st-foreign", SealMark.Name(s));
+            if (uid != null && SealMark.Scratched(s)) status += " · " + L("seal-st-scratched");
+            if (SealMark.Filed(s)) status += " · " + L("seal-st-filed");
             string code = s.Collectible.Code.ToString();
 
-            Widget act2;
+            Widget button;
             // Only a seal the player put on gets the release button.
-            if (act == me)
+            if (activeUid == me)
             {
                 // 印由自己盖上 → 可解下
-                act2 = new Plate(L("seal-btn-off"), () => sys?.Send("release", e.Inv, e.Slot, code),
+                button = new Plate(L("seal-btn-off"), () => sys?.Send("release", e.Inv, e.Slot, code),
                     enabled: true, w: 120, h: 34, size: 15);
             }
             else
@@ -139,9 +139,9 @@ namespace ElbeVan.Evidence
                 // then no wax. The first match disables the button and becomes its reason, and
                 // null leaves it enabled.
                 string why = !mine ? L("seal-err-notowner")
-                           : act != null ? L("seal-reason-foreign")
+                           : activeUid != null ? L("seal-reason-foreign")
                            : wax <= 0 ? L("seal-err-nowax") : null;
-                act2 = new Plate(L("seal-btn-on"), () => sys?.Send("seal", e.Inv, e.Slot, code),
+                button = new Plate(L("seal-btn-on"), () => sys?.Send("seal", e.Inv, e.Slot, code),
                     enabled: why == null, why: why, w: 120, h: 34, size: 15);
             }
 
@@ -150,9 +150,9 @@ namespace ElbeVan.Evidence
                 JUi.ItemCell(s),
                 new Expanded(W.Col(2,
                     W.Txt(s.GetName(), T.OneLine(T.Body(15))),
-                    W.Txt(stag, T.OneLine(T.Body(14,
-                        act != null && act != me ? Pal.Brass : Pal.Muted))))),
-                act2,
+                    W.Txt(status, T.OneLine(T.Body(14,
+                        activeUid != null && activeUid != me ? Pal.Brass : Pal.Muted))))),
+                button,
             }));
         }
         public enum Mode { Seal }
