@@ -104,7 +104,7 @@ public class GuiDialogWantedEditor : LhDialog
     /// example "2500000" becomes 1000000 and "-5" becomes 0.
     /// </summary>
     private static int ParseInt(string? s) =>
-        !int.TryParse((s ?? "").Trim(), out var value) ? 0 : Math.Clamp(value, 0, 1_000_000);
+        !int.TryParse((s ?? "").Trim(), out var value) ? 0 : Math.Clamp(value, 0, WantedData.MaxReward);
 
     /// <summary>
     /// Поле ввода с ограничением длины; для чисел оставляет только цифры.
@@ -146,9 +146,8 @@ public class GuiDialogWantedEditor : LhDialog
             }),
         };
 
-        foreach (var t in WantedData.Coins)
+        foreach (var coin in WantedData.Coins)
         {
-            var coin = t;
             var on = coin == current;
 
             // The icon is the item lhcoins:coin-<coin>; when the game has no such item, the plate
@@ -205,7 +204,7 @@ public class GuiDialogWantedEditor : LhDialog
 
         return new SizedBox(290, null, W.Col(6,
             JUi.Section(Lang.Get("lhcoins:wanted-field-name"), 290),
-            Field(name, 40, 290, false, v =>
+            Field(name, WantedData.MaxName, 290, false, v =>
             {
                 data.Name = v;
                 poke.Fire();
@@ -214,13 +213,13 @@ public class GuiDialogWantedEditor : LhDialog
 
             W.Gap(4),
             JUi.Section(Lang.Get("lhcoins:wanted-field-crime"), 290),
-            Field(crime, 140, 290, false, v =>
+            Field(crime, WantedData.MaxCrime, 290, false, v =>
             {
                 data.Crime = v;
                 poke.Fire();
             }),
             new SizedBox(290, null,
-                W.Txt((crime.Text?.Length ?? 0) + " / " + 140, T.Right(T.Body(14, Pal.Muted)))),
+                W.Txt((crime.Text?.Length ?? 0) + " / " + WantedData.MaxCrime, T.Right(T.Body(14, Pal.Muted)))),
 
             JUi.Section(RewardLabel(true), 290),
             CoinRow(true),
@@ -297,10 +296,9 @@ public class GuiDialogWantedEditor : LhDialog
 
                 foreach (var v in variants)
                 {
-                    var x = v;
                     // The colour is split into RGBA doubles, and the swatch forces alpha to 1 so
                     // every sample is opaque.
-                    var c3 = ColorUtil.ToRGBADoubles(v.Color);
+                    var rgba = ColorUtil.ToRGBADoubles(v.Color);
                     var on = v.Code == cur;
 
                     swatches.Add(W.Tip(new MouseRegion(new GestureDetector(
@@ -309,12 +307,12 @@ public class GuiDialogWantedEditor : LhDialog
                             new Padding(EdgeInsets.All(on ? 5 : 4),
                                 new Container(new BoxStyle
                                 {
-                                    Color = new Vector4((float)c3[0], (float)c3[1], (float)c3[2], 1f),
+                                    Color = new Vector4((float)rgba[0], (float)rgba[1], (float)rgba[2], 1f),
                                 })),
                             width: 26, height: 26),
                         onTap: _ =>
                         {
-                            data.Parts[code] = x.Code;
+                            data.Parts[code] = v.Code;
                             Sfx.Toggle();
                             // The model is rebuilt before the poke, so the new looks appear on the
                             // next frame.
@@ -415,8 +413,8 @@ public class GuiDialogWantedEditor : LhDialog
         // The held item must be a wanted poster that is not yet filled; otherwise a notice is
         // shown and the dialog stays open with its input.
         var active = capi.World.Player.InventoryManager.ActiveHotbarSlot;
-        var on = active?.Itemstack?.Collectible is ItemWantedPoster && !WantedData.IsFilled(active.Itemstack);
-        if (!on)
+        var holdsBlankPoster = active?.Itemstack?.Collectible is ItemWantedPoster && !WantedData.IsFilled(active.Itemstack);
+        if (!holdsBlankPoster)
         {
             // Держите пустой лист в руке.
             LHNotice.Show(capi, "noposter", Lang.Get("lhcoins:wanted-error-noposter"));

@@ -60,8 +60,8 @@ public class GuiDialogWantedView : LhDialog
         // tries to paint again.
         if (poster != null) return poster;
 
-        var pw = (int)(360 * K);
-        var ph = (int)(540 * K);
+        var pw = (int)(PosterPainter.W * K);
+        var ph = (int)(PosterPainter.H * K);
         try
         {
             poster = CairoBitmap.Render(pw, ph, ctx =>
@@ -80,15 +80,15 @@ public class GuiDialogWantedView : LhDialog
     protected override Widget Body()
     {
         var image = Poster() is { } p
-            ? new PixelImage(p, 360, 540)
-            : W.Box(360, 540);
+            ? new PixelImage(p, PosterPainter.W, PosterPainter.H)
+            : W.Box(PosterPainter.W, PosterPainter.H);
 
         // The empty SizedBox at (88, 78), 184×222, draws nothing itself and only marks the screen
         // rectangle where OnRenderGUI draws the portrait.
-        return new SizedBox(360, 540, new Stack(
+        return new SizedBox(PosterPainter.W, PosterPainter.H, new Stack(
         [
             image,
-            new Positioned(88, 78, null, null, 184, 222, new SizedBox(key: posterKey)),
+            new Positioned(PosterPainter.FrameX, PosterPainter.FrameY, null, null, PosterPainter.FrameW, PosterPainter.FrameH, new SizedBox(key: posterKey)),
         ]));
     }
 

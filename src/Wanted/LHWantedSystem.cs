@@ -35,7 +35,7 @@ namespace ElbeVan.Wanted
         {
             sapi = api;
             api.Network
-                .RegisterChannel("lhcoins-wanted")
+                .RegisterChannel(WantedClient.Channel)
                 .RegisterMessageType<WantedSetPacket>()
                 .SetMessageHandler<WantedSetPacket>(OnWantedSet);
         }

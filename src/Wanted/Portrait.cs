@@ -253,10 +253,6 @@ public class Portrait : IDisposable
                 if (variantShape is null) continue;
                 // Prepares the variant shape before it is step-parented onto the base shape.
                 variantShape.SubclassForStepParenting("skinpart-", 0f);
-                // Loop values are copied into locals so the callback below works on this part's
-                // values.
-                var thePart = part;
-                var theCode = selected;
                 // The callback receives each texture code and location of the attached shape; its
                 // key uses the same "skinpart-" prefix that was passed to
                 // SubclassForStepParenting.
@@ -266,10 +262,10 @@ public class Portrait : IDisposable
                     // With a texture template, every code of the part is mapped to the resolved
                     // template texture; otherwise the first location reported for a code is kept
                     // and later reports are ignored.
-                    if (thePart.TextureTemplate is not null)
+                    if (part.TextureTemplate is not null)
                     {
-                        var tpl = thePart.TextureTemplate.Clone();
-                        tpl.Path = ResolveTemplate(tpl.Path, theCode, skin, parts);
+                        var tpl = part.TextureTemplate.Clone();
+                        tpl.Path = ResolveTemplate(tpl.Path, selected, skin, parts);
                         partTextures[code] = tpl;
                     }
                     else if (!partTextures.ContainsKey(code)) partTextures[code] = loc;
@@ -427,12 +423,12 @@ public class Portrait : IDisposable
             // garbage.
             if (tex.TextureId == 0) continue;
             // Слой кладётся со смещением textureRenderTo; у базового скина альфа-тест отключён.
-            var render = part.TextureRenderTo;
+            var renderTo = part.TextureRenderTo;
             // Each overlay is drawn at its full size, starting from the skin origin plus its
             // textureRenderTo offset, or zero when none is set.
             atlas.RenderTextureIntoAtlas(
                 dest.atlasTextureId, tex, 0f, 0f, tex.Width, tex.Height,
-                dx + (render?.X ?? 0), dy + (render?.Y ?? 0), part.Code == "baseskin" ? -1f : 0.005f);
+                dx + (renderTo?.X ?? 0), dy + (renderTo?.Y ?? 0), part.Code == "baseskin" ? -1f : 0.005f);
         }
 
         // Рубашка, рисуемая на коже: её текстура из атласа предметов поверх скина.
@@ -585,14 +581,14 @@ public class Portrait : IDisposable
         }
 
         // Нормали поворачиваются тем же поворотом.
-        var normals = m.Flags;
-        // Normals come from the Flags array; a mesh without flags keeps no normals to rotate.
-        if (normals is not null)
+        var flags = m.Flags;
+        // Normals come from the Flags array; a mesh without flags keeps no flags to rotate.
+        if (flags is not null)
         {
             var n3 = new float[3];
-            for (var i = 0; i < n && i < normals.Length; i++)
+            for (var i = 0; i < n && i < flags.Length; i++)
             {
-                VertexFlags.UnpackNormal(normals[i], n3);
+                VertexFlags.UnpackNormal(flags[i], n3);
                 var nx0 = n3[0];
                 var ny0 = n3[1];
                 // z is flipped before rotating and negated again when packing, the same convention
@@ -602,19 +598,19 @@ public class Portrait : IDisposable
                 var rnz = -sinY * nx0 + cosY * nz0;
                 // The bits under the mask are cleared and replaced with the packed rotated normal,
                 // and the other flag bits keep their values.
-                normals[i] = (normals[i] & ~0x1FFE000) | VertexFlags.PackNormal(rnx, ny0, -rnz);
+                flags[i] = (flags[i] & ~0x1FFE000) | VertexFlags.PackNormal(rnx, ny0, -rnz);
             }
         }
 
         // Обрезка по рамке.
-        var mw = frameW / 2;
-        var mh = frameH / 2;
+        var halfW = frameW / 2;
+        var halfH = frameH / 2;
         // The four clips run one after another, each working on the output of the previous one;
         // the frame is centred on the origin until cx and cy are added.
-        Clip(m, 1, -mh, true);  // нижняя
-        Clip(m, 1, mh, false);  // верхняя
-        Clip(m, 0, -mw, true);  // левая
-        Clip(m, 0, mw, false);  // правая
+        Clip(m, 1, -halfH, true);  // нижняя
+        Clip(m, 1, halfH, false);  // верхняя
+        Clip(m, 0, -halfW, true);  // левая
+        Clip(m, 0, halfW, false);  // правая
 
         // Наименьшая глубина становится нулём, к ней прибавляется zOffset.
         var minZ = float.MaxValue;
@@ -685,36 +681,36 @@ public class Portrait : IDisposable
             for (var i = 0; i < 4; i++)
             {
                 if (keep[i]) continue;
-                var vPrev = (i + 1) % 4; // следующий CCW
-                var vNext = (i + 3) % 4; // предыдущий CCW (CW)
+                var vNext = (i + 1) % 4; // следующий CCW
+                var vPrev = (i + 3) % 4; // предыдущий CCW (CW)
                 var vOpp = (i + 2) % 4;
-                int oc;
+                int target;
                 // When both neighbours are kept, the one farther along the axis is picked, which
                 // moves the vertex along the longer edge.
-                if (keep[vPrev] && keep[vNext])
+                if (keep[vNext] && keep[vPrev])
                 {
                     // оба соседа остаются: выбрать тот, что дальше по оси
-                    var d1 = Math.Abs(p[vPrev * 3 + axis] - p[i * 3 + axis]);
-                    var d2 = Math.Abs(p[vNext * 3 + axis] - p[i * 3 + axis]);
-                    oc = d1 >= d2 ? vPrev : vNext;
+                    var d1 = Math.Abs(p[vNext * 3 + axis] - p[i * 3 + axis]);
+                    var d2 = Math.Abs(p[vPrev * 3 + axis] - p[i * 3 + axis]);
+                    target = d1 >= d2 ? vNext : vPrev;
                 }
-                else if (keep[vPrev]) oc = vPrev;
-                else if (keep[vNext]) oc = vNext;
-                else oc = vOpp;
-                var dOther = p[oc * 3 + axis] - p[i * 3 + axis];
+                else if (keep[vNext]) target = vNext;
+                else if (keep[vPrev]) target = vPrev;
+                else target = vOpp;
+                var dOther = p[target * 3 + axis] - p[i * 3 + axis];
                 // t is the fraction of the way to the chosen vertex; for example, limit −41.5, the
                 // vertex at −60 and the target at −20 give t = 18.5 / 40 = 0.4625, which lands on
                 // −41.5; a near-zero gap uses t = 1 and snaps to the target.
                 var t = Math.Abs(dOther) < 1e-6f ? 1 : (limit - p[i * 3 + axis]) / dOther;
                 // Clamping keeps the vertex between its old position and the target vertex.
                 t = Math.Clamp(t, 0f, 1f);
-                for (var k = 0; k < 3; k++) xyz[(f + i) * 3 + k] = p[i * 3 + k] + t * (p[oc * 3 + k] - p[i * 3 + k]);
+                for (var k = 0; k < 3; k++) xyz[(f + i) * 3 + k] = p[i * 3 + k] + t * (p[target * 3 + k] - p[i * 3 + k]);
                 if (uv is not null)
                 {
                     // UVs follow the same t, so the texture is cut at the edge instead of
                     // stretched.
-                    uv[(f + i) * 2] = q[i * 2] + t * (q[oc * 2] - q[i * 2]);
-                    uv[(f + i) * 2 + 1] = q[i * 2 + 1] + t * (q[oc * 2 + 1] - q[i * 2 + 1]);
+                    uv[(f + i) * 2] = q[i * 2] + t * (q[target * 2] - q[i * 2]);
+                    uv[(f + i) * 2 + 1] = q[i * 2 + 1] + t * (q[target * 2 + 1] - q[i * 2 + 1]);
                 }
             }
         }

@@ -3,7 +3,7 @@
  * opaque stage when built and unregistering in Dispose. The sheet texture is painted lazily on the
  * first visible frame and shared through a static reference-counted cache, so identical posters
  * use one texture. The portrait is requested once from the wanted system and released by the same
- * parts key on disposal.
+ * portrait key on disposal.
  */
 using System.Collections.Generic;
 using System.Globalization;
@@ -40,7 +40,7 @@ public class WantedRenderer : IRenderer
     private readonly float rotY;
     private readonly Vec3f center;
     private readonly WantedData data;
-    private readonly string partsKey;
+    private readonly string portraitKey;
 
     private LoadedTexture texture;
     private MeshRef quad;
@@ -67,7 +67,7 @@ public class WantedRenderer : IRenderer
         this.data = data;
         // Round-trip format with invariant culture keeps the key identical across locales and
         // distinct for any different yaw.
-        partsKey = data.PartsKey + "@" + data.Yaw.ToString("R", CultureInfo.InvariantCulture);
+        portraitKey = data.PartsKey + "@" + data.Yaw.ToString("R", CultureInfo.InvariantCulture);
 
         rotY = facing.Code switch
         {
@@ -77,10 +77,10 @@ public class WantedRenderer : IRenderer
             _ => 0f
         };
 
-        // ep is -0.5 + 0.00125 + 0.001 = -0.49775, so for a normal with Z of -1 the center Z is
+        // normalOffset is -0.5 + 0.00125 + 0.001 = -0.49775, so for a normal with Z of -1 the center Z is
         // 0.5 + 0.49775 = 0.99775, just inside the block on the side opposite the normal.
-        const float ep = -0.5f + Plate + 0.001f;
-        center = new Vec3f(0.5f + facing.Normalf.X * ep, 0.5f, 0.5f + facing.Normalf.Z * ep);
+        const float normalOffset = -0.5f + Plate + 0.001f;
+        center = new Vec3f(0.5f + facing.Normalf.X * normalOffset, 0.5f, 0.5f + facing.Normalf.Z * normalOffset);
 
         var md = new MeshData(4, 6, false, true, true, false);
         const float hw = QuadW / 2;
@@ -113,7 +113,7 @@ public class WantedRenderer : IRenderer
             capi.Event.EnqueueMainThreadTask(() =>
             {
                 if (disposed) return;
-                portrait = LHWantedSystem.Wanted?.AcquirePortrait(partsKey, data.Parts);
+                portrait = LHWantedSystem.Wanted?.AcquirePortrait(portraitKey, data.Parts);
             }, "lhcoins-wanted-portrait");
         }
 
@@ -155,8 +155,8 @@ public class WantedRenderer : IRenderer
             const float U = 1f / 576f;
             const float PX = 0 * U;
             const float PY = 81 * U;
-            const float PW = 184 * U;
-            const float PH = 222 * U;
+            const float PW = PosterPainter.FrameW * U;
+            const float PH = PosterPainter.FrameH * U;
 
             var relief = portrait.GetRelief(data.Yaw, PX, PY, PW, PH, 0.035f, 0.0015f);
             if (relief is not null)
@@ -219,7 +219,7 @@ public class WantedRenderer : IRenderer
         capi.Event.UnregisterRenderer(this, EnumRenderStage.Opaque);
         ReleaseTexture();
         quad?.Dispose();
-        if (portrait is not null) LHWantedSystem.Wanted?.ReleasePortrait(partsKey);
+        if (portrait is not null) LHWantedSystem.Wanted?.ReleasePortrait(portraitKey);
         portrait = null;
     }
 }
