@@ -148,13 +148,8 @@ namespace ElbeVan
             // range becomes 60.
             minutes = Math.Clamp(minutes, block.MinMinutes, block.MaxMinutes);
             block.LockIn(be, victim, null, minutes);
-            sapi.Logger.Audit("[elbevan] guard {0} locked {1} in {2} at {3}", new object[]
-            {
-                by != null ? by.GetName() : null,
-                victim.Player?.PlayerName,
-                block.Kind,
-                pos
-            });
+            sapi.Logger.Audit("[elbevan] guard {0} locked {1} in {2} at {3}",
+                by != null ? by.GetName() : null, victim.Player?.PlayerName, block.Kind, pos);
             return true;
         }
 
