@@ -99,9 +99,9 @@ namespace ElbeVan {
 			looseUsed = msg.LooseUsed;
 			// Client-owned views of the remote inventories. OnInventoryClick sends the
 			// slot-click straight to the owner's own inventory controller, which writes back.
-			gear  = new InventoryLHLoot(InventoryLHLoot.GearCls,  TargetId, capi, msg.GearCount, gear: true)
+			gear  = new InventoryLHLoot(InventoryLHLoot.GearCls, TargetId, capi, msg.GearCount, gear: true)
 					{ Send = p => SendGear(p) };
-			bags  = new InventoryLHLoot(InventoryLHLoot.BagCls,  TargetId, capi, InventoryLHLoot.BagCap, gear: false)
+			bags  = new InventoryLHLoot(InventoryLHLoot.BagCls, TargetId, capi, InventoryLHLoot.BagCap, gear: false)
 					{ Send = p => SendBags(p) };
 			loose = new InventoryLHLoot(InventoryLHLoot.LooseCls, TargetId, capi, InventoryLHLoot.LooseCap, gear: false)
 					{ Send = p => SendLoose(p) };

@@ -582,7 +582,7 @@ public class Portrait : IDisposable
 
         // Нормали поворачиваются тем же поворотом.
         var flags = m.Flags;
-        // Normals come from the Flags array; a mesh without flags keeps no flags to rotate.
+        // Normals come from the Flags array; a mesh without flags keeps no normals to rotate.
         if (flags is not null)
         {
             var n3 = new float[3];
